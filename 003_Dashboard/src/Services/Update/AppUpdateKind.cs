@@ -1,0 +1,13 @@
+namespace Dashboard.Services.Update
+{
+    /// <summary>Result of an <see cref="UpdateService"/> check.</summary>
+    public enum AppUpdateKind
+    {
+        /// <summary>
+        /// Unknown comes first, so a default value means no result yet.
+        /// </summary>
+        Unknown,
+        UpToDate,
+        UpdateAvailable,
+    }
+}

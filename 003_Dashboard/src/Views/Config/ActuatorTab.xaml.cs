@@ -1,0 +1,191 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Styling;
+using Dashboard.ViewModels.Config;
+
+namespace Dashboard.Views.Config;
+
+public partial class ActuatorTab : UserControl
+{
+    /// <summary>
+    /// Builds the tab in code; "TableHost" is registered in a name scope so it can be found by
+    /// name.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        Styles.Add(new Style(x => x.OfType<HeaderedContentControl>().Class("grp"))
+        {
+            Setters =
+            {
+                new Setter(Layoutable.MarginProperty, new Thickness(0, 0, 0, 10)),
+                new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Stretch),
+                new Setter(TemplatedControl.TemplateProperty,
+                    new FuncControlTemplate<HeaderedContentControl>((parent, scope) => new ContentControl
+                    {
+                        HorizontalAlignment = HorizontalAlignment.Stretch,
+                        [!ContentControl.ContentProperty] = new MultiBinding
+                        {
+                            StringFormat = "{0}  ({1}.{2})",
+                            Bindings =
+                            {
+                                new Binding("Header") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) },
+                                new Binding("EmuAssembly"),
+                                new Binding("EmuType")
+                            }
+                        }
+                    }))
+            }
+        });
+        Styles.Add(new Style(x => x.OfType<StackPanel>().Class("row"))
+        {
+            Setters =
+            {
+                new Setter(StackPanel.OrientationProperty, Orientation.Horizontal),
+                new Setter(Layoutable.MarginProperty, new Thickness(0, 2, 0, 2))
+            }
+        });
+        Styles.Add(new Style(x => x.OfType<StackPanel>().Class("row").Child().OfType<TextBlock>().Class("lbl"))
+        {
+            Setters =
+            {
+                new Setter(Layoutable.WidthProperty, 175d),
+                new Setter(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center)
+            }
+        });
+        Styles.Add(new Style(x => x.OfType<TextBlock>().Class("unit"))
+        {
+            Setters =
+            {
+                new Setter(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center),
+                new Setter(Layoutable.MarginProperty, new Thickness(8, 0, 0, 0)),
+                new Setter(Visual.OpacityProperty, 0.7)
+            }
+        });
+        Styles.Add(new Style(x => x.OfType<NumericUpDown>().Not(y => y.Class("cell")))
+        {
+            Setters =
+            {
+                new Setter(Layoutable.WidthProperty, LabelW),
+                new Setter(NumericUpDown.FormatStringProperty, "0.###")
+            }
+        });
+        Styles.Add(new Style(x => x.OfType<ComboBox>().Class("fld"))
+        {
+            Setters =
+            {
+                new Setter(Layoutable.WidthProperty, 180d)
+            }
+        });
+
+        var nameScope = new NameScope();
+        var root = new DockPanel();
+        Content = root;
+
+        root.Children.Add(new HeaderedContentControl
+        {
+            [DockPanel.DockProperty] = Dock.Top,
+            Classes = { "grp" },
+            Header = "Global Settings",
+            Margin = new Thickness(8, 8, 8, 4),
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            Content = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 14,
+                VerticalAlignment = VerticalAlignment.Center,
+                Children =
+                {
+                    new Button
+                    {
+                        Width = 120,
+                        [!ContentControl.ContentProperty] = new Binding("AddActuatorText"),
+                        [!Button.CommandProperty] = new Binding("AddActuatorCommand")
+                    },
+                    new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        Spacing = 6,
+                        VerticalAlignment = VerticalAlignment.Center,
+                        Children =
+                        {
+                            new TextBlock { Text = "Actuator Count", VerticalAlignment = VerticalAlignment.Center },
+                            new Button
+                            {
+                                Content = "−",
+                                Width = 32,
+                                [!Button.CommandProperty] = new Binding("DecActuatorsCommand")
+                            },
+                            new TextBlock
+                            {
+                                [!TextBlock.TextProperty] = new Binding("Actuators.Count"),
+                                MinWidth = 20,
+                                HorizontalAlignment = HorizontalAlignment.Center,
+                                VerticalAlignment = VerticalAlignment.Center
+                            },
+                            new Button
+                            {
+                                Content = "+",
+                                Width = 32,
+                                [!Button.CommandProperty] = new Binding("IncActuatorsCommand")
+                            }
+                        }
+                    },
+                    new Button
+                    {
+                        Content = "Copy Actuator To All",
+                        [!Button.CommandProperty] = new Binding("CopyActuatorToAllCommand")
+                    }
+                }
+            }
+        });
+
+        root.Children.Add(new ListBox
+        {
+            [DockPanel.DockProperty] = Dock.Top,
+            Margin = new Thickness(8, 0, 8, 0),
+            Height = 46,
+            [!Visual.IsVisibleProperty] = new Binding("!ShowTable"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Actuators"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedActuator"),
+            ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal })
+        });
+
+        var detailScroll = new ScrollViewer
+        {
+            [!Visual.IsVisibleProperty] = new Binding("!ShowTable"),
+            Padding = new Thickness(8),
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            Content = new ContentControl
+            {
+                [!ContentControl.ContentProperty] = new Binding("SelectedActuator"),
+                HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                ContentTemplate = new FuncDataTemplate<ActuatorVm>((vm, scope) => new ActuatorView())
+            }
+        };
+        TabScroll.SetWheelToScroll(detailScroll, true);
+
+        var tableHost = new StackPanel { Name = "TableHost" };
+        nameScope.Register("TableHost", tableHost);
+
+        var tableScroll = new ScrollViewer
+        {
+            [!Visual.IsVisibleProperty] = new Binding("ShowTable"),
+            Padding = new Thickness(8),
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Content = tableHost
+        };
+
+        root.Children.Add(new Panel
+        {
+            Children = { detailScroll, tableScroll }
+        });
+
+        NameScope.SetNameScope(this, nameScope);
+        nameScope.Complete();
+    }
+}
