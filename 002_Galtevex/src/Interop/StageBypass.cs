@@ -13,4 +13,5 @@ public enum StageBypass : uint
     SpeedLimit = 1u << 2,
     AccLimit = 1u << 3,
     Pose = 1u << 4,
+    All = InputCrop | AccGLimit | SpeedLimit | AccLimit | Pose,
 }

@@ -27,7 +27,7 @@ public partial class FlowPlusViewModel : FlowViewModel
     // Wird beim BuildPath auf die zuvor gewählte Verbindung umgesetzt, falls es die noch gibt.
     private SelKey? _restoreSelKey;
 
-    public override IEnumerable<(object a, object b)> Connections => _edges;
+    public override IEnumerable<(object From, object To)> Connections => _edges;
 
     [ObservableProperty]
     private FlowSlot? _selectedSlot;

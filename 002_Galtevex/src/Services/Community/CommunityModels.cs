@@ -1,6 +1,66 @@
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 
 namespace Galtevex.Services.Community;
+
+/// <summary>
+/// Every reply carries ok/error; a failed call is built locally as <c>new T { Ok = false, Error = … }</c>.
+/// </summary>
+public class CommunityResponse
+{
+    [JsonPropertyName("ok")]    public bool Ok { get; set; }
+    [JsonPropertyName("error")] public string? Error { get; set; }
+}
+
+/// <summary>One listed profile (list.php items, get.php meta).</summary>
+public sealed class ProfileMeta
+{
+    [JsonPropertyName("id")]            public int Id { get; set; }
+    [JsonPropertyName("game_id")]       public int GameId { get; set; }
+    [JsonPropertyName("title")]         public string Title { get; set; } = "";
+    [JsonPropertyName("game_name")]     public string? Game { get; set; }
+    [JsonPropertyName("rig_type_name")] public string? Rig { get; set; }
+    [JsonPropertyName("author_handle")] public string? Author { get; set; }
+    [JsonPropertyName("rev")]           public int Version { get; set; }
+    [JsonPropertyName("summary")]       public string? Summary { get; set; }
+    [JsonPropertyName("downloads")]     public int Downloads { get; set; }
+    [JsonPropertyName("rating")]        public double Rating { get; set; }
+    [JsonPropertyName("updated_utc")]   public string Updated { get; set; } = "";
+}
+
+public sealed class RevInfo
+{
+    [JsonPropertyName("rev_no")] public int RevNo { get; set; }
+}
+
+public sealed class SyncItem
+{
+    [JsonPropertyName("id")]     public int Id { get; set; }
+    [JsonPropertyName("rev_no")] public int RevNo { get; set; }
+}
+
+public sealed class ListResponse : CommunityResponse
+{
+    [JsonPropertyName("count")] public int Count { get; set; }
+    [JsonPropertyName("items")] public List<ProfileMeta> Items { get; set; } = new();
+}
+
+public sealed class DownloadResponse : CommunityResponse
+{
+    [JsonPropertyName("payload")]     public JsonObject? Payload { get; set; }
+    [JsonPropertyName("rev")]         public int Rev { get; set; }
+    [JsonPropertyName("updated_utc")] public string? UpdatedUtc { get; set; }
+}
+
+public sealed class UploadResponse : CommunityResponse
+{
+    [JsonPropertyName("id")] public int Id { get; set; }
+}
+
+public sealed class BackupSaveResponse : CommunityResponse
+{
+    [JsonPropertyName("slot")] public string Slot { get; set; } = "";
+}
 
 public sealed class GetResponse : CommunityResponse
 {

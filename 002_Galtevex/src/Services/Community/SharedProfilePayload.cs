@@ -204,7 +204,7 @@ namespace Galtevex.Services.Community
                         var raw = inp?["rawForce"];
                         // Strings and other non-integer rawForce values are ignored. The SortedSet
                         // dedupes, so inputs 3, 1, 3 give [1, 3].
-                        if (raw is JsonValue && raw.TryGetValue<int>(out var v))
+                        if (raw is JsonValue jv && jv.TryGetValue<int>(out var v))
                             ids.Add(v);
                     }
                 }
