@@ -45,6 +45,8 @@ public sealed class AppSettings
     /// <summary>Community author handle used to mark own entries.</summary>
     public string? CommunityAuthorHandle { get; set; }
     public bool CommunityOnlyMyRig { get; set; }
+    /// <summary>Base address of the licence server; null = the service's default.</summary>
+    public string? LicenseServerUrl { get; set; }
 }
 
 /// <summary>

@@ -189,7 +189,7 @@ namespace Galtevex.ViewModels
             _historyStore = new ProfileHistoryStore(_library.LibraryPath);
             Localization.Localizer.Instance.SetLanguage(_library.Workspace.App.Language);
             AppTheme.Apply(_library.Workspace.App.Theme);
-            _license = new LicenseClient(_core);
+            _license = new LicenseClient(_core, _library.Workspace.App.LicenseServerUrl);
             _licenseVm = new LicenseViewModel(_license);
             Settings = new SettingsViewModel(_library, _licenseVm);
             // Language / rig-expert changes after construction must still refresh the dynamic lists.
