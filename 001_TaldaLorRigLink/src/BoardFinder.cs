@@ -13,7 +13,11 @@ public static class BoardFinder
     // calls fail with WSAECONNRESET — turned off explicitly.
     private const int SioUdpConnReset = -1744830452;   // unchecked((int)0x9800000C)
 
-    /// <summary>One round: request to the multicast group (port 51324) and the
+    /// <summary>Where each round's request goes; defaults to the boards' group, settable by the host (settings) and tests.</summary>
+    public static IPAddress Group { get; set; } = BoardDiscovery.MulticastGroup;
+    public static int Port { get; set; } = BoardDiscovery.MulticastPort;
+
+    /// <summary>One round: request to <see cref="Group"/>:<see cref="Port"/> and the
     /// unicast targets, then collect replies until <paramref name="window"/> elapses.</summary>
     public static async Task RunRoundAsync(IPAddress? localIp,
                                            IReadOnlyCollection<IPEndPoint> unicastTargets,
@@ -33,7 +37,7 @@ public static class BoardFinder
         udp.MulticastLoopback = false;
 
         var request = BoardDiscovery.BuildRequest();
-        try { await udp.SendAsync(request, new IPEndPoint(BoardDiscovery.MulticastGroup, 51324), ct); }
+        try { await udp.SendAsync(request, new IPEndPoint(Group, Port), ct); }
         catch (SocketException) { /* no route on this adapter — skip */ }
         foreach (var ep in unicastTargets)
         {

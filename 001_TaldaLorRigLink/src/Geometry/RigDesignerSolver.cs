@@ -109,7 +109,7 @@ public static class RigDesignerSolver
     }
 
     /// <summary>Rotation matrix with entries <c>R[r,c]</c> (row-major, length 9) — <c>Rot = Rz(yaw)·Rx(roll)·Ry(pitch)</c>.</summary>
-    private static double[] RotationMatrix(double yawDeg, double rollDeg, double pitchDeg)
+    internal static double[] RotationMatrix(double yawDeg, double rollDeg, double pitchDeg)
     {
         double ay = yawDeg * DegToRad, ar = rollDeg * DegToRad, ap = pitchDeg * DegToRad;
         double cp = Math.Cos(ap), sp = Math.Sin(ap), cr = Math.Cos(ar), sr = Math.Sin(ar), cy = Math.Cos(ay), sy = Math.Sin(ay);
@@ -135,7 +135,7 @@ public static class RigDesignerSolver
 
         // Yaw and roll go to the CoR chain, but pitch does not; pitch enters only through the
         // rotation matrix.
-        CorFrame corF = CorChain.Frame(design.Cor, yawDeg * DegToRad, rollDeg * DegToRad,
+        CorFrame corF = CorChain.Frame(design.Cor ?? default, yawDeg * DegToRad, rollDeg * DegToRad,
             px, py, pz, restHeight);
         Vec3 anchorW = corF.Anchor;
         Vec3 offW = corF.Offset;
@@ -318,7 +318,7 @@ public static class RigDesignerSolver
             var b1 = new JointAxisRange(minB1[i], maxB1[i]); var b2 = new JointAxisRange(minB2[i], maxB2[i]);
             var t1 = new JointAxisRange(mnT1[i], mxT1[i]); var t2 = new JointAxisRange(mnT2[i], mxT2[i]);
             cones[i] = new JointCone(i, b1, b2, t1, t2);
-            vis[i] = new JointVis(sB1[i], sB2[i], b1, b2, topN[i], topS1[i], topS2[i], t1, t2);
+            vis[i] = new JointVis(sB1[i], sB2[i], b1, b2, topS1[i], topS2[i], t1, t2);
         }
 
         return (cones, vis);
@@ -573,7 +573,7 @@ public static class RigDesignerSolver
         var legMin = new double[n];
         var legMax = new double[n];
 
-        if (design.Mode == DesignMode.Height)
+        if (design.Mode == DesignSolveMode.Heights)
         {
             for (int i = 0; i < n; i++)
             {
@@ -707,7 +707,7 @@ public static class RigDesignerSolver
         var (plat, lens) = EvaluatePose(design, pose ?? System.Array.Empty<double>());
         double yawDeg = pose is { Length: > 3 } ? pose[3] : 0, rollDeg = pose is { Length: > 4 } ? pose[4] : 0, pitchDeg = pose is { Length: > 5 } ? pose[5] : 0;
         var R = RotationMatrix(yawDeg, rollDeg, pitchDeg);
-        var cor = CorChain.Frame(design.Cor, yawDeg * DegToRad, rollDeg * DegToRad,
+        var cor = CorChain.Frame(design.Cor ?? default, yawDeg * DegToRad, rollDeg * DegToRad,
             pose is { Length: > 0 } ? pose[0] : 0, pose is { Length: > 1 } ? pose[1] : 0, pose is { Length: > 2 } ? pose[2] : 0, design.PlatformHeight);
         var kinds = new ActuatorKind[n];
         var bodyLens = new double[n];
@@ -727,7 +727,7 @@ public static class RigDesignerSolver
             Base = design.Legs.Select(l => l.Base).ToArray(),
             Platform = plat,
             Cor = cor.PitchWorld, CorRest = cor.Anchor, CorRollWorld = cor.RollWorld, CorYawWorld = cor.YawWorld,
-            CorAxes = design.Cor, Rot = R, LegLengths = lens,
+            CorAxes = design.Cor ?? default, Rot = R, LegLengths = lens,
             LegMin = result.LegMin, LegMax = result.LegMax, Coverage = result.Travel,
             RestHeight = design.PlatformHeight, RigTypeCode = 99,
             Kinds = kinds, BodyLens = bodyLens, Wireframe = true,

@@ -1,7 +1,13 @@
 namespace TaldaLor.RigLink.Geometry;
 
 /// <summary>How the legs spread around the ring.</summary>
-public enum RingDistribution { Even, Pairs, Oval, Antiparallel, SingleSide }
+/// <remarks>Uniform, Pair, Ellipse/EllipticalArc and Rectangle/RectangularArc are the solver's and the
+/// designer's names; Free keeps the caller's own points.</remarks>
+public enum RingDistribution
+{
+    Even, Pairs, Oval, Antiparallel, SingleSide, Rectangle, Free,
+    Uniform = Even, Pair = Pairs, Ellipse = Oval, EllipticalArc = Oval, RectangularArc = Rectangle,
+}
 
 public sealed class RingSpec
 {
