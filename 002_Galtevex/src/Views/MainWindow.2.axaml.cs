@@ -17,6 +17,8 @@ namespace Galtevex.Views;
 
 public partial class MainWindow : Window
 {
+    private static string L(string key) => Loc(key);
+
     /// <summary>
     /// Opens the profile dialog. Returns (name, preset, readOnly, category, rigCode,
     /// showAllProfiles) or null when cancelled. Always ShowDialog so it stays owned/modal.
@@ -40,7 +42,7 @@ public partial class MainWindow : Window
             ItemsSource = rigOptions,
             MinWidth = 300,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
-            SelectedItem = rigOptions.FirstOrDefault(o => o.Id == rigCode)
+            SelectedItem = rigOptions.FirstOrDefault(o => o.Code == rigCode)
         };
         // If rigCode matches no option, fall back to the first entry so the combo never opens
         // empty.
@@ -103,7 +105,7 @@ public partial class MainWindow : Window
 
         ok.Click += (_, _) =>
         {
-            int picked = (rigCombo.SelectedItem as RigTypeOption)?.Id ?? rigCode;
+            int picked = (rigCombo.SelectedItem as RigTypeOption?)?.Code ?? rigCode;
             // Without expert mode the preset and read-only checkboxes are never created, so the
             // incoming flags pass through unchanged. The name is trimmed, and null text becomes an
             // empty string.
@@ -128,6 +130,36 @@ public partial class MainWindow : Window
         // carries the typed result and completes before the window has finished closing.
         _ = dlg.ShowDialog(this);
         return tcs.Task;
+    }
+
+    public async Task ShowUntestedSourceDialogIfNeededAsync(string gameName)
+    {
+        // Only one untested-source dialog at a time; extra requests made while one is open are
+        // dropped, not queued.
+        if (_untestedDialogOpen) return;
+        if (!IsVisible)
+        {
+            // Main window may be hidden; log the hint rather than show a blocking dialog.
+            DebugLog.Instance.Warn($"Untested source '{gameName}' — built to spec but never verified on a rig.");
+            return;
+        }
+        _untestedDialogOpen = true;
+        try
+        {
+            // A true result hides the hint. Closing the dialog any other way leaves it, so the
+            // warning can appear again.
+            if (await UntestedSourceDialog.Show(this, gameName))
+                (DataContext as MainWindowViewModel)?.DismissUntestedSourceHint();
+        }
+        catch (Exception ex)
+        {
+            DebugLog.Instance.Warn($"Untested-source dialog: {ex.Message}");
+        }
+        finally
+        {
+            // Cleared in finally so that a failed dialog does not block every later hint.
+            _untestedDialogOpen = false;
+        }
     }
 
     protected override void OnClosing(WindowClosingEventArgs e)

@@ -111,9 +111,8 @@ public partial class MainWindow : Window
 
     private void OnUntestedSource(string gameName)
     {
-        _ = gameName;
         Avalonia.Threading.Dispatcher.UIThread.Post(
-            () => _ = VmOpenTopMenu("Source"));
+            () => _ = ShowUntestedSourceDialogIfNeededAsync(gameName));
     }
 
     private Task ShowNoticeAsync(string title, string message)
@@ -336,7 +335,7 @@ public partial class MainWindow : Window
             vm.SelectedIsPreset, vm.SelectedIsReadOnly, vm.ExpertMode,
             vm.SelectedProfileCategory, vm.EditableCategories,
             vm.SelectedProfileRigCode, vm.ShowAllProfiles);
-        if (d is not null) vm.EditSelected(d.Value.Name, d.Value.Arm, d.Value.ApplyPreset, d.Value.Category, d.Value.RigCode, d.Value.FreestyleOnly);
+        if (d is not null) vm.EditSelected(d.Value.name, d.Value.preset, d.Value.readOnly, d.Value.category, d.Value.rig, d.Value.showAll);
     }
 
     private async void OnDeleteClick(object? sender, RoutedEventArgs e)

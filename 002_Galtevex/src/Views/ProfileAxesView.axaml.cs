@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Layout;
-using Galtevex.Models.Motion;
 using Avalonia.Controls.Shapes;
 using Avalonia.Layout;
 

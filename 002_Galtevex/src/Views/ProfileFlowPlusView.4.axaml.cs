@@ -68,7 +68,7 @@ public partial class ProfileFlowPlusView : UserControl
         // The localized cue may come back as a binding, which keeps the text following language
         // changes, or as a plain value, which is set once.
         var cueValue = new TrExtension("Flow_Cue").ProvideValue(null!);
-        if (cueValue is IBinding cueBinding)
+        if (cueValue is BindingBase cueBinding)
             cueText.Bind(Avalonia.Controls.TextBlock.TextProperty, cueBinding);
         else
             cueText.Text = cueValue?.ToString();

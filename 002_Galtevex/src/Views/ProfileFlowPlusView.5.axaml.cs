@@ -12,8 +12,6 @@ namespace Galtevex.Views
     // limit chips (range, speed, acceleration). Clicking a node selects it.
     public partial class ProfileFlowPlusView : UserControl
     {
-        public ProfileFlowPlusView() => InitializeComponent();
-
         private static Control BuildNodeTemplate()
         {
             var button = new Button();

@@ -297,7 +297,7 @@ public partial class ProfileFlowPlusView
             // The extension may return a binding, which keeps the text live when the language
             // changes, or a plain value. A binding must go through Bind, because SetValue would
             // store the binding object itself as the value.
-            if (value is IBinding binding)
+            if (value is BindingBase binding)
                 target.Bind(property, binding);
             else
                 target.SetValue(property, value);

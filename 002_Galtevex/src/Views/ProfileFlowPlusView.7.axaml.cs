@@ -5,9 +5,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Microsoft.Web.WebView2.Core.Raw;
 using TaldaLor.RigConfig;
-using TaldaLor.RigConfig.Flow;
 using Galtevex.Localization;
 using Galtevex.Models;
 
@@ -15,8 +13,6 @@ namespace Galtevex.Views;
 
 public partial class ProfileFlowPlusView : UserControl
 {
-    public ProfileFlowPlusView()                                                            => InitializeComponent();
-
     // Editor body for a lane-combine step.
     private static Control BuildCombineLaneEditor()
     {
@@ -69,7 +65,7 @@ public partial class ProfileFlowPlusView : UserControl
         // ProvideValue may return a binding that tracks the current language, or a fixed value;
         // the null service provider means the extension must not depend on one.
         var value = new TrExtension(key).ProvideValue(null!);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);

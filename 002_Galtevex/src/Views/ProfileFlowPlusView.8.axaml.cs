@@ -236,7 +236,7 @@ namespace Galtevex.Views
                 object value = new TrExtension(key).ProvideValue(serviceProvider);
                 // The translation extension may return a binding, which keeps text live when the
                 // language changes, or a plain value, which is set once and never updates.
-                if (value is IBinding binding)
+                if (value is BindingBase binding)
                 {
                     target.Bind(property, binding);
                 }

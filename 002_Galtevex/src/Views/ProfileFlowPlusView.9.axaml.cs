@@ -14,11 +14,6 @@ namespace Galtevex.Views;
 
 public partial class ProfileFlowPlusView : UserControl
 {
-    public ProfileFlowPlusView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the channel editor panel in code. Every path below is relative to the DataContext the
     /// returned control inherits, except the measurement buttons, which look past it to the
@@ -32,7 +27,7 @@ public partial class ProfileFlowPlusView : UserControl
             // or to a fixed value. Each case needs its own call: SetValue with a binding object
             // would store the object, not its value.
             var value = new TrExtension(key).ProvideValue(serviceProvider);
-            if (value is IBinding binding)
+            if (value is BindingBase binding)
                 target.Bind(property, binding);
             else
                 target.SetValue(property, value);
@@ -110,7 +105,7 @@ public partial class ProfileFlowPlusView : UserControl
             return number;
         }
 
-        Button TrButton(string key, IBinding command)
+        Button TrButton(string key, BindingBase command)
         {
             var button = new Button();
             Tr(button, ContentControl.ContentProperty, key);
@@ -154,7 +149,7 @@ public partial class ProfileFlowPlusView : UserControl
         // These commands live on the view's own DataContext, not the channel's. The search starts
         // at the button and climbs to the first UserControl ancestor, which is this view when the
         // panel is hosted directly inside it.
-        IBinding ViewCommand(string name) => new Binding("DataContext." + name)
+        BindingBase ViewCommand(string name) => new Binding("DataContext." + name)
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
         };

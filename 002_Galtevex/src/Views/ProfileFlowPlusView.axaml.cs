@@ -3,6 +3,8 @@ using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
@@ -22,6 +24,14 @@ public partial class ProfileFlowPlusView : UserControl
     /// A comma-separated list, so monospace is used where Consolas is missing.
     /// </summary>
     private static readonly FontFamily Mono = new("Consolas,monospace");
+
+    private Grid SplitGrid = null!;
+    private Canvas WireCanvas = null!;
+    private Grid Lanes = null!;
+    private GridSplitter DockSplitter = null!;
+    private ScrollViewer DockScroll = null!;
+    private Border SparkBox = null!;
+    private Path Spark = null!;
 
     /// <summary>
     /// Takes ARGB with alpha in the top byte, so 0x00FFFFFF is fully transparent.
@@ -168,7 +178,7 @@ public partial class ProfileFlowPlusView : UserControl
         Localize(slotLabel, TextBlock.TextProperty, "FlowP_Slot");
         toolbar.Children.Add(slotLabel);
 
-        var slotBox = new ComboBox { MinWidth = 170 };
+        var slotBox = new ComboBox { MinWidth = 170, ItemTemplate = NameTemplate };
         slotBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Slots"));
         slotBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedSlot"));
         toolbar.Children.Add(slotBox);
@@ -280,20 +290,20 @@ public partial class ProfileFlowPlusView : UserControl
         flowArea.Children.Add(lanes);
 
         var sourceLane = Lane(0, "Flow_LaneSource");
-        sourceLane.Children.Add(LaneItems("Sources"));
+        sourceLane.Children.Add(LaneItems("Sources", NodeTemplate));
         lanes.Children.Add(sourceLane);
 
         var combineLane = Lane(1, "Flow_LaneCombine");
-        combineLane.Children.Add(LaneItems("Combines"));
+        combineLane.Children.Add(LaneItems("Combines", new FuncDataTemplate<object>((_, _) => BuildNodeButton())));
         lanes.Children.Add(combineLane);
 
         var poseLane = Lane(2, "Flow_LanePose");
         poseLane.Children.Add(PoseNodeButton());
-        poseLane.Children.Add(LaneItems("CoFeeds"));
+        poseLane.Children.Add(LaneItems("CoFeeds", new FuncDataTemplate<object>((_, _) => BuildFlowNodeButton())));
         lanes.Children.Add(poseLane);
 
         var rigLane = Lane(3, "Flow_LaneRig");
-        rigLane.Children.Add(LaneItems("Rigs"));
+        rigLane.Children.Add(LaneItems("Rigs", new FuncDataTemplate<object>((_, _) => BuildNodeTemplate())));
         lanes.Children.Add(rigLane);
 
         var dockSplitter = new GridSplitter
@@ -341,6 +351,11 @@ public partial class ProfileFlowPlusView : UserControl
         var nodeEditor = new ContentControl { VerticalAlignment = VerticalAlignment.Top };
         Grid.SetColumn(nodeEditor, 0);
         nodeEditor.Bind(ContentControl.ContentProperty, new Binding("SelectedNode"));
+        // One editor per node kind; the lane tiles above use their own item templates.
+        nodeEditor.DataTemplates.Add(new FuncDataTemplate<ViewModels.FlowSourceNode>((_, _) => (Control)XamlClosure_14.Build_6(null!)));
+        nodeEditor.DataTemplates.Add(new FuncDataTemplate<ViewModels.FlowForceNode>((_, _) => BuildCombineLaneEditor()));
+        nodeEditor.DataTemplates.Add(new FuncDataTemplate<ViewModels.FlowPoseNode>((_, _) => (Control)XamlClosure_14.Build_8(null!)));
+        nodeEditor.DataTemplates.Add(new FuncDataTemplate<ViewModels.FlowChannelNode>((_, _) => BuildChannelEditor(null!)));
         nodeEditor.Bind(IsEnabledProperty, new Binding("CanEdit"));
         editorGrid.Children.Add(nodeEditor);
 
@@ -392,7 +407,12 @@ public partial class ProfileFlowPlusView : UserControl
         sparkBox.Child = spark;
         previewStack.Children.Add(sparkBox);
 
-        var chips = new ItemsControl { Margin = new Thickness(0, 9, 0, 0) };
+        var chips = new ItemsControl
+        {
+            Margin = new Thickness(0, 9, 0, 0),
+            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_14.Build_10(null!)),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_14.Build_11(null!)),
+        };
         chips.Bind(ItemsControl.ItemsSourceProperty, new Binding("SelectedChips"));
         previewStack.Children.Add(chips);
 
@@ -432,13 +452,20 @@ public partial class ProfileFlowPlusView : UserControl
         pickerStack.Children.Add(pickerSearch);
 
         var pickerScroll = new ScrollViewer { MaxHeight = 170, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        var pickerItems = new ItemsControl();
+        var pickerItems = new ItemsControl { ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_14.Build_12(null!)) };
         pickerItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("PickerItems"));
         pickerScroll.Content = pickerItems;
         pickerStack.Children.Add(pickerScroll);
 
         NameScope.SetNameScope(this, scope);
         scope.Complete();
+        SplitGrid = splitGrid;
+        WireCanvas = wireCanvas;
+        Lanes = lanes;
+        DockSplitter = dockSplitter;
+        DockScroll = dockScroll;
+        SparkBox = sparkBox;
+        Spark = spark;
     }
 
     /// <summary>
@@ -468,7 +495,7 @@ public partial class ProfileFlowPlusView : UserControl
         // ProvideValue gets no service provider here. The result may be a binding, which follows
         // language changes, or a plain value, so both cases are handled below.
         object value = new TrExtension(key).ProvideValue(null!);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);
@@ -520,9 +547,9 @@ public partial class ProfileFlowPlusView : UserControl
         return lane;
     }
 
-    private static ItemsControl LaneItems(string path)
+    private static ItemsControl LaneItems(string path, IDataTemplate template)
     {
-        var items = new ItemsControl();
+        var items = new ItemsControl { ItemTemplate = template };
         items.Bind(ItemsControl.ItemsSourceProperty, new Binding(path));
         return items;
     }

@@ -71,7 +71,7 @@ public partial class ProfileTuningView : UserControl
         return grid;
     }
 
-    private static StackPanel CreateRowPanel(int column, IBinding visibility)
+    private static StackPanel CreateRowPanel(int column, BindingBase visibility)
     {
         var panel = new StackPanel
         {
@@ -96,7 +96,7 @@ public partial class ProfileTuningView : UserControl
         // The translation may come back as a live binding, which keeps the label following
         // language changes, or as a plain value that is set once.
         var text = new TrExtension(key).ProvideValue(serviceProvider);
-        if (text is IBinding binding)
+        if (text is BindingBase binding)
             label.Bind(TextBlock.TextProperty, binding);
         else
             label.Text = text?.ToString();

@@ -301,7 +301,7 @@ namespace Galtevex.Views
         /// Shared between brake crop and soft crop. The source prefix must expose SoftStart,
         /// SoftStart80Command and Limit, for example "OutBrakeCrop" gives "OutBrakeCrop.SoftStart".
         /// </summary>
-        private static void AddSoftStartAndLimit(Controls children, string source)
+        private static void AddSoftStartAndLimit(Avalonia.Controls.Controls children, string source)
         {
             children.AddRange(new Control[]
             {
@@ -402,7 +402,7 @@ namespace Galtevex.Views
         private static T Tr<T>(T target, AvaloniaProperty property, string key) where T : AvaloniaObject
         {
             object? value = new TrExtension(key).ProvideValue(null!);
-            if (value is IBinding binding)
+            if (value is BindingBase binding)
                 target.Bind(property, binding);
             else
                 target.SetValue(property, value);

@@ -11,11 +11,6 @@ namespace Galtevex.Views;
 
 public partial class ProfileTuningView : UserControl
 {
-    public ProfileTuningView()
-    {
-        InitializeComponent();
-    }
-
     // Card for one input group: header with expander toggle, name and the single-input
     // gain/limit fields, then the crop and spike filters of the primary input, then the inputs.
     private static Control BuildInputGroup()
@@ -263,24 +258,6 @@ public partial class ProfileTuningView : UserControl
         return button;
     }
 
-    private static Button PresetButton(string key, string command)
-    {
-        var button = new Button();
-        SetTr(button, ContentControl.ContentProperty, key);
-        button.Padding = new Thickness(6, 1, 6, 1);
-        button.Bind(Button.CommandProperty, new Binding(command));
-        return button;
-    }
-
-    private static Border Hint(string text)
-    {
-        // Hint text is a fixed tag, not a translation key, so it is shown as written in every
-        // language.
-        var hint = new Border { Child = new TextBlock { Text = text } };
-        hint.Classes.Add("hint");
-        return hint;
-    }
-
     /// <summary>
     /// The translation may come back either as a binding, which keeps the text live when the
     /// language changes, or as a plain value, so both cases are handled.
@@ -290,7 +267,7 @@ public partial class ProfileTuningView : UserControl
         // ProvideValue is given no service provider, so this relies on TrExtension not needing
         // one.
         var value = new TrExtension(key).ProvideValue(null!);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);

@@ -14,7 +14,7 @@ public partial class ProfileTuningView : UserControl
     /// Every path bound here is relative to the DataContext of the built content, meaning the
     /// settings of one axis. The service provider is used only to resolve localization keys.
     /// </summary>
-    private class ProfileTuningContentBuilder
+    private partial class ProfileTuningContentBuilder
     {
         public static object BuildContent(IServiceProvider services)
         {
@@ -245,7 +245,7 @@ public partial class ProfileTuningView : UserControl
             // Bindings must go through Bind; SetValue would store the binding object itself,
             // because Content and Tip are object-typed properties.
             var value = new TrExtension(key).ProvideValue(services);
-            if (value is IBinding binding)
+            if (value is BindingBase binding)
                 target.Bind(property, binding);
             else
                 target.SetValue(property, value);

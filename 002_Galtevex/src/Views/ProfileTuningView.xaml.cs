@@ -388,7 +388,7 @@ public partial class ProfileTuningView : UserControl
     private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
     {
         object value = new TrExtension(key).ProvideValue(serviceProvider);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
         {
             target.Bind(property, binding);
         }
