@@ -587,8 +587,8 @@ namespace Galtevex.ViewModels
                 AddImportedProfile,
                 BuildBackupBundleJson,
                 RestoreBackupBundle,
-                initialOnlyMyRig: _library.Workspace.App.CommunityOnlyMyRig,
-                onOnlyMyRigChanged: v => { _library.Workspace.App.CommunityOnlyMyRig = v; _library.SaveSettings(); });
+                onlyMyRig: _library.Workspace.App.CommunityOnlyMyRig,
+                setOnlyMyRig: v => { _library.Workspace.App.CommunityOnlyMyRig = v; _library.SaveSettings(); });
         }
 
         /// <summary>Diagnose WHY Community has no token (the #1 reason it stays locked: the
@@ -886,7 +886,7 @@ namespace Galtevex.ViewModels
         private void CopyToGame(NamedId targetGame)
         {
             if (SelectedProfile is not { } src) return;
-            var copy = _library.CopyProfile(src.Id, newGameId: targetGame.Id);
+            var copy = _library.CopyProfile(src.Id, targetGameId: targetGame.Id);
             // Target game = master: its row drives profile/Editor/Config/FlowPlus.
             SelectedGame = Games.FirstOrDefault(g => g.Id == targetGame.Id) ?? SelectedGame;
             RefreshProfiles();
@@ -971,7 +971,7 @@ namespace Galtevex.ViewModels
                 foreach (var o in olds)
                 {
                     int gameId = ResolveGameId(o.game);
-                    var p = imp.Convert(o, gameId);
+                    var p = imp.Convert(o, gameId, asPreset: false);
                     _library.AddImported(p);
                     n++;
                     firstGame ??= gameId;
@@ -1007,7 +1007,7 @@ namespace Galtevex.ViewModels
                 int gameId = ResolveGameIdByName(
                     FlyptMoverImporter.GuessGameName(mover)); // content → game by name
                 string name = System.IO.Path.GetFileNameWithoutExtension(path);
-                var result = new FlyptMoverImporter().Convert(mover, gameId, name);
+                var result = new FlyptMoverImporter().Convert(mover, gameId, name, asPreset: false);
                 _library.AddImported(result.Profile);
                 StatusText = string.Format(L("Import_Done"), 1);
                 DebugLog.Instance.Info($"Imported FlyPT Mover '{name}' -> game {gameId} from {path}");
@@ -1299,7 +1299,7 @@ namespace Galtevex.ViewModels
                             if (TaldaLor.RigLink.MessageParser.TryParse249(frame, out var st))
                                 Readback.Apply(st.Id, st.Wert);
                             break;
-                        case TaldaLor.RigLink.RigFrameKind.Geometry250:
+                        case TaldaLor.RigLink.RigFrameKind.RigData250:
                             if (Rig.Apply(frame))
                             {
                                 DebugLog.Instance.Info($"Rig: geometry received (type {Rig.RigTypeCode}, serial {Rig.SerialB64 ?? "—"}).");

@@ -789,7 +789,7 @@ public partial class ProfileEditorViewModel : ViewModelBase
             if (levels[i] != target) plan.Details.Add($"{present[i].Who} — {present[i].What}: {present[i].Stage.CurrentText}");
         plan.ChangeCount = plan.Details.Count;
         plan.Kind = hardness == HardnessLevel.Custom ? SafetyPlanKind.Custom
-            : hardness == target ? SafetyPlanKind.AlreadyOnLevel : SafetyPlanKind.WillChange;
+            : hardness == target ? SafetyPlanKind.AlreadyTarget : SafetyPlanKind.UniformOther;
         return plan;
     }
 

@@ -29,7 +29,7 @@ public sealed class TuningInputVm
         // Every filter view model reads and writes the same InputFilter string through these
         // delegates, so each edit replaces the whole string.
         Gain = new FilterStageVm(() => input.InputFilter, f => input.InputFilter = f,
-            "GAIN", 1.0, require0: false, 0, 0);
+            "GAIN", 1.0, all: false, 0, 0);
         Limit = new FilterRangeVm(() => input.InputFilter, f => input.InputFilter = f);
         BrakeCrop = new FilterBrakeCropVm(() => input.InputFilter, f => input.InputFilter = f);
         SoftCrop = new FilterSoftCropVm(() => input.InputFilter, f => input.InputFilter = f);
@@ -115,10 +115,10 @@ public partial class TuningAxisVm : ObservableObject
         // Air, and all three stages share that one filter string.
         Func<string> get = () => ground ? axis.Ground : axis.Air;
         Action<string> set = s => { if (ground) axis.Ground = s; else axis.Air = s; };
-        Gain = new FilterStageVm(get, set, "GAIN", 1.0, require0: false, 0, 0);
+        Gain = new FilterStageVm(get, set, "GAIN", 1.0, all: false, 0, 0);
         // Smoothing and washout use a value range of 1 to 100; gain has no range.
-        Smoothness = new FilterStageVm(get, set, "EMALP", smooth, require0: true, 1, 100);
-        Washout = new FilterStageVm(get, set, "EMAHP", wash, require0: true, 1, 100);
+        Smoothness = new FilterStageVm(get, set, "EMALP", smooth, all: true, 1, 100);
+        Washout = new FilterStageVm(get, set, "EMAHP", wash, all: true, 1, 100);
     }
 
     partial void OnExpandedChanged(bool value)
