@@ -4,7 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p lib
 if [ -d mmftoserial ]; then
-  gcc -shared -fPIC -O2 -Wall -o lib/libmmftoserial.dll.so mmftoserial/*.c -lpthread
+  gcc -shared -fPIC -O2 -Wall -o lib/libmmftoserial.dll.so mmftoserial/*.c -lpthread -lm
 fi
 if [ -d jalnera_motion ]; then
   gcc -shared -fPIC -O2 -Wall -o lib/libjalnera_motion.so jalnera_motion/*.c -lpthread -lm
