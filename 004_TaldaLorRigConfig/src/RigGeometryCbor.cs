@@ -188,7 +188,7 @@ public static class RigGeometryCbor
     private static double GetNum(CBORObject o, int key, double fallback)
     {
         if (!o.ContainsKey(key)) return fallback;
-        try { return o[key].AsDoubleValue(); }
+        try { return o[key].ToObject<double>(); }
         catch { return fallback; }
     }
 
