@@ -93,6 +93,7 @@ public enum RigFrameKind
     MotionData247,  // F7 F7
     Auth251,        // FB FB
     Debug254,       // FE FE + LE16 length + text + CRC16/ARC or CR LF
+    Geometry250 = RigData250,   // the motion software's name for the rig data (geometry) frame
 }
 
 /// <summary>Display 248 content.</summary>
