@@ -7,5 +7,5 @@ if [ -d mmftoserial ]; then
   gcc -shared -fPIC -O2 -Wall -o lib/libmmftoserial.dll.so mmftoserial/*.c -lpthread -lm
 fi
 if [ -d jalnera_motion ]; then
-  gcc -shared -fPIC -O2 -Wall -o lib/libjalnera_motion.so jalnera_motion/*.c -lpthread -lm
+  gcc -shared -fPIC -O2 -Wall -Wextra -fvisibility=hidden -o lib/libjalnera_motion.so jalnera_motion/*.c -lpthread -lm
 fi
