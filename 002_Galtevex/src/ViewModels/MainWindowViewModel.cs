@@ -1299,7 +1299,7 @@ namespace Galtevex.ViewModels
                             if (TaldaLor.RigLink.MessageParser.TryParse249(frame, out var st))
                                 Readback.Apply(st.Id, st.Wert);
                             break;
-                        case TaldaLor.RigLink.RigFrameKind.RigData250:
+                        case TaldaLor.RigLink.RigFrameKind.Geometry250:
                             if (Rig.Apply(frame))
                             {
                                 DebugLog.Instance.Info($"Rig: geometry received (type {Rig.RigTypeCode}, serial {Rig.SerialB64 ?? "—"}).");
