@@ -28,7 +28,7 @@ public partial class LatencyView : UserControl
 
     private void InitializeComponent()
     {
-        AvaloniaXamlLoader.Load(this);
+        BuildLayout();
     }
 
     private void Rebind()

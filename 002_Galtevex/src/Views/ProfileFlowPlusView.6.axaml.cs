@@ -271,7 +271,7 @@ public partial class ProfileFlowPlusView
         /// </summary>
         private static Binding FromContext(string path, BindingMode mode = BindingMode.Default)
         {
-            return new Binding(path, mode);
+            return new Binding(path) { Mode = mode };
         }
 
         /// <summary>
@@ -281,8 +281,9 @@ public partial class ProfileFlowPlusView
         /// </summary>
         private static Binding FromView(string path, BindingMode mode = BindingMode.Default)
         {
-            return new Binding("DataContext." + path, mode)
+            return new Binding("DataContext." + path)
             {
+                Mode = mode,
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
             };
         }

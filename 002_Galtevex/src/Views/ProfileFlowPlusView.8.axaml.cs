@@ -86,7 +86,7 @@ namespace Galtevex.Views
                     FormatString = "0.00",
                     Minimum = 0m
                 };
-                gainInput.Bind(NumericUpDown.ValueProperty, new Binding("Gain.Value", BindingMode.TwoWay));
+                gainInput.Bind(NumericUpDown.ValueProperty, new Binding("Gain.Value") { Mode = BindingMode.TwoWay });
                 gainRow.Children.Add(gainInput);
                 tuningColumn.Children.Add(gainRow);
 
@@ -176,7 +176,7 @@ namespace Galtevex.Views
                     TickFrequency = 1,
                     IsSnapToTickEnabled = true
                 };
-                slider.Bind(RangeBase.ValueProperty, new Binding(settingPath + ".Value", BindingMode.TwoWay));
+                slider.Bind(RangeBase.ValueProperty, new Binding(settingPath + ".Value") { Mode = BindingMode.TwoWay });
                 slider.VerticalAlignment = VerticalAlignment.Center;
                 row.Children.Add(slider);
 
@@ -222,8 +222,9 @@ namespace Galtevex.Views
             {
                 // FindAncestor stops at the nearest UserControl above the target, so nesting this
                 // panel inside another UserControl changes which DataContext is read.
-                return new Binding("DataContext." + viewModelProperty, mode)
+                return new Binding("DataContext." + viewModelProperty)
                 {
+                    Mode = mode,
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {
                         AncestorType = typeof(UserControl)
