@@ -340,7 +340,7 @@ namespace Galtevex.ViewModels
             if (!s.IsPro)
             {
                 if (SpikeLab is { IsActive: true } sl) sl.IsActive = false;
-                Latency?.ForceStop();
+                if (Latency is { Running: true } lt) lt.ForceStop();
                 if (Playback is { IsActive: true } rp) rp.IsActive = false;
                 if (ForceEditor is { IsRecording: true } fr) fr.StopRecord();
             }
