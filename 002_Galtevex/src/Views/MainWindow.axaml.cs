@@ -4,6 +4,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Galtevex.Localization;
 using Galtevex.ViewModels;
@@ -389,7 +390,7 @@ public partial class MainWindow : Window
             Environment.SpecialFolder.ApplicationData), "TaldaLor");
         // If the folder does not exist the picker gets a null start location and uses its own
         // default.
-        var startFolder = await StorageProvider.TryGetFolderFromPathAsync(new Uri(appData));
+        var startFolder = await StorageProvider.TryGetFolderFromPathAsync(appData);
         var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
         {
             Title = Loc("Import_Title"), AllowMultiple = false,
@@ -424,7 +425,7 @@ public partial class MainWindow : Window
         if (!vm.CanExportProfile) { vm.StatusText = Loc("Export_None"); return; }
         var appData = Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.ApplicationData), "TaldaLor");
-        var startFolder = await StorageProvider.TryGetFolderFromPathAsync(new Uri(appData));
+        var startFolder = await StorageProvider.TryGetFolderFromPathAsync(appData);
         var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
         {
             Title = Loc("Export_Title"),
