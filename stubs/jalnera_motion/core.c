@@ -51,7 +51,6 @@ enum { PH_PASS = 0, PH_ARM = 1, PH_RESUME = 2 };
 
 pthread_mutex_t jm_lock = PTHREAD_MUTEX_INITIALIZER;
 jm_config_t jm_cfg;
-static jm_config_t cfg_tmp;
 static char *cfg_json, *setcfg_json, *setcfg_res;
 static struct timespec t_base;
 
@@ -443,11 +442,12 @@ JM_EXPORT int JALNERA_Motion_SetConfig(const char *json, char *buf, int size)
     if (!setcfg_res || !setcfg_json || !json || strcmp(setcfg_json, json) || !buf || size <= 0) {
         sb_t r;
         sb_init(&r);
+        jm_config_t *parsed = malloc(sizeof *parsed);
         pthread_mutex_unlock(&jm_lock);
-        int ok = jm_config_parse(json, &cfg_tmp, &r);   /* cfg_tmp is only touched here */
+        int ok = parsed && jm_config_parse(json, parsed, &r);
         pthread_mutex_lock(&jm_lock);
         if (ok) {
-            jm_cfg = cfg_tmp;
+            jm_cfg = *parsed;
             free(cfg_json);
             cfg_json = strdup(json);
             jm_log("Config applied: %d combined forces, %d axes, %d output channels, %d routes.",
@@ -455,6 +455,7 @@ JM_EXPORT int JALNERA_Motion_SetConfig(const char *json, char *buf, int size)
         } else {
             jm_log("Config rejected, the previous one stays: %.400s", r.p);
         }
+        free(parsed);
         free(setcfg_json);
         free(setcfg_res);
         setcfg_json = strdup(json ? json : "");
