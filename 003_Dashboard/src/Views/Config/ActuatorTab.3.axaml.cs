@@ -19,11 +19,11 @@ public partial class ActuatorTab : UserControl
         var root = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
 
         // Type selection with a preview picture on the right.
-        var typeRow = Row(null, LabelText("Actuator type"), Choice("ActuatorTypes", "SelectedActuatorType"));
+        var typeRow = Row(null, LabelText("Actuator type"), Choice("ActTypesForDevice", "ActType"));
         typeRow.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(typeRow, 0);
         var image = new Image { Stretch = Stretch.Uniform, Margin = new Thickness(6, 6, 6, 6) };
-        image.Bind(Image.SourceProperty, new Binding("ActuatorImage"));
+        image.Bind(Image.SourceProperty, new Binding("Image"));
         var preview = new Border
         {
             BorderBrush = new ImmutableSolidColorBrush(0xFF3A3A3A),
@@ -40,35 +40,35 @@ public partial class ActuatorTab : UserControl
         var typeGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         typeGrid.Children.Add(typeRow);
         typeGrid.Children.Add(preview);
-        root.Children.Add(Group("Actuator Type", null, typeGrid));
+        root.Children.Add(GroupBox("Actuator Type", null, typeGrid));
 
-        root.Children.Add(Group("Kinematics", "ShowKinematics", Stack(
-            Row("CanBePartOfKinematics", LabelText("Part of kinematics"),
-                Check("IsPartOfKinematics", "KinematicsToggleEnabled")),
-            Row("ShowLinearKinematics", LabelText("Middle position"),
-                Number("MiddlePosition", "KinematicsValuesEditable"), UnitText("mm")),
-            Row("ShowLinearKinematics", LabelText("Half range"),
-                Number("HalfRange", "KinematicsValuesEditable"), UnitText("mm")),
-            Row("ShowCrankKinematics", LabelText("Crank length"), Number("CrankLength"), UnitText("mm")),
-            Row("ShowCrankKinematics", LabelText("Rod length"), Number("RodLength"), UnitText("mm")))));
+        root.Children.Add(GroupBox("Kinematics", "ShowKinematicsGroup", Stack(
+            Row("ShowKinematicFlag", LabelText("Part of kinematics"),
+                Check("IsKinematic", "KinematicFlagEnabled")),
+            Row("ShowLinearKin", LabelText("Middle position"),
+                Number("MiddlePos", "LinearKinEnabled"), UnitText("mm")),
+            Row("ShowLinearKin", LabelText("Half range"),
+                Number("HalfRange", "LinearKinEnabled"), UnitText("mm")),
+            Row("ShowRotatingKin", LabelText("Crank length"), Number("CrankLength"), UnitText("mm")),
+            Row("ShowRotatingKin", LabelText("Rod length"), Number("RodLength"), UnitText("mm")))));
 
         // Encoder resolution is either typed in or picked from a list, depending on the motor.
-        var encoderValue = Number("EncoderResolution", "EncoderEditable");
+        var encoderValue = Number("EncoderCpr", "EncoderEditable");
         // Encoder counts are whole numbers, so the box shows no decimals.
         encoderValue.FormatString = "0";
-        // The value box and its unit bind to "!HasEncoderChoices" while the list binds to
-        // "HasEncoderChoices", so exactly one input shows at a time; change both sides together.
-        encoderValue.Bind(Visual.IsVisibleProperty, new Binding("!HasEncoderChoices"));
-        var encoderChoice = Choice("EncoderResolutions", "SelectedEncoderResolution");
-        encoderChoice.Bind(Visual.IsVisibleProperty, new Binding("HasEncoderChoices"));
+        // The value box and its unit bind to "!IsEncoderCombo" while the list binds to
+        // "IsEncoderCombo", so exactly one input shows at a time; change both sides together.
+        encoderValue.Bind(Visual.IsVisibleProperty, new Binding("!IsEncoderCombo"));
+        var encoderChoice = Choice("EncoderOptions", "SelectedEncoder");
+        encoderChoice.Bind(Visual.IsVisibleProperty, new Binding("IsEncoderCombo"));
         var encoderUnit = UnitText("pulses");
-        encoderUnit.Bind(Visual.IsVisibleProperty, new Binding("!HasEncoderChoices"));
+        encoderUnit.Bind(Visual.IsVisibleProperty, new Binding("!IsEncoderCombo"));
 
         // The label text comes from the view model, so one row serves whichever drive option the
         // motor type offers.
         var driveOptionLabel = new TextBlock();
         driveOptionLabel.Classes.Add("lbl");
-        driveOptionLabel.Bind(TextBlock.TextProperty, new Binding("DriveOptionLabel"));
+        driveOptionLabel.Bind(TextBlock.TextProperty, new Binding("SocketLabel"));
 
         var ecButton = new Button
         {
@@ -76,57 +76,57 @@ public partial class ActuatorTab : UserControl
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 6, 0, 0)
         };
-        ecButton.Bind(Visual.IsVisibleProperty, new Binding("ShowEcParams"));
+        ecButton.Bind(Visual.IsVisibleProperty, new Binding("IsEtherCat"));
         // The button only opens a separate editor; its visibility follows ShowEcParams
         // independently of the rest of the Motor group.
         ecButton.Click += OnEditEcParams;
 
-        root.Children.Add(Group("Motor", "ShowMotor", Stack(
-            Row(null, LabelText("Motor type"), Choice("MotorTypes", "MotorType", "MotorTypeEditable")),
+        root.Children.Add(GroupBox("Motor", "ShowMotor", Stack(
+            Row(null, LabelText("Motor type"), Choice("MotorTypes", "MotorType", "MotorTypeEnabled")),
             Row(null, LabelText("Direction"), Choice("Directions", "Direction")),
             Row(null, LabelText("Encoder CPR/PPR"), encoderValue, encoderChoice, encoderUnit),
             Row(null, LabelText("Electronic gear"), Number("ElectronicGear"), UnitText("1:Ratio")),
             Row(null, LabelText("Gearbox ratio"), Number("GearboxRatio"), UnitText("Ratio:1")),
-            Row("ShowDriveOption", driveOptionLabel,
-                Choice("DriveOptions", "SelectedDriveOption", "DriveOptionEditable")),
-            Row("ShowServoEnable", LabelText("Servo enable active high"),
-                Check("ServoEnableActiveHigh", "ServoEnableEditable")),
+            Row("ShowSocket", driveOptionLabel,
+                Choice("SocketOptions", "SelectedSocket", "SocketControlEnabled")),
+            Row("ShowServoActiveHigh", LabelText("Servo enable active high"),
+                Check("ServoActiveHigh", "ServoFieldEnabled")),
             ecButton)));
 
-        root.Children.Add(Group("Linear", "IsLinear", Stack(
+        root.Children.Add(GroupBox("Linear", "ShowLinear", Stack(
             Row(null, LabelText("Lead screw length"), Number("LeadScrewLength"), UnitText("mm")),
             Row(null, LabelText("Lead screw pitch"), Number("LeadScrewPitch"), UnitText("mm")),
             Row(null, LabelText("Linear safety"), Number("LinearSafety"), UnitText("mm")))));
 
-        root.Children.Add(Group("Rotating", "IsRotating", Stack(
+        root.Children.Add(GroupBox("Rotating", "ShowRotating", Stack(
             Row(null, LabelText("Rotation range"), Number("RotationRange"), UnitText("°")),
-            Row(null, LabelText("Parkoffset"), Number("ParkOffset"), UnitText("pulses")))));
+            Row(null, LabelText("Parkoffset"), Number("ParkPosition"), UnitText("pulses")))));
 
         // The tooltip explains that turning this off changes parking and excludes the actuator
         // from the controlled shutdown, which is not apparent from the label.
-        var homeOpposite = Check("HomeOppositeDirection", "HomeDirectionEditable");
+        var homeOpposite = Check("HomeOppositeRotation", "HomeTableEnabled");
         ToolTip.SetTip(homeOpposite,
             "On (normal): reference at the retracted end, homes against the working direction. Off: reference at the extended end - after homing the actuator travels the full range back to its retracted park position and takes no part in the controlled shutdown. Endless actuators: search direction only.");
-        root.Children.Add(Group("Homing", "ShowHoming", Stack(
-            Row("ShowHomingOffset", LabelText("Homing offset"), Number("HomingOffset"), UnitText("pulses")),
+        root.Children.Add(GroupBox("Homing", "ShowHoming", Stack(
+            Row("ShowHoming", LabelText("Homing offset"), Number("HomingOffset"), UnitText("pulses")),
             Row(null, LabelText("Home opposite dir."), homeOpposite))));
 
-        root.Children.Add(Group("Belt", "IsBelt", Stack(
+        root.Children.Add(GroupBox("Belt", "ShowBelt", Stack(
             Row(null, LabelText("Belt auto homing"), Check("BeltAutoHoming")),
             Row(null, LabelText("Belt release"), Number("BeltRelease"), UnitText("pulses")))));
 
-        root.Children.Add(Group("PWM", "ShowPwm",
-            Row(null, LabelText("PWM channel"), Choice("PwmChannels", "PwmChannel", "!IsLocked"))));
+        root.Children.Add(GroupBox("PWM", "ShowPwm",
+            Row(null, LabelText("PWM channel"), Choice("PwmChannels", "PwmChannel", "!IsLegacy"))));
 
-        root.Children.Add(Group("Shutdown / Parking", "ShowShutdown", Stack(
+        root.Children.Add(GroupBox("Shutdown / Parking", "ShowShutdownParking", Stack(
             Row(null, LabelText("Enable parking"), Check("EnableParking")),
-            Row(null, LabelText("Shutdown backoff"), Number("ShutdownBackoff", "!IsLocked"), UnitText("pulses")))));
+            Row(null, LabelText("Shutdown backoff"), Number("ShutdownBackoff", "!IsLegacy"), UnitText("pulses")))));
 
-        root.Children.Add(Group("Input Assignment", null,
-            Row(null, LabelText("Input slot"), Choice("InputSlots", "InputSlot"))));
+        root.Children.Add(GroupBox("Input Assignment", null,
+            Row(null, LabelText("Input slot"), Choice("InputSlotOptions", "SelectedInputSlot"))));
 
-        root.Children.Add(Group("Misc", "ShowMisc",
-            Row(null, LabelText("Actuator check"), Check("ActuatorCheck", "!IsLocked"))));
+        root.Children.Add(GroupBox("Misc", "ShowActuatorCheck",
+            Row(null, LabelText("Actuator check"), Check("ActuatorCheck", "!IsLegacy"))));
 
         // Empty spacer so the last group is not flush with the bottom edge when scrolled to the
         // end.
@@ -138,7 +138,7 @@ public partial class ActuatorTab : UserControl
     /// Wraps content in a styled "grp" header block; with a null visiblePath the group is always
     /// shown, as for the type and input groups.
     /// </summary>
-    private static HeaderedContentControl Group(string header, string? visiblePath, Control content)
+    private static HeaderedContentControl GroupBox(string header, string? visiblePath, Control content)
     {
         var group = new HeaderedContentControl { Header = header, Content = content };
         group.Classes.Add("grp");
@@ -181,7 +181,7 @@ public partial class ActuatorTab : UserControl
 
     /// <summary>
     /// Binds the value with the default binding mode; enabledPath may use the "!" prefix, as
-    /// "!IsLocked" does, to enable the box only while the bound flag is false.
+    /// "!IsLegacy" does, to enable the box only while the bound flag is false.
     /// </summary>
     private static NumericUpDown Number(string valuePath, string? enabledPath = null)
     {

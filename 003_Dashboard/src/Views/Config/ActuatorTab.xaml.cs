@@ -1,9 +1,12 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Dashboard.ViewModels.Config;
 
@@ -11,6 +14,45 @@ namespace Dashboard.Views.Config;
 
 public partial class ActuatorTab : UserControl
 {
+    /// <summary>Table-layout container; filled by BuildTableView.</summary>
+    private StackPanel TableHost = null!;
+
+    /// <summary>Group frame: bordered box with the header above the content.</summary>
+    private static readonly IControlTemplate GroupFrameTemplate =
+        new FuncControlTemplate<HeaderedContentControl>((_, _) => new Border
+        {
+            BorderBrush = new ImmutableSolidColorBrush(0xFF5A5A5A),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(4),
+            Padding = new Thickness(10, 6, 10, 10),
+            Child = new DockPanel
+            {
+                Children =
+                {
+                    new TextBlock
+                    {
+                        // Docking the header to the top makes the content presenter, as the last
+                        // child of the dock panel, fill the remaining space below it. The template
+                        // bindings make header and content follow the control's own Header and
+                        // Content, so one shared template serves every group.
+                        [DockPanel.DockProperty] = Dock.Top,
+                        [!TextBlock.TextProperty] = new TemplateBinding(HeaderedContentControl.HeaderProperty),
+                        FontWeight = FontWeight.Bold,
+                        Foreground = new ImmutableSolidColorBrush(0xFF4D90FF),
+                        Margin = new Thickness(0, 0, 0, 6),
+                    },
+                    new ContentPresenter
+                    {
+                        [!ContentPresenter.ContentProperty] = new TemplateBinding(ContentControl.ContentProperty),
+                    },
+                },
+            },
+        });
+
+    /// <summary>Items panel that lays its items out side by side.</summary>
+    private static readonly ITemplate<Panel?> HorizontalItemsPanel =
+        new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal });
+
     /// <summary>
     /// Builds the tab in code; "TableHost" is registered in a name scope so it can be found by
     /// name.
@@ -23,21 +65,7 @@ public partial class ActuatorTab : UserControl
             {
                 new Setter(Layoutable.MarginProperty, new Thickness(0, 0, 0, 10)),
                 new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Stretch),
-                new Setter(TemplatedControl.TemplateProperty,
-                    new FuncControlTemplate<HeaderedContentControl>((parent, scope) => new ContentControl
-                    {
-                        HorizontalAlignment = HorizontalAlignment.Stretch,
-                        [!ContentControl.ContentProperty] = new MultiBinding
-                        {
-                            StringFormat = "{0}  ({1}.{2})",
-                            Bindings =
-                            {
-                                new Binding("Header") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) },
-                                new Binding("EmuAssembly"),
-                                new Binding("EmuType")
-                            }
-                        }
-                    }))
+                new Setter(TemplatedControl.TemplateProperty, GroupFrameTemplate)
             }
         });
         Styles.Add(new Style(x => x.OfType<StackPanel>().Class("row"))
@@ -102,8 +130,8 @@ public partial class ActuatorTab : UserControl
                     new Button
                     {
                         Width = 120,
-                        [!ContentControl.ContentProperty] = new Binding("AddActuatorText"),
-                        [!Button.CommandProperty] = new Binding("AddActuatorCommand")
+                        [!ContentControl.ContentProperty] = new Binding("ViewToggleLabel"),
+                        [!Button.CommandProperty] = new Binding("ToggleTableViewCommand")
                     },
                     new StackPanel
                     {
@@ -117,7 +145,7 @@ public partial class ActuatorTab : UserControl
                             {
                                 Content = "−",
                                 Width = 32,
-                                [!Button.CommandProperty] = new Binding("DecActuatorsCommand")
+                                [!Button.CommandProperty] = new Binding("RemoveActuatorCommand")
                             },
                             new TextBlock
                             {
@@ -130,14 +158,14 @@ public partial class ActuatorTab : UserControl
                             {
                                 Content = "+",
                                 Width = 32,
-                                [!Button.CommandProperty] = new Binding("IncActuatorsCommand")
+                                [!Button.CommandProperty] = new Binding("AddActuatorCommand")
                             }
                         }
                     },
                     new Button
                     {
                         Content = "Copy Actuator To All",
-                        [!Button.CommandProperty] = new Binding("CopyActuatorToAllCommand")
+                        [!Button.CommandProperty] = new Binding("CopyToAllCommand")
                     }
                 }
             }
@@ -148,36 +176,36 @@ public partial class ActuatorTab : UserControl
             [DockPanel.DockProperty] = Dock.Top,
             Margin = new Thickness(8, 0, 8, 0),
             Height = 46,
-            [!Visual.IsVisibleProperty] = new Binding("!ShowTable"),
+            [!Visual.IsVisibleProperty] = new Binding("!TableView"),
             [!ItemsControl.ItemsSourceProperty] = new Binding("Actuators"),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedActuator"),
-            ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal })
+            ItemsPanel = HorizontalItemsPanel
         });
 
         var detailScroll = new ScrollViewer
         {
-            [!Visual.IsVisibleProperty] = new Binding("!ShowTable"),
+            [!Visual.IsVisibleProperty] = new Binding("!TableView"),
             Padding = new Thickness(8),
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Content = new ContentControl
             {
                 [!ContentControl.ContentProperty] = new Binding("SelectedActuator"),
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
-                ContentTemplate = new FuncDataTemplate<ActuatorVm>((vm, scope) => new ActuatorView())
+                ContentTemplate = new FuncDataTemplate<ActuatorVm>((vm, scope) => new ActuatorView(BuildActuatorContent()))
             }
         };
         TabScroll.SetWheelToScroll(detailScroll, true);
 
-        var tableHost = new StackPanel { Name = "TableHost" };
-        nameScope.Register("TableHost", tableHost);
+        TableHost = new StackPanel { Name = "TableHost" };
+        nameScope.Register("TableHost", TableHost);
 
         var tableScroll = new ScrollViewer
         {
-            [!Visual.IsVisibleProperty] = new Binding("ShowTable"),
+            [!Visual.IsVisibleProperty] = new Binding("TableView"),
             Padding = new Thickness(8),
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            Content = tableHost
+            Content = TableHost
         };
 
         root.Children.Add(new Panel
