@@ -97,7 +97,7 @@ public static class LegacyRigKinematics
             {
                 continue;
             }
-            act.ActType = EnumOptions.Find(ActuatorVm.ActTypeOptions, rotating ? ActuatorType.Rotational : ActuatorType.Translational);
+            act.ActType = EnumOptions.Find(ActuatorVm.ActTypeOptions, rotating ? ActuatorType.Rotating : ActuatorType.Linear);
             // Sin feeds X and Cos feeds Y, so angle 0 points along +Y and the angles run clockwise
             // seen from above.
             act.BaseX = Round(Math.Sin(accBase[i]) * circleMiddle);

@@ -28,7 +28,7 @@ public sealed class WebSetup
     [JsonPropertyName("brakedelay")]                           public int BrakeDelay { get; set; }
     [JsonPropertyName("startpos")]                             public int StartPos { get; set; }
     [JsonPropertyName("transitionspeed")]                      public int TransitionSpeed { get; set; }
-    [JsonPropertyName("mastergain")]                           public int MasterGain { get; set; }
+    [JsonPropertyName("mastergain")]                           public double MasterGain { get; set; }
     [JsonPropertyName("mastergain_max")]                       public int MasterGainMax { get; set; }
     [JsonPropertyName("servo_active_high")]                    public int ServoActiveHigh { get; set; }
     [JsonPropertyName("workhour_enabled")]                     public int WorkhourEnabled { get; set; }

@@ -225,7 +225,7 @@ public sealed class FlashService
                       $"→ device {_detectedDevice} (erwartet {_expectedDevice}, encryption={_useEncryption})");
 
         // Das erkannte Geraet muss nicht zum erwarteten passen; nur ein unbekanntes Geraet bricht ab.
-        if (_detectedDevice == FlashDeviceType.UNKNOWN)
+        if (_detectedDevice == FlashDeviceType.Unknown)
             throw new Exception("Unknown device detected");
 
         OnStatus?.Invoke("Detected device: " + _detectedDevice);

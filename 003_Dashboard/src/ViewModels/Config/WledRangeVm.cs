@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Dashboard.Localization;
 using Dashboard.Services;
-using Dashboard.View.Config;
-using Dashboard.Wled;
 
 namespace Dashboard.ViewModels.Config;
 

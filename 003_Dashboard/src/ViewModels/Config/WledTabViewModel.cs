@@ -185,7 +185,7 @@ public partial class WledTabViewModel : ObservableObject
         CheckStatus = string.Format(Localizer.Instance["Wled_Checking"], addr);
         try
         {
-            var info = await WledDiscovery.QueryInfoAsync(addr);
+            var info = await WledDiscovery.QueryInfoAsync(addr, CancellationToken.None);
             if (info is null)
             {
                 CheckStatus = string.Format(Localizer.Instance["Wled_CheckNoJson"], addr);
