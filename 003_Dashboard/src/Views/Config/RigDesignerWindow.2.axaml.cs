@@ -14,15 +14,6 @@ namespace Dashboard.Views.Config;
 
 public partial class RigDesignerWindow : Window
 {
-    public RigDesignerWindow()
-    {
-        InitializeComponent();
-        // Registered after InitializeComponent and looked up by key when each entry is built, so
-        // the entry template must only be used once this constructor has run; a missing key leaves
-        // the title's Foreground binding with no converter.
-        Resources["HexBrush"] = new HexBrushConverter();
-    }
-
     /// <summary>
     /// Template for one entry: a title tinted by its hex colour, followed by a wrapped description.
     /// </summary>
@@ -35,9 +26,9 @@ public partial class RigDesignerWindow : Window
         };
 
         var title = new TextBlock { FontSize = 12 };
-        title.Bind(TextBlock.TextProperty, new Binding("Name"));
-        // The binding resolves against each entry's DataContext, so every item needs Name, Color
-        // and Description properties; a null or unparsable Color shows grey.
+        title.Bind(TextBlock.TextProperty, new Binding("Icon"));
+        // The binding resolves against each entry's DataContext (a DesignerIssueVm with Icon, Color
+        // and Message); a null or unparsable Color shows grey.
         title.Bind(TextBlock.ForegroundProperty, new Binding("Color")
         {
             Converter = this.FindResource("HexBrush") as IValueConverter
@@ -49,7 +40,7 @@ public partial class RigDesignerWindow : Window
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap
         };
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding("Message"));
         panel.Children.Add(description);
 
         return panel;

@@ -22,7 +22,11 @@ public partial class RigDesignerWindow : Window
 
     public RigDesignerWindow()
     {
+        // Registered before InitializeComponent, so the markup's {StaticResource HexBrush} and the
+        // issue entry template below find the converter while the window is built.
+        Resources["HexBrush"] = new HexBrushConverter();
         InitializeComponent();
+        IssuesList.ItemTemplate = BuildEntryTemplate();
     }
 
     public void Setup(RigTabViewModel rig, ActuatorTabViewModel actuators)
