@@ -213,11 +213,14 @@ public static class ActuatorCbor
     /// Writes every field of the first eight actuators; decimals are truncated to int, so 2.7 is
     /// sent as 2.
     /// </summary>
-    public static void Write(CBORObject obj, ActuatorTabViewModel tab)
+    public static void Write(CBORObject obj, ActuatorTabViewModel tab) => Write(obj, tab.Actuators);
+
+    /// <summary>Same as above for a plain actuator list (RigView / coverage geometry).</summary>
+    public static void Write(CBORObject obj, IReadOnlyList<ActuatorVm> actuators)
     {
         // actnumber only; activeAxis stays UI-local
-        obj.Set(K_actnumber, tab.Actuators.Count);
-        foreach ((ActuatorVm a, int i) in tab.Actuators.Select((a, i) => (a, i)).Take(8))
+        obj.Set(K_actnumber, actuators.Count);
+        foreach ((ActuatorVm a, int i) in actuators.Select((a, i) => (a, i)).Take(8))
         {
             ActuatorType t = a.ActType.Value;
             obj.Set(K_type + i, (int)t);
