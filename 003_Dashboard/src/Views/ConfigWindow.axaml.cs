@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Dashboard.ViewModels;
+using Dashboard.ViewModels.Config;
 using Dashboard.Config;
 using Avalonia.Markup.Xaml;
 

@@ -92,7 +92,7 @@ public partial class DebugTab : UserControl
         // with nothing selected, every row the filters currently show is copied.
         IEnumerable<ControllerLogEntry> rows = selectedOnly && LogList.SelectedItems is { Count: > 0 } sel
             ? sel.OfType<ControllerLogEntry>().OrderBy(x => x.Id)
-            : (_vm?.Visible ?? Array.Empty<ControllerLogEntry>());
+            : (IEnumerable<ControllerLogEntry>?)_vm?.Visible ?? Array.Empty<ControllerLogEntry>();
         var text = string.Join(Environment.NewLine, rows.Select(x => x.Display));
         // An empty list yields an empty string; returning here keeps the clipboard's current
         // content.
