@@ -4,8 +4,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p lib
 if [ -d mmftoserial ]; then
-  gcc -shared -fPIC -O2 -Wall -o lib/libmmftoserial.dll.so mmftoserial/*.c -lpthread
+  gcc -shared -fPIC -O2 -Wall -o lib/libmmftoserial.dll.so mmftoserial/*.c -lpthread -lm
 fi
 if [ -d jalnera_motion ]; then
-  gcc -shared -fPIC -O2 -Wall -o lib/libjalnera_motion.so jalnera_motion/*.c -lpthread -lm
+  gcc -shared -fPIC -O2 -Wall -Wextra -fvisibility=hidden -o lib/libjalnera_motion.so jalnera_motion/*.c -lpthread -lm
 fi
