@@ -97,7 +97,7 @@ public class App : Application
             _link.RigConfigReceived += OnRigConfigForDeviceId;   // harvest the CKey serial
             // The token and device id are passed as callbacks, so auth reads the latest values on
             // each use rather than copies taken at startup.
-            _auth = new RigAuthService(_link, () => _settings.JalneraToken,
+            _auth = new RigAuthService(_link, () => SettingsStore.Load().JalneraToken,
                                        s => DebugLog.Instance.Write("[auth] " + s),
                                        () => _deviceId);
             // The auth is subscribed before the link starts.
