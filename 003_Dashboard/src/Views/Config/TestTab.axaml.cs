@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Dashboard.ViewModels.Config;
 
 namespace Dashboard.Views.Config;
 
@@ -15,5 +16,8 @@ public partial class TestTab : UserControl
     public TestTab()
     {
         InitializeComponent();
+        // The tab control detaches a tab's content when another tab is selected; streaming stops
+        // then.
+        DetachedFromVisualTree += (_, _) => (DataContext as TestTabViewModel)?.Stop();
     }
 }
