@@ -1,3 +1,5 @@
+using Xunit;
+
 namespace Dashboard.Tests;
 
 /// <summary>
