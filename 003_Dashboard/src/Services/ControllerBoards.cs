@@ -74,6 +74,9 @@ public sealed partial class ControllerBoards : ObservableObject
         _transport = transport;
         _link      = link;
         _selected  = settings.SelectedBoard;
+        // The search rounds go to the multicast group and port of the settings.
+        if (IPAddress.TryParse(settings.MulticastIp, out var group)) BoardFinder.Group = group;
+        BoardFinder.Port = settings.MulticastPort;
         LoadKnown(settings);
         _link.StateChanged += OnLinkStateChanged;
         _cts = new CancellationTokenSource();
