@@ -45,7 +45,10 @@ public sealed class AppSettings
     /// <summary>Community author handle used to mark own entries.</summary>
     public string? CommunityAuthorHandle { get; set; }
     public bool CommunityOnlyMyRig { get; set; }
-    /// <summary>Base address of the licence server; null = the service's default.</summary>
+    /// <summary>
+    /// Base address of the licence server (activate.php, entitlement.php, entitlement_lan.php,
+    /// refresh.php); while unset no licence request is sent and activation is refused.
+    /// </summary>
     public string? LicenseServerUrl { get; set; }
 }
 

@@ -34,14 +34,14 @@ public sealed class LicenseClient
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TaldaLor", "license.token");
 
     private readonly MotionCoreClient _core;
-    private readonly string _baseUrl;
+    private readonly string? _baseUrl;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(25) };
 
     public LicenseClient(MotionCoreClient core, string? serverUrl = null)
     {
         _core = core;
-        _baseUrl = string.IsNullOrWhiteSpace(serverUrl) ? Community.CommunityClient.DefaultBaseUrl : serverUrl;
-        if (!_baseUrl.EndsWith('/')) _baseUrl += "/";
+        // No address set: no request leaves the machine and every activation is refused.
+        if (!string.IsNullOrWhiteSpace(serverUrl)) _baseUrl = serverUrl.EndsWith('/') ? serverUrl : serverUrl + "/";
         MachineFingerprintHex = ComputeFingerprint();
     }
 
@@ -129,6 +129,7 @@ public sealed class LicenseClient
 
     private async Task<Reply> RequestAsync(string endpoint, Dictionary<string, string> body)
     {
+        if (_baseUrl is null) return new Reply { Error = "no licence server set (LicenseServerUrl)" };
         body["fingerprint"] = MachineFingerprintHex;
         body["build"] = AppChannel.IsTesting ? "TESTING" : "RELEASE";
         using var resp = await _http.PostAsync(_baseUrl + endpoint, JsonContent.Create(body));
