@@ -1,6 +1,6 @@
 /* Stand-in for the native motion core "jalnera_motion" (see core.c): the rig link. The motion core
  * reaches the rig through the Dashboard's shared bus, which the Dashboard's rig-link stand-in
- * (stubs/mmftoserial) opens as a Unix-domain datagram socket /tmp/<bus name>.sock, every character
+ * (stubs/mmftoserial) opens as a Unix-domain datagram socket $TMPDIR/<bus name>.sock (TMPDIR unset: /tmp), every character
  * of the name outside [A-Za-z0-9._-] replaced by '_'; the default bus "Local\JALNERA_Bus" gives
  * /tmp/Local_JALNERA_Bus.sock. This core joins it as a client: it binds an abstract datagram
  * socket of its own, sends an empty datagram about once a second (that registers it and tells
@@ -41,7 +41,7 @@ static void bus_address(void)
     clean[i] = 0;
     memset(&bus, 0, sizeof bus);
     bus.sun_family = AF_UNIX;
-    snprintf(bus.sun_path, sizeof bus.sun_path, "/tmp/%s.sock", clean);
+    snprintf(bus.sun_path, sizeof bus.sun_path, "%s/%s.sock", getenv("TMPDIR") && *getenv("TMPDIR") ? getenv("TMPDIR") : "/tmp", clean);
     bus_len = (socklen_t)sizeof bus;
 }
 

@@ -5,7 +5,7 @@
  *   - StartSerialLink blocks until StopLink; it runs the controller's one-second tick, the shared
  *     bus and the discovery responder. The simulated link is serial (link type 1).
  *   - Shared bus: StartSharedLink(name) opens a Unix-domain datagram socket
- *       /tmp/<name>.sock  with every character of name outside [A-Za-z0-9._-] replaced by '_'
+ *       $TMPDIR/<name>.sock (TMPDIR unset: /tmp) with every character of name outside [A-Za-z0-9._-] replaced by '_'
  *     (the default "Local\JALNERA_Bus" gives /tmp/Local_JALNERA_Bus.sock). A client process binds
  *     its own datagram socket (a path or an abstract name) and sends one whole frame per datagram
  *     to the bus socket; an empty datagram only registers it. The controller takes those frames
@@ -215,7 +215,7 @@ EXPORT void JALNERA_StartSharedLink(const char *name)
     clean[i] = 0;
     pthread_mutex_lock(&g_lock);
     if (g_bus_fd >= 0) { close(g_bus_fd); unlink(g_bus_path); g_nclients = 0; }
-    snprintf(g_bus_path, sizeof g_bus_path, "/tmp/%s.sock", clean);
+    snprintf(g_bus_path, sizeof g_bus_path, "%s/%s.sock", getenv("TMPDIR") && *getenv("TMPDIR") ? getenv("TMPDIR") : "/tmp", clean);
     memcpy(a.sun_path, g_bus_path, sizeof a.sun_path);
     unlink(g_bus_path);
     g_bus_fd = socket(AF_UNIX, SOCK_DGRAM | SOCK_CLOEXEC, 0);
