@@ -69,7 +69,8 @@ public static class GamePatcher
 
     /// <summary>
     /// DiRT 4 and DiRT Rally 2.0 share the same bundled motion file and the same XML edits. Each
-    /// game sits in its own try, so a failure in one still lets the other be patched.
+    /// game sits in its own try, so a failure in one still lets the other be patched; a game without
+    /// its My Games folder is not installed and is skipped.
     /// </summary>
     public static string PatchDirtRally2()
     {
@@ -78,6 +79,7 @@ public static class GamePatcher
         if (IsRunning("dirtrally2")) log.Add("Warning: dirtrally2 is running — please close it and patch again.");
         var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 
+        if (Directory.Exists(Path.Combine(docs, "My Games", "DiRT4")))
         try
         {
             var dir = Path.Combine(docs, "My Games", "DiRT4", "motionplatforms");
@@ -93,6 +95,7 @@ public static class GamePatcher
         }
         catch (Exception ex) { log.Add("DiRT4 error: " + ex.Message); }
 
+        if (Directory.Exists(Path.Combine(docs, "My Games", "DiRT Rally 2.0")))
         try
         {
             var dir = Path.Combine(docs, "My Games", "DiRT Rally 2.0", "motionplatforms");
@@ -106,9 +109,8 @@ public static class GamePatcher
         }
         catch (Exception ex) { log.Add("DiRT Rally 2.0 error: " + ex.Message); }
 
-        // The success line appears only when nothing else was logged. Per-file "OK:" entries also
-        // count toward this, so a normal run returns the OK lines instead.
-        if (log.Count == 0) log.Add("DiRT 4 / DiRT Rally 2.0 patched.");
+        // Nothing logged means neither game folder exists; a normal run returns its "OK:" lines.
+        if (log.Count == 0) log.Add("DiRT 4 / DiRT Rally 2.0 not found (" + Path.Combine(docs, "My Games") + ").");
         return string.Join("\n", log);
     }
 
@@ -163,8 +165,8 @@ public static class GamePatcher
         var log = new List<string>();
         if (IsRunning("Condor")) log.Add("Warning: Condor is running — please close it and patch again.");
         var iniPath = Path.Combine(condorMainDir, "Settings", "UDP.ini");
-        // This returns before the running-process warning can reach the caller.
-        if (!File.Exists(iniPath)) return "UDP.ini not found (" + iniPath + ") — pick a different folder.";
+        // Each result carries the running-process warning ahead of it.
+        if (!File.Exists(iniPath)) return string.Join("\n", log.Append("UDP.ini not found (" + iniPath + ") — pick a different folder."));
         try
         {
             var lines = File.ReadAllLines(iniPath);
@@ -206,10 +208,10 @@ public static class GamePatcher
             // The file is written only when exactly four edits were counted: one each for Enabled,
             // Port, ExtendedData1 and SendIntervalMs. A missing or duplicated key changes the
             // count, and then the file is left untouched.
-            if (changed == 4) { File.WriteAllLines(iniPath, lines); return "UDP.ini patched (Enabled=1, ExtendedData1=1, SendIntervalMs=15, Port=55278)."; }
-            return "UDP.ini not fully patched — set manually: Enabled=1, ExtendedData1=1, SendIntervalMs=15, Port=55278.";
+            if (changed == 4) { File.WriteAllLines(iniPath, lines); return string.Join("\n", log.Append("UDP.ini patched (Enabled=1, ExtendedData1=1, SendIntervalMs=15, Port=55278).")); }
+            return string.Join("\n", log.Append("UDP.ini not fully patched — set manually: Enabled=1, ExtendedData1=1, SendIntervalMs=15, Port=55278."));
         }
-        catch (Exception ex) { return "Condor2 error: " + ex.Message; }
+        catch (Exception ex) { return string.Join("\n", log.Append("Condor2 error: " + ex.Message)); }
     }
 
     public static string PatchWrc()

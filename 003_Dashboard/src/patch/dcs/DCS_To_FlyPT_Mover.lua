@@ -1,0 +1,3 @@
+-- Placeholder: stands in for the DCS export hook that sends telemetry to the motion software.
+-- The real script is made outside this code; GamePatcher.PatchDcs only copies it to
+-- Saved Games\DCS\Scripts\Hooks\DCS_To_FlyPT_Mover.lua.
