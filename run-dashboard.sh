@@ -8,6 +8,6 @@ bash stubs/build.sh
 export XDG_CONFIG_HOME="${XDG_CONFIG_HOME:-$PWD/.run/config}"
 cfg="$XDG_CONFIG_HOME/TaldaLor/Dashboard"
 mkdir -p "$cfg"
-[ -f "$cfg/settings.json" ] || echo '{ "SettingsVersion": 1, "MulticastIp": "127.0.0.1" }' > "$cfg/settings.json"
+[ -f "$cfg/settings.json" ] || echo '{ "SettingsVersion": 1, "MulticastIp": "127.0.0.1", "AppUpdateUrl": "http://127.0.0.1:8765/appchannel", "FirmwareUpdateUrl": "http://127.0.0.1:8765/firmware" }' > "$cfg/settings.json"
 export LD_LIBRARY_PATH="$PWD/stubs/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 exec dotnet run --project 003_Dashboard/Dashboard.csproj -- "$@"

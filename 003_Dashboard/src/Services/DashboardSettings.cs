@@ -89,6 +89,12 @@ public sealed class DashboardSettings
     /// <summary>Channel the app self-updater follows; the firmware channel is separate above.</summary>
     public string AppUpdateChannel { get; set; } = "";
 
+    /// <summary>Base URL of the app update manifests (&lt;url&gt;/&lt;channel&gt;.json).</summary>
+    public string AppUpdateUrl { get; set; } = "https://updates.example/appchannel";
+
+    /// <summary>Base URL of the firmware update server (manifest, binary, legacy pcb2 image).</summary>
+    public string FirmwareUpdateUrl { get; set; } = "https://updates.vendor.example/firmware";
+
     /// <summary>Update version the user dismissed.</summary>
     public string? DismissedUpdateVersion { get; set; }
 

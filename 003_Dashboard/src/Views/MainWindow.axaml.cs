@@ -265,7 +265,10 @@ public partial class MainWindow : Window
         try
         {
             // The installer runs through the shell with silent flags. The app shuts down right
-            // after, so the installer can replace its files.
+            // after, so the installer can replace its files. Off Windows the shell only runs a file
+            // marked executable (otherwise it hands it to the desktop's opener).
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(file, File.GetUnixFileMode(file) | UnixFileMode.UserExecute);
             Process.Start(new ProcessStartInfo(file) { UseShellExecute = true, Arguments = "/SILENT /UPDATED" });
         }
         catch (System.Exception ex)
@@ -318,6 +321,7 @@ public partial class MainWindow : Window
             // store is read as the source of truth.
             var s = SettingsStore.Load();
             dvm.IsDebugVisible = s.DebugEnabled;
+            EnforceAspect();   // Höhe folgt dem ein-/ausgeblendeten Debug-Panel
             dvm.LogMessages = s.LogMessages;
             dvm.Skin = s.Skin;
         }

@@ -16,8 +16,8 @@ public readonly record struct FirmwareCheckResult(FirmwareCheckKind Kind, string
 public sealed class FirmwareUpdater
 {
     private static readonly HttpClient Client = new();
-    private const string BaseUrl = "https://updates.vendor.example/firmware";
-    private const string LegacyUrl = "https://updates.vendor.example/firmware/pcb2/fw_pcb2_latest.bin";
+    private static string BaseUrl => SettingsStore.Load().FirmwareUpdateUrl;
+    private static string LegacyUrl => BaseUrl + "/pcb2/fw_pcb2_latest.bin";
 
     public async Task<FirmwareCheckResult> CheckAsync(
         string currentVersion, int currentBuild, string branding, string channel, bool forceOfferOnDiff = false)

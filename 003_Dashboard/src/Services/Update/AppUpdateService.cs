@@ -30,7 +30,7 @@ public readonly record struct AppUpdateResult(
 /// </summary>
 public sealed class AppUpdateService
 {
-    private const string Base = "https://updates.example/appchannel";
+    private static string Base => SettingsStore.Load().AppUpdateUrl;
     private static readonly HttpClient Client = new();
 
     /// <summary>

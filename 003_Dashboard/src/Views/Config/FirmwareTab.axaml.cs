@@ -29,7 +29,7 @@ public partial class FirmwareTab : UserControl
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
         // The tab checks online each time it is shown while a controller is connected.
-        AttachedToVisualTree += (_, _) => _ = CheckFirmwareAsync();
+        Loaded += (_, _) => _ = CheckFirmwareAsync();
     }
 
     private void OnDataContextChanged(object? sender, EventArgs e)
@@ -81,6 +81,10 @@ public partial class FirmwareTab : UserControl
                 vm.LatestVersion = result.LatestVersion;
                 vm.FirmwareUpToDate = false;
                 vm.UpdateAvailable = true;
+                break;
+            default:
+                // No answer for this channel: an earlier result (maybe for the other channel) is not kept.
+                vm.UpdateAvailable = vm.FirmwareUpToDate = false;
                 break;
         }
     }
