@@ -53,6 +53,8 @@ static struct
     int cfg_len;
     char log[4096];
     int log_len;
+    int test_frames, test_len;  /* F7 F7 test frames (the Dashboard's Test tab) since the last tick */
+    uint8_t test_last[16];
 } c;
 
 static int clampi(int v, int lo, int hi) { return v < lo ? lo : v > hi ? hi : v; }
@@ -365,6 +367,13 @@ static int switch3(int cur, int val) { return val == 0xFF ? !cur : (val == 0 || 
 void ctl_handle(const uint8_t *f, int len)
 {
     if (len >= 6 && f[0] == 0xFA && f[1] == 0xFA) { config_write(f, len); flush_log(); return; }
+    if (len >= 6 && f[0] == 0xF7 && f[1] == 0xF7)
+    {
+        c.test_frames++;
+        c.test_len = len;
+        memcpy(c.test_last, f, (size_t)(len < 16 ? len : 16));
+        return;
+    }
     if (len < 6 || f[0] != 0xF9 || f[1] != 0xF9)
     {
         ctl_log('W', "Link", "unknown frame %02X %02X (%d bytes)", len > 0 ? f[0] : 0, len > 1 ? f[1] : 0, len);
@@ -461,6 +470,14 @@ void ctl_tick(void)
     case PH_AT_PARK: if (c.resume) { c.resume = 0; set_phase(PH_STANDBY); } break;
     case PH_TO_PARK: set_phase(PH_STANDBY); break;
     case PH_FORCE_OFFLINE: set_phase(PH_MOVE_TO_PARK); break;
+    }
+    if (c.test_frames)
+    {
+        /* The test stream shows in the library log (HasLogMessage): count and the last frame's head. */
+        char hex[3 * 16 + 1];
+        for (int i = 0; i < 16 && i < c.test_len; i++) snprintf(hex + 3 * i, 4, " %02X", c.test_last[i]);
+        link_log("test frames: %d in the last second, last %d bytes:%s", c.test_frames, c.test_len, hex);
+        c.test_frames = 0;
     }
     status(0, c.phase);   /* rigstatus heartbeat */
     flush_log();

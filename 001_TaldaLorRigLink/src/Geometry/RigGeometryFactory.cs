@@ -27,9 +27,10 @@ public static class RigGeometryFactory
                 tops[i] = new Vec3(acts[i].TopX, acts[i].TopY, acts[i].TopZ);
             }
         }
-        else
+        else Circle(input, bases, tops);
+        // Tops all at Z 0 lie in the base plane (generated circle layout, LegacyRigKinematics): lift them to the rest height.
+        if (!explicitGeo || tops.All(t => t.Z == 0))
         {
-            Circle(input, bases, tops);
             // Rest height: linear legs stand at their middle position, a rotating leg with crank and rod at right angles.
             var h = new List<double>();
             for (int i = 0; i < n; i++)

@@ -78,7 +78,7 @@ public static class ConfigCbor
         {
             // NaN and infinity make the decimal cast throw, which is caught and gives the
             // fallback.
-            return (decimal)obj[key].AsDoubleValue();
+            return (decimal)obj[key].ToObject<double>();
         }
         catch
         {

@@ -599,7 +599,7 @@ namespace Dashboard.Config
         private static double GD(CBORObject o, int key, double fallback)
         {
             if (!o.ContainsKey(key)) return fallback;
-            try { return o[key].AsDoubleValue(); } catch { return fallback; }
+            try { return o[key].ToObject<double>(); } catch { return fallback; }
         }
         private static uint GU(CBORObject o, int key) => ConfigCbor.GetUInt(o, key, 0);
 

@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dashboard.Config;
 using Dashboard.Services;
+using Dashboard.Services.RigView;
 using Dashboard.ViewModels.Config;
 using PeterO.Cbor;
 using TaldaLor.RigLink;
@@ -190,6 +191,8 @@ namespace Dashboard.ViewModels
             }
             ApplyRigType();
             ApplyFirmwareFlags();
+            // Ein offener 3D-View zeigt die neu geladene Geometrie (ohne offenen View no-op).
+            RigViewLauncher.Refresh(Rig, Actuators.Actuators);
         }
 
         // Reiter -> Map. Die Reiter halten die Geometrie im Schema-v8-Format, daher der Schema-Key.
