@@ -20,8 +20,10 @@
  * gameId is a game id of the metadata (1 JGS Racing, 2 JGS Flight, 3 JGS Generic; others are taken
  * too), seq a counter of the sender, flags bit 0 = on ground, bit 1 = paused, forceId a raw force id
  * of the metadata (1..41), value a decimal number ('.' as decimal point). Forces not named keep 0.
- * BYE says the game is gone. Status: online while the last datagram is under 2 s old (stale after
- * 0.25 s), lost after 2 s or BYE, unbound once lostRecenterSeconds more have passed.
+ * BYE says the game is gone. A game id not in the game list also logs a setup hint
+ * ("Hint [GAME_UNKNOWN]: ...", the line form the caller shows as a banner). Status: online while
+ * the last datagram is under 2 s old (stale after 0.25 s), lost after 2 s or BYE, unbound once
+ * lostRecenterSeconds more have passed.
  * stubs/game_sender/game_sender.py plays a game's part.
  *
  * Enum numbers the callers cast to int (their C# enums were missing when this was written):
@@ -212,6 +214,7 @@ static void game_poll(double now)
         if (id != game_id || game_bye || now - game_last >= 2.0) {
             const char *nm = jm_game_name(id);
             jm_log("Game source: game %d (%s) online.", id, nm ? nm : "not in the game list");
+            if (!nm) jm_log("Hint [GAME_UNKNOWN]: game %d sends telemetry but is not in the game list, so no profile is loaded for it.", id);
             memset(game_raw, 0, sizeof game_raw);
             game_hz = 0;
         } else if (now > game_last) {
