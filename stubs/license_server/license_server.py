@@ -7,7 +7,7 @@ no controller and no LAN serial. It issues no token, ever.
   POST /entitlement_lan.php   {"serial", "fingerprint", "build"}   (controller serial from msg250)
   POST /refresh.php           {"token", "fingerprint", "build"}
 Answer: {"ok": false, "error": "...", "message": "..."}; each request is printed to stdout.
-Usage: license_server.py [--port 8766]     (--port 0: a free port; the first line printed names the base URL)
+Usage: license_server.py [--port 47720]     (--port 0: a free port; the first line printed names the base URL)
 Point Galtevex at it with "licenseServerUrl": "http://127.0.0.1:<port>/" in the "app" part of its library.json."""
 import argparse
 import json
@@ -54,7 +54,7 @@ class Handler(BaseHTTPRequestHandler):
 
 def main():
     ap = argparse.ArgumentParser()
-    ap.add_argument("--port", type=int, default=8766)
+    ap.add_argument("--port", type=int, default=47720)
     srv = ThreadingHTTPServer((HOST, ap.parse_args().port), Handler)
     print(f"http://{HOST}:{srv.server_address[1]}/", flush=True)
     try:
