@@ -27,6 +27,11 @@ class Handler(BaseHTTPRequestHandler):
     def do_POST(self):
         length = int(self.headers.get("Content-Length") or 0)
         raw = self.rfile.read(length) if length > 0 else b""
+        if "chunked" in (self.headers.get("Transfer-Encoding") or ""):  # HttpClient's JsonContent
+            while (size := int(self.rfile.readline().split(b";")[0], 16)) > 0:
+                raw += self.rfile.read(size)
+                self.rfile.readline()
+            self.rfile.readline()
         try:
             body = json.loads(raw or b"{}")
         except ValueError:
