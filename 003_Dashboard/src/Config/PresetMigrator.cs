@@ -90,6 +90,7 @@ public static class PresetMigrator
         DynamicsCbor.Write(newObj, dynamics);
         NetworkCbor.Write(newObj, network);
         SetupCbor.Write(newObj, setup);
+        newObj.Set(8, 8);   // schema v8: later loads keep the converted geometry
         WebConfigManager.Save(path, WebConfigCbor.FromCbor(newObj));
     }
 }

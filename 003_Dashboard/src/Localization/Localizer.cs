@@ -36,8 +36,8 @@ public sealed class Localizer : INotifyPropertyChanged
         _culture = new CultureInfo(twoLetterCode);
         CultureInfo.CurrentUICulture = _culture;
 
-        // Alle "[key]"-Bindings feuern lassen.
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
+        // Alle "[key]"-Bindings feuern lassen (Avalonia hört auf den Indexer-Namen "Item").
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item"));
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
