@@ -170,11 +170,13 @@ namespace Galtevex.ViewModels
         }
 
         /// <summary>Exclusivity: exactly one injection mode ever runs. Each mode calls this when it activates.</summary>
-        private void DeactivateOtherInjectModes()
+        private void DeactivateOtherInjectModes() => DeactivateOtherInjectModes(null);
+
+        private void DeactivateOtherInjectModes(object? keep)
         {
-            if (Manual is { IsActive: true } m) m.IsActive = false;
-            if (Generator is { IsActive: true } g) g.IsActive = false;
-            if (Playback is { IsActive: true } p) p.IsActive = false;
+            if (Manual is { IsActive: true } m && m != keep) m.IsActive = false;
+            if (Generator is { IsActive: true } g && g != keep) g.IsActive = false;
+            if (Playback is { IsActive: true } p && p != keep) p.IsActive = false;
         }
 
         public MainWindowViewModel()
@@ -255,6 +257,14 @@ namespace Galtevex.ViewModels
                 () => _library.SaveSettings());
             Playback = new PlaybackViewModel(_core, _library.Workspace.App.RecordPlayback,
                 () => _library.SaveSettings());
+            // Manual, Generator and Playback switch the others off before they take the core.
+            foreach (ViewModelBase v in new ViewModelBase[] { Manual, Generator, Playback })
+                v.PropertyChanging += (s, e) =>
+                {
+                    if (e.PropertyName == "IsActive" && s is ManualViewModel { IsActive: false }
+                        or GeneratorViewModel { IsActive: false } or PlaybackViewModel { IsActive: false })
+                        DeactivateOtherInjectModes(s);
+                };
             Editor = new ProfileEditorViewModel(_core, meta, _library.Workspace.App, SaveAndSnapshot,
                 () => CopyCommand.Execute(null),
                 Readback, () => _library.SaveSettings());

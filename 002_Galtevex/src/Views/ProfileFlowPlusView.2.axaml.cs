@@ -43,7 +43,10 @@ public partial class ProfileFlowPlusView : UserControl
         button.Classes.Add("nodeBtn");
         // The command comes from the enclosing UserControl's DataContext, not the node item, so
         // one SelectCommand serves every node; the item itself is passed as the parameter.
-        button.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.SelectCommand"));
+        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+        });
         button.Bind(Button.CommandParameterProperty, new Binding());
 
         var node = new Border();

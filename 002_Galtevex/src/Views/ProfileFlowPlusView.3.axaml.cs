@@ -14,7 +14,10 @@ public partial class ProfileFlowPlusView : UserControl
         button.Classes.Add("nodeBtn");
         // The tile's own DataContext is the node, so the command is looked up on the nearest
         // UserControl's DataContext instead.
-        button.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.SelectCommand"));
+        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+        });
         // An empty binding passes the node itself, so the command learns which node was clicked.
         button.Bind(Button.CommandParameterProperty, new Binding());
 

@@ -26,7 +26,10 @@ public partial class ProfileFlowPlusView : UserControl
         nodeButton.Classes.Add("nodeBtn");
         // The command lives on the view's DataContext, not the node, so the binding climbs to the
         // enclosing UserControl to reach SelectCommand.
-        nodeButton.Bind(Avalonia.Controls.Button.CommandProperty, new Binding("$parent[UserControl].DataContext.SelectCommand"));
+        nodeButton.Bind(Avalonia.Controls.Button.CommandProperty, new Binding("DataContext.SelectCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Avalonia.Controls.UserControl) }
+        });
         // An empty binding passes the node item itself as the parameter, so clicking selects
         // exactly this tile's node.
         nodeButton.Bind(Avalonia.Controls.Button.CommandParameterProperty, new Binding());
