@@ -20,7 +20,7 @@ public sealed partial class BoardEntry : ObservableObject
     /// Info feeds the four text columns, so each one is re-announced when the board info changes or
     /// is cleared.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IpText), nameof(FirmwareText), nameof(PathText), nameof(MacText))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IpText), nameof(FirmwareText), nameof(PathText), nameof(MacText), nameof(BoardHelpText))]
     private BoardInfo? _info;
 
     /// <summary>
@@ -60,6 +60,8 @@ public sealed partial class BoardEntry : ObservableObject
     public string FirmwareText => Info?.FirmwareText ?? "";
     public string PathText => Info?.PathText ?? "";
     public string MacText => Info?.Mac ?? "";
+    /// <summary>Row tooltip: the full id, and the MAC once the board has answered.</summary>
+    public string BoardHelpText => Info == null ? DeviceId : $"{DeviceId}  MAC {MacText}";
 
     /// <summary>Short form for the list; the full id is in the tooltip.</summary>
     public string ShortId => IsMulticast ? "" : DeviceId.Length > 8 ? DeviceId[..8] + "…" : DeviceId;
