@@ -20,7 +20,9 @@ public class NetworkTests
     /// <summary>
     /// Settings and debug.log of the test run go to a folder of its own, and the run gets one UI thread: it creates
     /// Avalonia's dispatcher (bound to the thread that first touches it) and runs its loop, jobs and timers, for the
-    /// whole run, so what the code posts runs there whichever thread a test is on.
+    /// whole run, so what the code posts runs there whichever thread a test is on. Objects that make DispatcherTimers
+    /// or check access (DashboardViewModel, TestTab, DebugTab…) are made and driven there: Ui(() => new …); a test
+    /// never runs a MainLoop of its own (Pump waits while the UI thread runs timers and jobs).
     /// </summary>
     [ModuleInitializer]
     internal static void OwnConfigDirAndUiThread()
