@@ -11,7 +11,7 @@ public static class RigCommands
     private const byte H = 249;
     private const byte F0 = 10, F1 = 13;
 
-    public const int CmdOnlineSwitch = 6;   // 0xff = Umschalten, 1 = Online, 0 = Offline
+    public const int CmdOnlineSwitch = 6;   // 0xff = Umschalten, 0 = Online, 1 = Offline
     public const int CmdPark         = 7;
     public const int CmdGain         = 49;  // MasterGain
     public const int CmdEmalp        = 64;  // emalp
@@ -33,8 +33,8 @@ public static class RigCommands
 
     /// <summary>Online/offline via val=0xff toggle (regardless of current state).</summary>
     public static byte[] OnlineToggle() => Value16(CmdOnlineSwitch, 0xFF);
-    public static byte[] Online() => Value16(CmdOnlineSwitch, 1);
-    public static byte[] Offline() => Value16(CmdOnlineSwitch, 0);
+    public static byte[] Online() => Value16(CmdOnlineSwitch, 0);
+    public static byte[] Offline() => Value16(CmdOnlineSwitch, 1);
     /// <summary>PARK (cmd 7, val 0).</summary>
     public static byte[] Park() => Value16(CmdPark, 0);
     /// <summary>

@@ -1836,7 +1836,7 @@ namespace Galtevex.ViewModels
                 if (RigStates.Categorize(s.State, _core.GetRigFwVersion().Legacy) != RigStateCategory.Online)
                 {
                     _core.SendRig(RigCommands.Online());
-                    DebugLog.Instance.Info("Auto go online: sent online (0x0006=1).");
+                    DebugLog.Instance.Info("Auto go online: sent online (0x0006=0).");
                 }
             }
             catch (Exception ex) { DebugLog.Instance.Warn("Auto-online failed: " + ex.Message); }
@@ -1864,7 +1864,7 @@ namespace Galtevex.ViewModels
                     else if (h.AutoOfflineOnExit)
                     {
                         _core.SendRig(RigCommands.Offline());
-                        DebugLog.Instance.Info("Auto offline on exit: sent offline (0x0006=0).");
+                        DebugLog.Instance.Info("Auto offline on exit: sent offline (0x0006=1).");
                     }
                 }
             }
