@@ -24,7 +24,7 @@ public class MainWindowTests
     {
         LocalSettings();
         var (_, link, _) = StartRig();
-        var vm = new DashboardViewModel(link);
+        var vm = Ui(() => new DashboardViewModel(link));   // on the UI thread, as App makes it
         bool booted = false;
         vm.PropertyChanged += (_, e) => booted |= e.PropertyName == nameof(vm.Lcd1) && vm.Lcd1.StartsWith("Restarting");
         try
@@ -36,7 +36,7 @@ public class MainWindowTests
         }
         finally
         {
-            vm.Dispose();
+            Ui(vm.Dispose);
             link.Stop();
         }
     }
@@ -44,51 +44,51 @@ public class MainWindowTests
     [Fact]
     public void Start_shows_connection_phase_lcd_and_firmware() => WithDashboard((vm, _) =>
     {
-        Assert.Equal((Localizer.Instance["Online_Press"], Colors.LightBlue), (vm.OnlineText, C(vm.OnlineBrush)));
+        Assert.Equal((Localizer.Instance["Online_Press"], Colors.LightBlue), Ui(() => (vm.OnlineText, C(vm.OnlineBrush))));
         Assert.StartsWith("Gain ", vm.Lcd2);
-        for (int i = 0; i < 3; i++) vm.EncRightCommand.Execute(null);   // LCD menu page 3: firmware
+        for (int i = 0; i < 3; i++) Ui(() => vm.EncRightCommand.Execute(null));   // LCD menu page 3: firmware
         Assert.True(Pump(() => vm.Lcd2.StartsWith("FW 5.20 b70211")));
-        vm.EncLeftCommand.Execute(null);
+        Ui(() => vm.EncLeftCommand.Execute(null));
         Assert.True(Pump(() => vm.Lcd2.StartsWith("Spike ")));
     });
 
     [Fact]
     public void Rig_controls_send_their_commands_and_show_the_rigs_answer() => WithDashboard((vm, link) =>
     {
-        vm.OnlineCommand.Execute(null);   // Pre-Start: the encoder press starts the rig
+        Ui(() => vm.OnlineCommand.Execute(null));   // Pre-Start: the encoder press starts the rig
         Assert.True(Pump(() => vm.Lcd1.StartsWith("Standby") && C(vm.OnlineBrush) == Colors.LimeGreen));
-        vm.OnlineCommand.Execute(null);
+        Ui(() => vm.OnlineCommand.Execute(null));
         Assert.True(Pump(() => vm.Lcd1.StartsWith("Online")));
 
         bool filter = link.State.FilterOn, spike = link.State.SpikeFilterOn;
-        vm.FilterCommand.Execute(null);
-        vm.SpikeFilterCommand.Execute(null);
+        Ui(() => vm.FilterCommand.Execute(null));
+        Ui(() => vm.SpikeFilterCommand.Execute(null));
         Assert.True(Pump(() => C(vm.FilterBrush) == (filter ? Colors.Tan : Colors.LimeGreen)
                                && C(vm.SpikeFilterBrush) == (spike ? Colors.Tan : Colors.LimeGreen)));
 
         int gain = vm.GainValue == 30 ? 20 : 30;
-        (vm.GainValue, vm.FilterValue, vm.SpikeLevel, vm.SpikeWindow) = (gain, 50, 7, 9);
-        vm.EncButtonCommand.Execute(null);   // LCD menu page 0
+        Ui(() => (vm.GainValue, vm.FilterValue, vm.SpikeLevel, vm.SpikeWindow) = (gain, 50, 7, 9));
+        Ui(() => vm.EncButtonCommand.Execute(null));   // LCD menu page 0
         Assert.True(Pump(() => vm.Lcd2.StartsWith($"Gain {gain} Filt 50")));
-        vm.EncRightCommand.Execute(null);
-        vm.EncRightCommand.Execute(null);
+        Ui(() => vm.EncRightCommand.Execute(null));
+        Ui(() => vm.EncRightCommand.Execute(null));
         Assert.True(Pump(() => vm.Lcd2.StartsWith($"Spike {(spike ? "off" : "on")} 7/9")));
 
-        vm.ShutdownCommand.Execute(null);
+        Ui(() => vm.ShutdownCommand.Execute(null));
         Assert.True(Pump(() => vm.Lcd1.StartsWith("At park")));
-        vm.EmergencyCommand.Execute(null);
+        Ui(() => vm.EmergencyCommand.Execute(null));
         Assert.True(Pump(() => vm.Lcd1.StartsWith("EMERGENCY STOP") && C(vm.EmergencyBrush) == Color.Parse("#FF3B30")));
-        vm.EmergencyCommand.Execute(null);
+        Ui(() => vm.EmergencyCommand.Execute(null));
         Assert.True(Pump(() => !vm.Lcd1.StartsWith("EMERGENCY") && C(vm.EmergencyBrush) == Color.Parse("#5A0E0E")));
 
-        vm.ToggleConnectionCommand.Execute(null);   // pause: the link drops, the button turns yellow
+        Ui(() => vm.ToggleConnectionCommand.Execute(null));   // pause: the link drops, the button turns yellow
         Assert.True(Pump(() => C(vm.ConnectedBrush) == Colors.Yellow && !vm.EmergencyCommand.CanExecute(null)));
-        vm.ToggleConnectionCommand.Execute(null);
+        Ui(() => vm.ToggleConnectionCommand.Execute(null));
         Assert.True(Pump(() => C(vm.ConnectedBrush) == Colors.LimeGreen && vm.EmergencyCommand.CanExecute(null)));
     });
 
     [Fact]
-    public void Settings_save_persists_and_applies_the_language()
+    public void Settings_save_persists_and_applies_the_language() => Ui(() =>
     {
         LocalSettings();
         var label = new TextBlock();
@@ -106,7 +106,50 @@ public class MainWindowTests
         }
         finally { Localizer.Instance.SetLanguage("en"); }
         Assert.Equal("Save", label.Text);
+    });
+
+    [Fact]
+    public void Settings_rules_old_or_bad_file_beta_channel_and_debug_unlock()
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TaldaLor", "Dashboard", "settings.json");
+        File.WriteAllText(file, """{ "AppUpdateChannel": "testing", "FirmwareChannel": "beta", "AppUpdateUrl": "http://127.0.0.1:9/app" }""");
+        var old = SettingsStore.Load();   // version 0: both update channels reset, written back once
+        Assert.Equal(("", "stable", 1), (old.AppUpdateChannel, old.FirmwareChannel, old.SettingsVersion));
+        Assert.Contains("\"SettingsVersion\": 1", File.ReadAllText(file));
+        File.WriteAllText(file, "{ not json");
+        Assert.Equal("Classic", SettingsStore.Load().Skin);
+
+        LocalSettings();
+        var vm = new SettingsViewModel(new DashboardSettings { AppUpdateChannel = "Beta" });
+        Assert.Equal("testing", vm.AppUpdateChannel);
+        int unlocked = 0;
+        vm.ControllerDebugUnlockRequested += () => unlocked++;
+        for (int i = 0; i < 4; i++) vm.RegisterDebugLabelClick();
+        Assert.Equal(0, unlocked);
+        vm.RegisterDebugLabelClick();   // the fifth quick click on the Debug label
+        Assert.Equal(1, unlocked);
     }
+
+    [Fact]
+    public void Gain_slider_maximum_follows_the_rigs_master_gain_max_up_to_40() => WithDashboard((vm, link) =>
+    {
+        byte[]? original = null;
+        link.RigConfigReceived += raw => original ??= raw;
+        link.Send(JALNERAProtocol.req_RigData);
+        Assert.True(Pump(() => original != null));
+        try
+        {
+            foreach (var (max, shown) in new[] { (25, 25.0), (55, 40.0) })
+            {
+                var map = ConfigCbor.Decode(original!)!;
+                map.Set(28816, max);
+                link.Send(ConfigCbor.Encode(map));
+                link.Send(JALNERAProtocol.req_RigData);
+                Assert.True(Pump(() => vm.GainMax == shown));
+            }
+        }
+        finally { link.Send(ConfigCbor.Encode(ConfigCbor.Decode(original!)!)); }
+    });
 
     [Fact]
     public void About_shows_version_and_disclaimer_and_the_debug_panel_the_link_messages() => WithDashboard((vm, link) =>
@@ -114,9 +157,9 @@ public class MainWindowTests
         Assert.Matches(@"^\d+\.\d+\.\d+$", AppLinks.Version);
         Assert.Contains("as is", AppLinks.Disclaimer());
         link.Log += s => DebugLog.Instance.Write("[link] " + s);   // as App wires it
-        vm.LogMessages = true;                                    // Settings: message logging
+        Ui(() => vm.LogMessages = true);                          // Settings: message logging
         try { Assert.True(Pump(() => vm.LogLines.Any(l => l.Contains("[link] TX")) && vm.LogLines.Any(l => l.Contains("[link] RX")))); }
-        finally { vm.LogMessages = false; }
+        finally { Ui(() => vm.LogMessages = false); }
     });
 
     [Fact]
