@@ -91,7 +91,7 @@ public partial class FlowPlusViewModel : FlowViewModel
     public StatsViewModel CreateStats() => new StatsViewModel(_core, _app.Stats);
 
     public AnalysisViewModel CreateLiveAnalysis() =>
-        new AnalysisViewModel(_core, _core.GetMetadata(), _editor, new StatsViewModel(_core, _app.Stats), _app);
+        new AnalysisViewModel(_core, _core.GetMetadata(), _editor, CreateStats(), _app);
 
     // ─── Messtrigger ───
     [ObservableProperty]

@@ -172,7 +172,7 @@ public partial class ProfileEditorViewModel : ViewModelBase
     /// <summary>Live Output Analysis bound to this editor — follows the profile's
     /// channel layout (follows the tab, Wpf parity).</summary>
     public AnalysisViewModel CreateLiveAnalysis()
-        => new(_core, _core.GetMetadata(), this, new StatsViewModel(_core, _app.Stats), _app);
+        => new(_core, _core.GetMetadata(), this, CreateStats(), _app);
 
     /// <summary>Collection-safe default filter for a raw input: mirror the KIND's
     /// own limiter settings (Edit-tab limit placeholders). Dormant (no limit set)

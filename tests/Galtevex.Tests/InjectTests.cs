@@ -1,0 +1,113 @@
+using Avalonia.Headless;
+using Galtevex.Interop;
+using Galtevex.Services;
+using Galtevex.ViewModels;
+using Xunit;
+
+namespace Galtevex.Tests;
+
+/// <summary>The Inject tab's jobs through the main view model as the program's start builds it.</summary>
+[Collection("core")]
+public sealed class InjectTests
+{
+    private static readonly MotionCoreClient Core = new();
+
+    private static double Raw(int id) { var b = new double[42]; Core.GetRawForces(b); return b[id]; }
+    private static double Channel(int i) { var b = new double[8]; Core.GetChannelValues(b); return b[i]; }
+
+    [Fact]
+    public Task Manual_sliders_and_direct_mode_drive_the_core_and_the_actuals_follow() => MotionUi.Run(async vm =>
+    {
+        var m = vm.Manual!;
+        m.IsActive = true;
+        var slider = m.Sliders.First(s => s.Index == 3);
+        slider.Value = 12;
+        await Task.Delay(200);
+        Assert.Equal(12, Raw(3));
+        Assert.Equal(12, slider.Actual);
+        Assert.Equal(12, Channel(0));   // lateral_accel_g → Sway in the preset
+
+        m.IsDirect = true;
+        m.DirectSliders[2].Value = 40;
+        await Task.Delay(200);
+        Assert.Equal(40, Channel(2));
+        Assert.Equal(40, m.DirectSliders[2].Actual);
+        m.DirectFilter = "EMALP(VALUE";
+        Assert.False(m.FilterValid);
+
+        m.ResetAllCommand.Execute(null);
+        await Task.Delay(100);
+        Assert.Equal(0, Channel(2));
+        m.IsActive = false;
+        Assert.False(Core.IsOutputActive());
+    });
+
+    [Fact]
+    public Task Generator_wave_reaches_the_flow_graph_and_switches_manual_off() => MotionUi.Run(async vm =>
+    {
+        vm.Manual!.IsActive = true;
+        var g = vm.Generator!;
+        var row = g.Rows.First(r => r.Force == 11);   // vertical_accel_g → Heave
+        row.Wave = 3; row.Amplitude = 5; row.PeriodSec = 0.2; row.Enabled = true;
+        g.IsActive = true;
+        Assert.False(vm.Manual.IsActive);
+        vm.WorkTabIndex = 2;   // Flow
+        var seen = new HashSet<double>();
+        for (int i = 0; i < 20; i++) { await Task.Delay(40); seen.Add(Math.Round(Channel(2), 3)); }
+        Assert.Contains(5.0, seen);
+        Assert.Contains(-5.0, seen);
+        Assert.Contains(vm.FlowPlus!.Sources, s => s.Input.RawForce == 11 && Math.Abs(s.Live) == 5);
+        Assert.Contains(vm.AppSettings.Generator.Forces, f => f.Force == 11 && f.Enabled && f.Amplitude == 5);
+        g.IsActive = false;
+        await Task.Delay(50);
+        Assert.Equal(0, Raw(11));
+    });
+
+    [Fact]
+    public Task Playback_loads_a_recording_but_stops_at_the_licence_gate() => MotionUi.Run(async vm =>
+    {
+        var path = Path.Combine(MotionUi.Home, "run.m4srec");
+        vm.Generator!.Rows.First(r => r.Force == 3).Amplitude = 2;
+        vm.Generator.Rows.First(r => r.Force == 3).Enabled = true;
+        vm.Generator.IsActive = true;
+        using (var w = new RecordingWriter(Core, 0.01))
+        {
+            w.Start(path);
+            await Task.Delay(400);
+            w.Poll();
+            w.Stop();
+        }
+        vm.Generator.IsActive = false;
+        var p = vm.Playback!;
+        p.LoadFile(path);
+        Assert.True(p.TotalSec > 0.2);
+        Assert.True(Core.GetPlaybackInfo().Loaded);
+        p.IsActive = true;
+        await Task.Delay(1300);     // the licence poll (~1 s) switches PRO features off on FREE
+        Assert.False(p.IsActive);
+        Assert.False(vm.CanUsePremium);
+    });
+}
+
+/// <summary>Runs a test on the headless UI thread with a fresh main view model over a library in a temp folder.</summary>
+internal static class MotionUi
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "galtevex-tests-" + Environment.ProcessId);
+    private static readonly HeadlessUnitTestSession Session = Start();
+
+    private static HeadlessUnitTestSession Start()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+        Directory.CreateDirectory(Home);
+        return HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MotionUi).Assembly);
+    }
+
+    public static Task Run(Func<MainWindowViewModel, Task> test) => Session.Dispatch(async () =>
+    {
+        var vm = new MainWindowViewModel();
+        try { await test(vm); }
+        finally { vm.Shutdown(); }
+        return 0;
+    }, CancellationToken.None);
+}
