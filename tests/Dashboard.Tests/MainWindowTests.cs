@@ -172,7 +172,9 @@ public class MainWindowTests
             baseX = cfg.Actuators.Actuators[0].BaseX += 7;   // a joint moved by hand
             cfg.SaveDiskFile(Path.Combine(dir, "rig.jalnera"));
         });
-        Assert.Equal(1, PresetMigrator.MigrateDirectory(dir));
+        File.WriteAllText(Path.Combine(dir, "broken.jalnera"), "{ not json");
+        Assert.Equal(1, PresetMigrator.MigrateDirectory(dir));   // a broken file is logged, the rest migrated
+        Assert.Contains("FAIL  broken.jalnera", File.ReadAllText(Path.Combine(dir, "_migration.log")));
         var loaded = new ConfigViewModel();
         loaded.LoadDiskFile(Path.Combine(dir, "rig.jalnera"));
         Assert.Equal(baseX, loaded.Actuators.Actuators[0].BaseX);
