@@ -1,13 +1,13 @@
 #!/usr/bin/env bash
 # Starts the Dashboard the way its users start it, against the rig stand-in in stubs/.
 # Its settings and data live in a folder of this command's own ($XDG_CONFIG_HOME, default .run/config),
-# seeded with a settings.json that points the LAN board search at this machine.
+# seeded with a settings.json that points the LAN board search and the update servers at this machine.
 set -euo pipefail
 cd "$(dirname "$0")"
 bash stubs/build.sh
 export XDG_CONFIG_HOME="${XDG_CONFIG_HOME:-$PWD/.run/config}"
 cfg="$XDG_CONFIG_HOME/TaldaLor/Dashboard"
 mkdir -p "$cfg"
-[ -f "$cfg/settings.json" ] || echo '{ "SettingsVersion": 1, "MulticastIp": "127.0.0.1", "AppUpdateUrl": "http://127.0.0.1:8765/appchannel", "FirmwareUpdateUrl": "http://127.0.0.1:8765/firmware" }' > "$cfg/settings.json"
+[ -f "$cfg/settings.json" ] || echo '{ "SettingsVersion": 1, "Language": "en", "MulticastIp": "127.0.0.1", "AppUpdateUrl": "http://127.0.0.1:8765/appchannel", "FirmwareUpdateUrl": "http://127.0.0.1:8765/firmware" }' > "$cfg/settings.json"
 export LD_LIBRARY_PATH="$PWD/stubs/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 exec dotnet run --project 003_Dashboard/Dashboard.csproj -- "$@"
