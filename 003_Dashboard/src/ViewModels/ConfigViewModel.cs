@@ -270,6 +270,7 @@ namespace Dashboard.ViewModels
             Dynamics.IsLegacy = legacy;
             Setup.IsLegacy = legacy;
             Network.IsLegacy = legacy;
+            Wled.IsLegacy = legacy;
             Rig.CollisionLegacy = FirmwareBelow(Firmware.FwVersion, 5, 40);
             Rig.CollisionLocked = HasReceivedConfig && Network.AuthLevel == 1;
         }
