@@ -114,6 +114,20 @@ public class ConfigWindowTests
     }
 
     [Fact]
+    public void Actuators_add_up_to_eight_remove_and_copy_to_all_keeping_each_ones_port()
+    {
+        var acts = new ActuatorTabViewModel();
+        for (int i = 0; i < 3; i++) acts.AddActuatorCommand.Execute(null);
+        Assert.Equal(8, acts.Actuators.Count);
+        acts.RemoveActuatorCommand.Execute(null);
+        acts.SelectedActuator = acts.Actuators[2];
+        acts.Actuators[2].GearboxRatio = 5; acts.Actuators[2].EcParams.Fields[0].Value = 1234;
+        acts.CopyToAllCommand.Execute(null);
+        Assert.All(acts.Actuators, a => Assert.Equal((5m, 1234m), (a.GearboxRatio, a.EcParams.Fields[0].Value)));
+        Assert.Equal(Enumerable.Range(0, 7), acts.Actuators.Select(a => a.Socket));
+    }
+
+    [Fact]
     public void Kinematic_matrix_and_collision_cancel_restore_the_values_at_open()
     {
         var acts = new ActuatorTabViewModel();
