@@ -172,6 +172,9 @@ public class NetworkTests
                 return boards.Boards.Single(b => b.DeviceId == e!.DeviceId);
             });
             Assert.Equal(("Rig A", true, "127.0.0.1"), (back.Name, back.IsSelected, back.IpText));
+            // A round started while the link reconnected would pick the only board again after the forget.
+            Pump(() => false, 1200);
+            Assert.True(Pump(() => link.State.Connection == ConnectionState.Connected && !boards.IsSearching));
             Ui(() => { boards.Forget(back); boards.Stop(); });
             var s = SettingsStore.Load();
             Assert.Null(s.SelectedBoard);
