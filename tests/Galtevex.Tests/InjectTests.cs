@@ -97,9 +97,10 @@ internal static class MotionUi
 
     private static HeadlessUnitTestSession Start()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
-        Directory.CreateDirectory(Home);
+        // ApplicationData / LocalApplicationData; GetFolderPath answers "" for a folder that doesn't exist
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, "data")).FullName);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Home, true); } catch { } };
         return HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MotionUi).Assembly);
     }
 
