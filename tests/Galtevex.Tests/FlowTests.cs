@@ -125,4 +125,19 @@ public sealed class FlowTests
         Assert.True(vm.AppSettings.UntestedSourceHintDismissed);
         await Task.CompletedTask;
     });
+    [Fact]
+    public void Stats_columns_count_window_values_clips_and_crossings()
+    {
+        var s = new TelemetrySeries("Heave", 2, true, "#ffffff");
+        s.T.AddRange([0, 1, 2, 3, 4, 9]);
+        s.V.AddRange([-1, 1, -1, 1, 3, 50]);
+        s.C.AddRange([0, 1, 3, 2, 0, 1]);
+        var st = SeriesStat.From(s, new StatColumns(), 0, 4);
+        Assert.Equal(("-1.00", "3.00", "0.60"), (st.Value1, st.Value2, st.Value3));
+        Assert.Equal("3.00", st.Value11);                          // peak
+        Assert.Equal(("2", "2", "0"), (st.Value21, st.Value22, st.Value23));   // crop, speed, accel clips
+        Assert.Equal(("3", "3"), (st.Value27, st.Value29));      // clip streak, zero crossings
+        Assert.Equal("2.00", st.Value15);                          // |velocity| max
+        Assert.Equal("–", SeriesStat.From(s, new StatColumns(), 5, 8).Value1);
+    }
 }

@@ -87,6 +87,83 @@ public sealed class InjectTests
         Assert.False(p.IsActive);
         Assert.False(vm.CanUsePremium);
     });
+
+    [Fact]
+    public Task Telemetry_window_traces_the_channels_and_exports_csv() => MotionUi.Run(async vm =>
+    {
+        var row = vm.Generator!.Rows.First(r => r.Force == 11);
+        row.Wave = 3; row.Amplitude = 5; row.PeriodSec = 0.2; row.Enabled = true;
+        vm.Generator.IsActive = true;
+        var win = new Views.TelemetryWindow(vm.AppSettings);
+        win.Show();
+        await Task.Delay(400);
+        var t = (TelemetryViewModel)win.DataContext!;
+        var heave = t.ChannelSeries.Single(s => s.Name.Contains("Heave"));
+        Assert.True(heave.Selected);
+        Assert.Contains(5.0, heave.V);
+        var csv = Path.Combine(MotionUi.Home, "telemetry.csv");
+        t.WriteCsv(csv);
+        var lines = File.ReadAllLines(csv);
+        Assert.Equal("time;" + string.Join(';', t.AllSeries.Where(s => s.Selected).Select(s => s.Name)), lines[0]);
+        Assert.Contains(lines.Skip(1), l => l.Split(';').Contains("-5.000"));
+        win.Close();
+    });
+
+    [Fact]
+    public Task SpikeLab_and_latency_stop_at_the_licence_gate() => MotionUi.Run(async vm =>
+    {
+        vm.WorkTabIndex = 1;
+        vm.InjectTabIndex = 3;   // SpikeLab shown: it switches itself on
+        vm.SpikeLab!.IsActive = true;
+        await Task.Delay(1200);
+        Assert.False(vm.SpikeLab.IsActive);
+        Assert.False(vm.CanUseLatency);
+        Assert.False(Core.ImuConnect());
+    });
+
+    [Fact]
+    public Task Recording_round_trips_and_a_slice_starts_at_zero() => MotionUi.Run(async vm =>
+    {
+        var row = vm.Generator!.Rows.First(r => r.Force == 3);
+        row.Wave = 2; row.Amplitude = 4; row.PeriodSec = 0.5; row.Enabled = true;
+        vm.Generator.IsActive = true;
+        var path = Path.Combine(MotionUi.Home, "rt.m4srec");
+        var w = new RecordingWriter(Core, 0.01);
+        w.Start(path);
+        for (int i = 0; i < 5; i++) { await Task.Delay(100); w.Poll(); }
+        w.Stop();
+        var rec = RecordingReader.Read(path);
+        Assert.Equal((int)w.SampleCount, rec.SampleCount);
+        Assert.Equal("Generator", rec.SourceName);
+        int col = Enumerable.Range(0, 64).Where(b => (rec.ForceMask >> b & 1) != 0).ToList().IndexOf(3);
+        var lat = Enumerable.Range(0, rec.SampleCount).Select(i => rec.Forces[i * rec.ForceCount + col]).ToList();
+        Assert.True(lat.Max() > 2 && lat.Min() < -2);
+        Assert.True(rec.Times.Zip(rec.Times.Skip(1)).All(p => p.Second > p.First));
+
+        var part = Path.Combine(MotionUi.Home, "part.m4srec");
+        int n = RecordingWriter.SaveSlice(part, rec, 0.3, 0.1);
+        var slice = RecordingReader.Read(part);
+        Assert.Equal(n, slice.SampleCount);
+        Assert.Equal(0, slice.Times[0]);
+        Assert.InRange(slice.TotalSec, 0.15, 0.2);
+        Assert.Equal(rec.Forces.Skip(Array.FindIndex(rec.Times, t => t >= 0.1) * rec.ForceCount).Take(rec.ForceCount), slice.Forces.Take(rec.ForceCount));
+    });
+
+    [Fact]
+    public Task Generator_sends_phase_and_leaves_disabled_rows_silent() => MotionUi.Run(async vm =>
+    {
+        var g = vm.Generator!;
+        var on = g.Rows.First(r => r.Force == 3);
+        on.Wave = 3; on.Amplitude = 3; on.PeriodSec = 1; on.PhaseDeg = 180; on.Enabled = true;
+        var off = g.Rows.First(r => r.Force == 7);
+        off.Amplitude = 9; off.Enabled = false;
+        g.OnGround = true;
+        g.IsActive = true;
+        await Task.Delay(150);
+        Assert.Equal(-3, Raw(3));    // a square wave starts its second half at 180°
+        Assert.Equal(0, Raw(7));
+        Assert.Equal(1, Raw(40));    // on_ground
+    });
 }
 
 /// <summary>Runs a test on the headless UI thread with a fresh main view model over a library in a temp folder.</summary>
