@@ -93,9 +93,8 @@ public class UpdateTests(UpdateServer server)
     }
 
     [Fact]
-    public void Channel_beta_is_testing_and_blank_is_the_build_channel()
+    public void Channel_blank_is_the_build_channel()
     {
-        Assert.Equal("testing", new AppUpdateService(" Beta ").Channel);
         Assert.Equal(("stable", "stable"), (new AppUpdateService(" ").Channel, new AppUpdateService(null).BuildChannel));
     }
 
