@@ -122,6 +122,20 @@ public sealed class InjectTests
     });
 
     [Fact]
+    public Task SpikeLab_view_leaves_the_profile_limits_alone() => MotionUi.Run(async vm =>
+    {
+        vm.CopyCommand.Execute(null);
+        var before = vm.Editor!.Channels.Select(c => c.OutputFilter).ToList();
+        vm.WorkTabIndex = 1;
+        vm.InjectTabIndex = 3;
+        var win = new Avalonia.Controls.Window { Content = new Views.SpikeLabView { DataContext = vm.SpikeLab } };
+        win.Show();
+        win.UpdateLayout();
+        Assert.Equal(before, vm.Editor.Channels.Select(c => c.OutputFilter));   // no slider range clamps a limit
+        win.Close();
+    });
+
+    [Fact]
     public Task Recording_round_trips_and_a_slice_starts_at_zero() => MotionUi.Run(async vm =>
     {
         var row = vm.Generator!.Rows.First(r => r.Force == 3);

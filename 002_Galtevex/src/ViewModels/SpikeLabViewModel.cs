@@ -341,16 +341,19 @@ public partial class SpikeLabViewModel : ViewModelBase
                 (mn, mx) => { ch.LimitActive = true; ch.LimitMin = mn; ch.LimitMax = mx; });
             OutBrake = new FilterBrakeCropVm(get, set);
             OutSoft  = new FilterSoftCropVm (get, set);
-            OutSpeed = new FilterStageVm(get, set, "SPEEDLIMIT", 1, false, 0, 0, null, null, null);
-            OutAccel = new FilterStageVm(get, set, "ACCLIMIT", 1, false, 0, 0, null, null, null);
+            var speed = new FilterStageVm(get, set, "SPEEDLIMIT", 1, false, 0, 0, null, null, null);
+            var accel = new FilterStageVm(get, set, "ACCLIMIT", 1, false, 0, 0, null, null, null);
             OutUnit = TuningSlotVm.SlotUnit(ch.Slot).Trim();
             OutSpeedUnit = OutUnit + "/s";
             OutAccelUnit = OutUnit + "/s²";
             // Slots 0–2 are translational and 3–5 rotational. The slider ranges and the defaults
-            // in AddSpeed and AddAccel follow that split.
+            // in AddSpeed and AddAccel follow that split. A range is set before its stage and covers
+            // the stage's value, so the slider never clamps (and writes back) the profile's limit.
             bool trans = ch.Slot <= 2;
-            SpeedSliderMax = trans ? 2000 : 360;
-            AccelSliderMax = trans ? 20000 : 12000;
+            SpeedSliderMax = Math.Max(trans ? 2000 : 360, speed.Value);
+            AccelSliderMax = Math.Max(trans ? 20000 : 12000, accel.Value);
+            OutSpeed = speed;
+            OutAccel = accel;
         }
         else { OutRange = null; OutBrake = null; OutSoft = null; OutSpeed = null; OutAccel = null; OutSpeedUnit = ""; OutAccelUnit = ""; OutUnit = ""; }
 
