@@ -11,8 +11,8 @@ public sealed partial class BoardEntry : ObservableObject
 
     public string DeviceId { get; }
     /// <summary>
-    /// The multicast row is the entry whose id is exactly "multicast". It gets a localized name, a
-    /// fixed address, an empty short id and is never dimmed.
+    /// The multicast row is the entry whose id is exactly "multicast". It gets a localized name, the
+    /// group address of the board search, an empty short id and is never dimmed.
     /// </summary>
     public bool IsMulticast => DeviceId == "multicast";
 
@@ -56,7 +56,7 @@ public sealed partial class BoardEntry : ObservableObject
     /// show the live info address first and fall back to the remembered LastIp, then to an empty
     /// string.
     /// </summary>
-    public string IpText => IsMulticast ? "232.11.12.14" : Info?.Ip.ToString() ?? LastIp ?? "";
+    public string IpText => IsMulticast ? BoardFinder.Group.ToString() : Info?.Ip.ToString() ?? LastIp ?? "";
     public string FirmwareText => Info?.FirmwareText ?? "";
     public string PathText => Info?.PathText ?? "";
     public string MacText => Info?.Mac ?? "";
