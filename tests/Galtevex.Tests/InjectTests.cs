@@ -119,6 +119,14 @@ public sealed class InjectTests
         Assert.False(vm.SpikeLab.IsActive);
         Assert.False(vm.CanUseLatency);
         Assert.False(Core.ImuConnect());
+        // the latency view and the IMU calibration wizard still build and open
+        var win = new Avalonia.Controls.Window { Content = new Views.LatencyView { DataContext = vm.Latency } };
+        win.Show();
+        var cal = new Views.ImuCalibrationWindow { DataContext = vm.Latency!.CreateCalibrationViewModel() };
+        cal.Show();
+        await Task.Delay(300);
+        cal.Close();
+        win.Close();
     });
 
     [Fact]
