@@ -71,15 +71,18 @@ public sealed class FlowTests
     [Fact]
     public Task Source_panel_shows_live_forces_and_recording_stops_at_the_licence_gate() => MotionUi.Run(async vm =>
     {
-        var fe = await FlowWithWave(vm);
+        await FlowWithWave(vm);
         var src = vm.ForceEditor!;
         Assert.Contains(src.OtherSources, c => c.Name == "JGS Racing");
         Assert.Contains(src.Groups.SelectMany(g => g.Items), i => i.Name == "Vertical acceleration with gravity" && i.Value != 0);
+        Assert.Equal("500 Hz", src.UpdateRateText);
+        src.ToggleFavoriteCommand.Execute(null);
+        Assert.True(vm.GameItems[1] is { IsFavorite: true, Name: "JGS Flight" } && vm.GameItems[0].IsHeader);
         Assert.False(src.CanRecord);
         var path = Path.Combine(MotionUi.Home, "free.m4srec");
         src.StartRecord(path);
         Assert.False(src.IsRecording || File.Exists(path));
-        Assert.NotNull(fe);
+        src.ToggleFavoriteCommand.Execute(null);
     });
 
     [Fact]
