@@ -5,7 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using TaldaLor.RigConfig;
-using Galtevex.Services.RigView;
+using Dashboard.Services.RigView;
 using Galtevex.Interop;
 using Galtevex.Models;
 
