@@ -19,7 +19,7 @@ public sealed class FlowTests
         row.Wave = 3; row.Amplitude = 5; row.PeriodSec = 0.2; row.Enabled = true;
         vm.Generator.IsActive = true;
         vm.WorkTabIndex = 2;
-        await Task.Delay(1300);
+        await MotionUi.Until(() => vm.FlowPlus!.Sources.Any(s => s.Input.RawForce == 11 && s.Live != 0));
         return vm.FlowPlus!;
     }
 
@@ -30,6 +30,7 @@ public sealed class FlowTests
         Assert.True(f.CanEdit);
         var src = f.Sources.First(s => s.Input.RawForce == 11);
         f.SelectCommand.Execute(src);
+        await MotionUi.Until(() => f.MeasText == "-5 … 5");
         Assert.Equal("-5 … 5", f.MeasText);
         Assert.StartsWith("±5", f.MeasP99Text);
         f.ApplyMeasMaxCommand.Execute(null);
@@ -39,11 +40,13 @@ public sealed class FlowTests
         f.SelectCommand.Execute(heave);
         f.ApplySpeedLimitCommand.Execute(null);
         Assert.True(heave.OutSpeed.Value > 800);   // the ±5 square's 10 mm steps (filters aren't applied by the stand-in)
-        await Task.Delay(700);   // the editor saves and applies after two quiet 250 ms ticks
+        string Saved() => File.ReadAllText(Directory.GetFiles(Path.Combine(MotionUi.Home, "config/TaldaLor/library/profiles"), vm.SelectedProfileItem!.Profile.Id + ".json", SearchOption.AllDirectories).Single());
+        // the editor saves and applies after two quiet 250 ms ticks
+        await MotionUi.Until(() => Core.GetConfigJson().Contains(vm.Editor!.Channels[2].OutputFilter) && Saved().Contains(src.Input.InputFilter));
         var cfg = Core.GetConfigJson();
         Assert.Contains(src.Input.InputFilter, cfg);
         Assert.Contains(vm.Editor!.Channels[2].OutputFilter, cfg);
-        Assert.Contains(src.Input.InputFilter, File.ReadAllText(Directory.GetFiles(Path.Combine(MotionUi.Home, "config/TaldaLor/library/profiles"), vm.SelectedProfileItem!.Profile.Id + ".json", SearchOption.AllDirectories).Single()));
+        Assert.Contains(src.Input.InputFilter, Saved());
     });
 
     [Fact]
@@ -62,7 +65,7 @@ public sealed class FlowTests
         int n = vm.Editor!.Channels.Count;
         f.AddSlotCommand.Execute(null);
         Assert.Equal(n + 1, vm.Editor.Channels.Count);
-        await Task.Delay(700);   // the editor saves and applies after two quiet 250 ms ticks
+        await MotionUi.Until(() => System.Text.Json.Nodes.JsonNode.Parse(Core.GetConfigJson())!["outputChannels"]!.AsArray().Count == n + 1);
         Assert.Equal(n + 1, System.Text.Json.Nodes.JsonNode.Parse(Core.GetConfigJson())!["outputChannels"]!.AsArray().Count);
         f.RemoveSlotCommand.Execute(null);
         Assert.Equal(n, vm.Editor.Channels.Count);
@@ -73,6 +76,7 @@ public sealed class FlowTests
     {
         await FlowWithWave(vm);
         var src = vm.ForceEditor!;
+        await MotionUi.Until(() => src.Groups.SelectMany(g => g.Items).Any(i => i.Name == "Vertical acceleration with gravity" && i.Value != 0) && src.UpdateRateText != "–");
         Assert.Contains(src.OtherSources, c => c.Name == "JGS Racing");
         Assert.Contains(src.Groups.SelectMany(g => g.Items), i => i.Name == "Vertical acceleration with gravity" && i.Value != 0);
         Assert.Equal("500 Hz", src.UpdateRateText);
@@ -90,7 +94,7 @@ public sealed class FlowTests
     {
         var f = await FlowWithWave(vm);
         using var stats = f.CreateStats();
-        await Task.Delay(1100);
+        await MotionUi.Until(() => stats.HasData);
         var heave = stats.Channels.Single(c => c.Name == "Heave");
         Assert.True(stats.HasData);
         Assert.Contains("Generator", stats.SourceName);
@@ -109,7 +113,7 @@ public sealed class FlowTests
         Assert.True(plan.ChangeCount > 0);
         ed.ApplySafetyLevel(HardnessLevel.Comfort);
         Assert.Equal(SafetyPlanKind.AlreadyTarget, ed.BuildSafetyPlan(HardnessLevel.Comfort).Kind);
-        await Task.Delay(700);   // the editor saves and applies after two quiet 250 ms ticks
+        await MotionUi.Until(() => Core.GetConfigJson().Contains(ed.Channels[0].OutputFilter));   // saved and applied after two quiet 250 ms ticks
         Assert.Contains(ed.Channels[0].OutputFilter, Core.GetConfigJson());
     });
 

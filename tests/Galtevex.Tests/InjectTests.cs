@@ -22,21 +22,21 @@ public sealed class InjectTests
         m.IsActive = true;
         var slider = m.Sliders.First(s => s.Index == 3);
         slider.Value = 12;
-        await Task.Delay(200);
+        await MotionUi.Until(() => slider.Actual == 12 && Channel(0) == 12);
         Assert.Equal(12, Raw(3));
         Assert.Equal(12, slider.Actual);
         Assert.Equal(12, Channel(0));   // lateral_accel_g → Sway in the preset
 
         m.IsDirect = true;
         m.DirectSliders[2].Value = 40;
-        await Task.Delay(200);
+        await MotionUi.Until(() => m.DirectSliders[2].Actual == 40);
         Assert.Equal(40, Channel(2));
         Assert.Equal(40, m.DirectSliders[2].Actual);
         m.DirectFilter = "EMALP(VALUE";
         Assert.False(m.FilterValid);
 
         m.ResetAllCommand.Execute(null);
-        await Task.Delay(100);
+        await MotionUi.Until(() => Channel(2) == 0);
         Assert.Equal(0, Channel(2));
         m.IsActive = false;
         Assert.False(Core.IsOutputActive());
@@ -53,13 +53,14 @@ public sealed class InjectTests
         Assert.False(vm.Manual.IsActive);
         vm.WorkTabIndex = 2;   // Flow
         var seen = new HashSet<double>();
-        for (int i = 0; i < 20; i++) { await Task.Delay(40); seen.Add(Math.Round(Channel(2), 3)); }
+        await MotionUi.Until(() => (seen.Add(Math.Round(Channel(2), 3)) || true) && seen.IsSupersetOf([5.0, -5.0])
+            && vm.FlowPlus!.Sources.Any(s => s.Input.RawForce == 11 && Math.Abs(s.Live) == 5));
         Assert.Contains(5.0, seen);
         Assert.Contains(-5.0, seen);
         Assert.Contains(vm.FlowPlus!.Sources, s => s.Input.RawForce == 11 && Math.Abs(s.Live) == 5);
         Assert.Contains(vm.AppSettings.Generator.Forces, f => f.Force == 11 && f.Enabled && f.Amplitude == 5);
         g.IsActive = false;
-        await Task.Delay(50);
+        await MotionUi.Until(() => Raw(11) == 0);
         Assert.Equal(0, Raw(11));
     });
 
@@ -83,7 +84,7 @@ public sealed class InjectTests
         Assert.True(p.TotalSec > 0.2);
         Assert.True(Core.GetPlaybackInfo().Loaded);
         p.IsActive = true;
-        await Task.Delay(1300);     // the licence poll (~1 s) switches PRO features off on FREE
+        await MotionUi.Until(() => !p.IsActive);     // the licence poll (~1 s) switches PRO features off on FREE
         Assert.False(p.IsActive);
         Assert.False(vm.CanUsePremium);
     });
@@ -96,9 +97,9 @@ public sealed class InjectTests
         vm.Generator.IsActive = true;
         var win = new Views.TelemetryWindow(vm.AppSettings);
         win.Show();
-        await Task.Delay(400);
         var t = (TelemetryViewModel)win.DataContext!;
         var heave = t.ChannelSeries.Single(s => s.Name.Contains("Heave"));
+        await MotionUi.Until(() => heave.V.Contains(5.0) && heave.V.Contains(-5.0));
         Assert.True(heave.Selected);
         Assert.Contains(5.0, heave.V);
         var csv = Path.Combine(MotionUi.Home, "telemetry.csv");
@@ -115,7 +116,7 @@ public sealed class InjectTests
         vm.WorkTabIndex = 1;
         vm.InjectTabIndex = 3;   // SpikeLab shown: it switches itself on
         vm.SpikeLab!.IsActive = true;
-        await Task.Delay(1200);
+        await MotionUi.Until(() => !vm.SpikeLab.IsActive);
         Assert.False(vm.SpikeLab.IsActive);
         Assert.False(vm.CanUseLatency);
         Assert.False(Core.ImuConnect());
@@ -181,7 +182,7 @@ public sealed class InjectTests
         off.Amplitude = 9; off.Enabled = false;
         g.OnGround = true;
         g.IsActive = true;
-        await Task.Delay(150);
+        await MotionUi.Until(() => Raw(40) == 1);   // the generator's config has arrived
         Assert.Equal(-3, Raw(3));    // a square wave starts its second half at 180°
         Assert.Equal(0, Raw(7));
         Assert.Equal(1, Raw(40));    // on_ground
@@ -210,4 +211,12 @@ internal static class MotionUi
         finally { vm.Shutdown(); }
         return 0;
     }, CancellationToken.None);
+
+    /// <summary>Polls on the UI thread until the condition holds, up to a few seconds (no fixed delays).</summary>
+    public static async Task<bool> Until(Func<bool> cond)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(6); !cond(); await Task.Delay(50))
+            if (DateTime.UtcNow > end) return false;
+        return true;
+    }
 }
