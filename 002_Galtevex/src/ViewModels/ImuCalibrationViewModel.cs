@@ -325,11 +325,10 @@ public partial class ImuCalibrationViewModel : ViewModelBase
                 $"direction [{r.Dir[0]:+0.00;-0.00} {r.Dir[1]:+0.00;-0.00} {r.Dir[2]:+0.00;-0.00}]";
         }
 
-        CombineAxes();
-        // Every capture, good or bad, starts the next axis from an empty buffer. This also clears
-        // _mountR, which CombineAxes just set, so once all three axes are in, MountOk may be true
-        // while ApplyMount finds _mountR null.
+        // Every capture, good or bad, starts the next axis from an empty buffer; the combined
+        // mounting is worked out after that, so ResetMount doesn't drop it again.
         ResetMount();   // buffer is spent either way
+        CombineAxes();
     }
 
     /// <summary>
