@@ -113,7 +113,7 @@ public sealed class FileProfileStore : IProfileStore
     /// Write-temp-then-replace, so a failed write never leaves a half-written
     /// file in place of the old one.
     /// </summary>
-    private static void WriteAtomic(string path, string content)
+    internal static void WriteAtomic(string path, string content)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var tmp = path + ".tmp";
@@ -125,7 +125,7 @@ public sealed class FileProfileStore : IProfileStore
         else File.Move(tmp, path);
     }
 
-    private static string Sanitize(string name)
+    internal static string Sanitize(string name)
     {
         var invalid = Path.GetInvalidFileNameChars();
         var sb = new StringBuilder(name.Length);
