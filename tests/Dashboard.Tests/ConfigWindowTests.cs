@@ -80,12 +80,14 @@ public class ConfigWindowTests
         using var cfg = new ConfigViewModel(null);
         var offered = new List<RigType>();
         cfg.FactoryPresetRequested += offered.Add;
+        cfg.Network.IpAddress = "127.0.0.1"; cfg.Network.DhcpEnabled = true;   // the board's own network, as shown before
         foreach (var t in types)
         {
             Assert.True(File.Exists(FactoryPresets.PathFor(t)), t.ToString());
             cfg.LoadFactory(t);
             var legs = RigGeometryKind.Classify((int)t).Family switch { RigFamily.Corner3 => 3, RigFamily.Corner4 => 4, _ => 6 };
-            Assert.Equal((t, legs), (cfg.Rig.SelectedRigType.Value, cfg.Actuators.Actuators.Count));
+            Assert.Equal((t, legs, "127.0.0.1", true), (cfg.Rig.SelectedRigType.Value, cfg.Actuators.Actuators.Count, cfg.Network.IpAddress, cfg.Network.DhcpEnabled));
+            Assert.DoesNotContain(0m, new[] { cfg.Dynamics.HomingSpeed, cfg.Dynamics.TransitionSpeed, cfg.Dynamics.MotionSpeed, cfg.Dynamics.LowpassSize });
         }
         Assert.Empty(offered);   // loading a file changes the type without asking
         cfg.Rig.SelectedRigType = RigTypes.Option(RigType.SFX100);

@@ -31,9 +31,9 @@ public static class NetworkCbor
 
     public static void Read(CBORObject obj, NetworkTabViewModel n)
     {
-        n.DhcpEnabled = ConfigCbor.GetInt(obj, K_dhcp, 0) != 0;
-        // Absent IP keys leave the view model's current strings unchanged, rather than setting
-        // them to 0.0.0.0.
+        // Absent keys (DHCP, IPs) leave the view model's current values unchanged, rather than
+        // setting them to off and 0.0.0.0.
+        n.DhcpEnabled = ConfigCbor.GetInt(obj, K_dhcp, n.DhcpEnabled ? 1 : 0) != 0;
         if (obj.ContainsKey(K_ip)) n.IpAddress = ToIp(ConfigCbor.GetUInt(obj, K_ip, 0));
         if (obj.ContainsKey(K_gw)) n.Gateway = ToIp(ConfigCbor.GetUInt(obj, K_gw, 0));
         if (obj.ContainsKey(K_mask)) n.Netmask = ToIp(ConfigCbor.GetUInt(obj, K_mask, 0));

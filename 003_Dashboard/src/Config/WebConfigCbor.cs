@@ -247,11 +247,15 @@ namespace Dashboard.Config
             map.Set(K_useEc, setup.EtherCat); map.Set(K_hours, setup.WorkhourValue);
             map.Set(K_simpleSd, setup.SimpleShutdown);
 
-            map.Set(K_dhcp, net.DhcpEnabled);
-            map.Set(K_ip, FromIp(net.Ip)); map.Set(K_gw, FromIp(net.Gateway));
-            map.Set(K_mask, FromIp(net.Netmask)); map.Set(K_dns, FromIp(net.Dns));
-            map.Set(K_mcip, FromIp(net.MulticastIp));
-            map.Set(K_mcport, net.MulticastPort); map.Set(K_udp, net.UdpPort);
+            // Netzwerk — nur wenn web.Network belegt ist (ein Werks-Preset laesst das Netz des Boards).
+            if (net != null)
+            {
+                map.Set(K_dhcp, net.DhcpEnabled);
+                map.Set(K_ip, FromIp(net.Ip)); map.Set(K_gw, FromIp(net.Gateway));
+                map.Set(K_mask, FromIp(net.Netmask)); map.Set(K_dns, FromIp(net.Dns));
+                map.Set(K_mcip, FromIp(net.MulticastIp));
+                map.Set(K_mcport, net.MulticastPort); map.Set(K_udp, net.UdpPort);
+            }
 
             foreach (var a in web.Actuators)
             {

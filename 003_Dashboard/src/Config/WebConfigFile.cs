@@ -5,15 +5,15 @@ namespace Dashboard.Config;
 
 /// <summary>
 /// Eine Konfigurationsdatei (.jalnera / .json) als Ganzes: die Bloecke aus WebModels plus
-/// Kollisionsschutz und LED-Streifen. Collision und LedStrip bleiben null, wenn die Datei sie
-/// nicht enthaelt; WebConfigCbor schreibt dann keine Keys dafuer.
+/// Kollisionsschutz und LED-Streifen. Network, Collision und LedStrip bleiben null, wenn die Datei
+/// sie nicht enthaelt; WebConfigCbor schreibt dann keine Keys dafuer.
 /// </summary>
 public sealed class WebConfigFile
 {
     [JsonPropertyName("rig")]                                  public WebRig Rig { get; set; } = new();
     [JsonPropertyName("speed")]                                public WebSpeed Speed { get; set; } = new();
     [JsonPropertyName("setup")]                                public WebSetup Setup { get; set; } = new();
-    [JsonPropertyName("network")]                              public WebNetwork Network { get; set; } = new();
+    [JsonPropertyName("network")]                              public WebNetwork? Network { get; set; }
     [JsonPropertyName("actuators")]                            public WebActuator[] Actuators { get; set; } = Array.Empty<WebActuator>();
     [JsonPropertyName("collision")]                            public WebCollision? Collision { get; set; }
     [JsonPropertyName("led_strip")]                            public WebLedStrip? LedStrip { get; set; }
