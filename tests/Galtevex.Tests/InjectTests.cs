@@ -1,8 +1,13 @@
+using Avalonia;
 using Avalonia.Headless;
+using Avalonia.VisualTree;
 using Galtevex.Interop;
+using Galtevex.Localization;
 using Galtevex.Services;
 using Galtevex.ViewModels;
 using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(Galtevex.Tests.MotionUi))]
 
 namespace Galtevex.Tests;
 
@@ -114,10 +119,15 @@ public sealed class InjectTests
     public Task SpikeLab_and_latency_stop_at_the_licence_gate() => MotionUi.Run(async vm =>
     {
         vm.WorkTabIndex = 1;
-        vm.InjectTabIndex = 3;   // SpikeLab shown: it switches itself on
-        vm.SpikeLab!.IsActive = true;
-        await MotionUi.Until(() => !vm.SpikeLab.IsActive);
-        Assert.False(vm.SpikeLab.IsActive);
+        vm.InjectTabIndex = 3;   // SpikeLab shown
+        var lab = new Avalonia.Controls.Window { Content = new Views.SpikeLabView { DataContext = vm.SpikeLab } };
+        lab.Show();
+        var on = lab.GetVisualDescendants().OfType<Avalonia.Controls.ToggleSwitch>().Single();
+        on.IsChecked = true;     // the view's switch turns the lab on
+        Assert.Equal((true, Localizer.Instance["Spike_StatusActive"]), (vm.SpikeLab!.IsActive, vm.SpikeLab.StatusText));
+        await MotionUi.Until(() => !vm.SpikeLab.IsActive);   // the licence poll switches it off again
+        Assert.Equal((false, false, Localizer.Instance["Spike_StatusInactive"]), (vm.SpikeLab.IsActive, on.IsChecked, vm.SpikeLab.StatusText));
+        lab.Close();
         Assert.False(vm.CanUseLatency);
         Assert.False(Core.ImuConnect());
         // the latency view and the IMU calibration wizard still build and open
@@ -192,6 +202,9 @@ public sealed class InjectTests
 /// <summary>Runs a test on the headless UI thread with a fresh main view model over a library in a temp folder.</summary>
 internal static class MotionUi
 {
+    /// <summary>The program's own App (its theme templates the views' controls); headless, it opens no main window.</summary>
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "galtevex-tests-" + Environment.ProcessId);
     private static readonly HeadlessUnitTestSession Session = Start();
 
