@@ -231,7 +231,10 @@ public static class RigCoverage
         var cov = coverage ?? Compute(geometry, legLimits);
         var maxB = new double[n];
         var maxT = new double[n];
-        bool Feasible(double[] q) => WithinLimits(kin.Solve(q), legLimits, n);
+        bool corner = IsCorner(geometry, kin, out double halfRange, out double[] restZ);
+        bool Feasible(double[] q) => corner
+            ? CornerDzFeasible(kin.Solve(q), restZ, halfRange, n)
+            : WithinLimits(kin.Solve(q), legLimits, n);
         void Eval(double[] q)
         {
             var f = kin.Solve(q);
