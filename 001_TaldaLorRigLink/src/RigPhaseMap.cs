@@ -56,8 +56,8 @@ public static class RigPhaseMap
             16 => RigPhase.Online,                      // STATE_TEMP_WARMUP_II
             18 => RigPhase.Online,                      // STATE_PRESSURE_WARMUP
             20 => RigPhase.MovingToPark,                // STATE_TO_SAFTEYSTATE_TIMEOUT
-            22 => RigPhase.Standby,                     // STATE_PRESSURE_RELEASE_II
-            24 => RigPhase.MovingToPark,                // STATE_COOL_DOWN_STANDBY
+            22 => RigPhase.MovingToPark,                // STATE_PRESSURE_RELEASE_II
+            24 => RigPhase.Standby,                     // STATE_COOL_DOWN_STANDBY
             26 => RigPhase.ForceOffline,                // STATE_FORCE_OFFLINE
             28 => RigPhase.ForceOffline,                // STATE_RECOVERY
             32 => RigPhase.KillswitchActive,            // STATE_KILLSWITCH_PRESSED

@@ -60,6 +60,8 @@ public class FramesTests
     [InlineData(35, false, RigPhase.Unknown)]
     [InlineData(6, true, RigPhase.AtPark)]
     [InlineData(14, true, RigPhase.Online)]
+    [InlineData(22, true, RigPhase.MovingToPark)]
+    [InlineData(24, true, RigPhase.Standby)]
     [InlineData(32, true, RigPhase.KillswitchActive)]
     [InlineData(64, true, RigPhase.ForceOffline)]
     [InlineData(31, true, RigPhase.Unknown)]
