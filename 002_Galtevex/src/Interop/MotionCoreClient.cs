@@ -50,7 +50,9 @@ public sealed class MotionCoreClient
     /// An empty or "null" body deserializes to a fresh Metadata instead of null.
     /// </summary>
     public Metadata GetMetadata() =>
-        JsonSerializer.Deserialize<Metadata>(GetMetadataJson(), JsonOpts) ?? new Metadata();
+        GetMetadataJson() is { Length: > 0 } json
+            ? JsonSerializer.Deserialize<Metadata>(json, JsonOpts) ?? new Metadata()
+            : new Metadata();
 
     public SetConfigResult SetConfig(string json)
     {
@@ -294,7 +296,9 @@ public sealed class MotionCoreClient
     public string GetStatsReportJson() => ReadString(JALNERANative.JALNERA_Motion_Stats_GetReport);
 
     public StatsReport GetStatsReport() =>
-        JsonSerializer.Deserialize<StatsReport>(GetStatsReportJson(), JsonOpts) ?? new StatsReport();
+        GetStatsReportJson() is { Length: > 0 } json
+            ? JsonSerializer.Deserialize<StatsReport>(json, JsonOpts) ?? new StatsReport()
+            : new StatsReport();
 
     // IMU.
     public bool ImuConnect() => JALNERANative.JALNERA_Motion_Imu_Connect() != 0;
