@@ -65,7 +65,10 @@ public static class EmbeddedHost
         catch { /* already gone */ }
         // The owner is already gone at start-up, so OwnerLost fires at once, before any subscriber
         // may be attached.
-        if (p == null || p.HasExited) { Fire(); return; }
+        bool gone = false;
+        try { gone = p == null || p.HasExited; }
+        catch { /* exit state not readable: the poll decides */ }
+        if (gone) { Fire(); return; }
         try
         {
             p.EnableRaisingEvents = true;
