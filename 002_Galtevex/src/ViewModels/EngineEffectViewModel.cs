@@ -99,7 +99,7 @@ namespace Galtevex.ViewModels
         }
 
         [RelayCommand]
-        public void Regenerate() => RegenerateCore();
+        public void Regenerate() { RegenerateCore(); RefreshReadouts(); }
 
         partial void OnEnabledChanged(bool value) => Regenerate();
         partial void OnMotorTypeChanged(MotorType value) => Regenerate();
