@@ -1177,16 +1177,17 @@ namespace Galtevex.ViewModels
         {
             // Toggling the filter rebuilds the list. The selection is then re-pinned by id,
             // because the old list item may no longer exist.
+            var original = SelectedProfile;
             if (showAllProfiles != _library.Workspace.App.ShowAllProfiles)
             {
                 _library.Workspace.App.ShowAllProfiles = showAllProfiles;
                 _library.SaveSettings();
                 RefreshProfiles();
                 // Editing below runs on the original item; re-pin (possibly rebuilt) list item.
-                if (SelectedProfile is { } keep) SelectProfileById(keep.Id);
+                if (original is { } keep) SelectProfileById(keep.Id);
             }
 
-            if (SelectedProfile is not { } p) return;
+            if (original is not { } p) return;
             if (p.IsReadOnly && !_library.ExpertMode) { StatusText = L("Status_Protected"); return; }
             if (!string.IsNullOrWhiteSpace(newName)) p.Name = newName.Trim();
             // In expert mode, marking a profile as preset always makes it read-only as well.
