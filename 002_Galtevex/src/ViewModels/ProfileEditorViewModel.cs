@@ -479,6 +479,7 @@ public partial class ProfileEditorViewModel : ViewModelBase
         // null only when SinkOptions is empty.
         SelectedSinkOption = SinkOptions.FirstOrDefault(s => s.Name == "JALNERAFrame") ?? SinkOptions.FirstOrDefault(s => Channels.Any(c => c.Sink == s.Id)) ?? SinkOptions.FirstOrDefault();
         RebuildChannelRows();
+        UpdateJalneraUi();
         RebuildTuning();
         // Cleared only after every property and selection is set; an early return on a null
         // profile leaves this flag true until the next load.
