@@ -167,7 +167,11 @@ public partial class RoadTextureEffectViewModel : EffectViewModelBase
     partial void OnPreviewSpeedChanged(double value) => RefreshReadouts();
 
     [RelayCommand]
-    public void Regenerate() => RegenerateCore();
+    public void Regenerate()
+    {
+        RegenerateCore();
+        RefreshReadouts();
+    }
 
     protected override void Generate()
     {
