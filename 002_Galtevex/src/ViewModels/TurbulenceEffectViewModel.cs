@@ -130,7 +130,11 @@ public partial class TurbulenceEffectViewModel : EffectViewModelBase
     }
 
     [RelayCommand]
-    public void Regenerate() => RegenerateCore();
+    public void Regenerate()
+    {
+        RegenerateCore();
+        RefreshReadouts();
+    }
 
     partial void OnEnabledChanged(bool value) => Regenerate();
     partial void OnRateHzChanged(double value) => Regenerate();
