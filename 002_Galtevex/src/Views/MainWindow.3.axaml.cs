@@ -271,7 +271,8 @@ public partial class MainWindow : Window
         var buttons = (StackPanel)panel.Children[panel.Children.Count - 1];
         ((Button)buttons.Children[0]).Click += (_, _) =>
         {
-            var name     = nameBox.Text ?? "";
+            var name     = expert ? (nameBox.Text ?? "")
+                                  : (rigCombo.SelectedItem as RigTypeOption)?.Label ?? nameBox.Text ?? "";
             // When not in expert mode the checkboxes are hidden, so the preset and read-only flags
             // passed in are returned unchanged.
             bool p1 = expert ? (presetChk.IsChecked ?? false) : isPreset;
