@@ -136,7 +136,7 @@ namespace Galtevex.Views
                     {
                         // The shaping block is visible only in advanced mode. The empty-axes note
                         // and the axis list below it do not depend on that flag.
-                        Orientation = Orientation.Horizontal,
+                        Orientation = Orientation.Vertical,
                         Spacing = 20,
                         Margin = new Thickness(0, 0, 0, 8),
                         VerticalAlignment = VerticalAlignment.Center,
