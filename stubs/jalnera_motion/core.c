@@ -1,5 +1,5 @@
 /* Stand-in for the native motion core "jalnera_motion" (libjalnera_motion.so), which Galtevex drives
- * through 002_Galtevex/src/Interop/JALNERANative.cs and MotionCoreClient.cs. The real engine is not
+ * through Galtevex/src/Interop/JALNERANative.cs and MotionCoreClient.cs. The real engine is not
  * part of this code; this plain replacement exports every entry point JALNERANative declares (cdecl,
  * string getters answer their size incl. NUL on a NULL buffer, then fill) and computes everything
  * from what its callers hand it:

@@ -1,5 +1,5 @@
 /* Stand-in for the native motion core "jalnera_motion" that Galtevex drives through
- * 002_Galtevex/src/Interop/JALNERANative.cs. Shared declarations of the stand-in's files.
+ * Galtevex/src/Interop/JALNERANative.cs. Shared declarations of the stand-in's files.
  * The real engine is not part of this code; this plain replacement computes everything from
  * what its callers hand it (see the comment at the top of core.c). */
 #ifndef JM_H

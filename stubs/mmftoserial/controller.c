@@ -1,6 +1,6 @@
 /* Stand-in for the rig controller at the far end of mmftoserial.dll (stubs/mmftoserial, see
  * mmftoserial.h and the README). A simulated controller board that keeps its state and answers the
- * host the way 001_TaldaLorRigLink (RigLink, JALNERAProtocol, MessageParser, ControllerLogDecoder,
+ * host the way TaldaLor.RigLink (RigLink, JALNERAProtocol, MessageParser, ControllerLogDecoder,
  * BoardDiscovery) and the Dashboard's config readers expect:
  *   249 status frames (id 0 rigstatus every second, the ids RigLink reads as set echoes), a 248 LCD
  *   frame, the 250 configuration (CBOR map with integer keys, replaced by a 250 frame the host

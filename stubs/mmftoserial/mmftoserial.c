@@ -1,5 +1,5 @@
 /* Stand-in for mmftoserial.dll, the native rig-link library behind OwnerTransport
- * (001_TaldaLorRigLink/src/Interop/JALNERABridge.cs), built as libmmftoserial.dll.so for Linux.
+ * (TaldaLor.RigLink/src/Interop/JALNERABridge.cs), built as libmmftoserial.dll.so for Linux.
  * It exports every JALNERA_* entry point (cdecl, ANSI strings) and links the host to the simulated
  * controller in controller.c instead of a COM port or the LAN:
  *   - StartSerialLink blocks until StopLink; it runs the controller's one-second tick, the shared

@@ -184,7 +184,7 @@ public class MainWindowTests
     [Fact]
     public void Skin_bindings_name_members_of_the_dashboard()
     {
-        var skins = Path.Combine(Repo(), "003_Dashboard", "src", "Views", "Skins");
+        var skins = Path.Combine(Repo(), "Dashboard", "src", "Views", "Skins");
         var paths = Directory.GetFiles(skins, "*.axaml").SelectMany(f =>
             System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(f), @"\{Binding (?:Path=)?([A-Za-z]\w*)|<Binding Path=""(\w+)""")
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value)).Distinct().ToList();
