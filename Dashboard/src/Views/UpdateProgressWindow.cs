@@ -32,13 +32,12 @@ namespace Dashboard.Views
             // indeterminate until the first progress call.
             _bar = new ProgressBar { IsIndeterminate = true, Minimum = 0, Maximum = 1, Height = 8 };
 
-            var panel = new StackPanel
+            Content = new StackPanel
             {
                 Margin = new Thickness(18),
                 Spacing = 14,
                 Children = { _status, _bar },
             };
-            Content = panel;
         }
 
         /// <summary>Sets the status line (safe to call from any thread).</summary>

@@ -77,7 +77,7 @@ public partial class ActuatorTab : UserControl
             Margin = new Thickness(0, 6, 0, 0)
         };
         ecButton.Bind(Visual.IsVisibleProperty, new Binding("IsEtherCat"));
-        // The button only opens a separate editor; its visibility follows ShowEcParams
+        // The button only opens a separate editor; its visibility follows IsEtherCat
         // independently of the rest of the Motor group.
         ecButton.Click += OnEditEcParams;
 

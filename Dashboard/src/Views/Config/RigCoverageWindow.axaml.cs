@@ -27,7 +27,7 @@ public partial class RigCoverageWindow : Window
     private static readonly string[] Units = { "mm", "mm", "mm", "°", "°", "°" };
 
     private RigGeometry? _geometry;
-    private (double Neg, double Pos)[]? _limits;
+    private (double Min, double Max)[]? _legLimits;
     private readonly Slider[] _holds;
     private readonly TextBlock[] _vals;
     private double[] _lastGoodHold = new double[6];
@@ -52,8 +52,8 @@ public partial class RigCoverageWindow : Window
         try { geometry = RigGeometryBuilder.FromConfig(rig, acts); }
         catch (Exception ex) { ShowError(ex.Message); return; }
         if (geometry.Base.Count < 3) { ShowEmpty(); return; }
-        var leg = RigGeometryFactory.LegLimits(geometry);
-        if (leg == null) { ShowEmpty(); return; }
+        var legLimits = RigGeometryFactory.LegLimits(geometry);
+        if (legLimits == null) { ShowEmpty(); return; }
         // Rotating rows are upper bounds (geometric crank+rod reach only).
         bool hasRotating = geometry.Rotating
             || (geometry.Kinds?.Any(k => k == ActuatorKind.Rotating) == true);
@@ -61,12 +61,12 @@ public partial class RigCoverageWindow : Window
         IReadOnlyList<CoverageAxis> axes;
         try
         {
-            axes = RigCoverage.Compute(geometry, leg);
+            axes = RigCoverage.Compute(geometry, legLimits);
         }
         catch (Exception ex) { ShowError(ex.Message); return; }
         // Stored only after both the leg limits and the coverage succeed, so Recompute and
         // OnHoldChanged never work with a half-built geometry.
-        _geometry = geometry; _limits = leg;
+        _geometry = geometry; _legLimits = legLimits;
 
         // Joint swing table (hidden for SFX/PT rigs), based on the
         // computed coverage.
@@ -76,7 +76,7 @@ public partial class RigCoverageWindow : Window
             try
             {
                 var ci = CultureInfo.InvariantCulture;
-                JointList.ItemsSource = RigCoverage.JointSwings(geometry, leg, axes)
+                JointList.ItemsSource = RigCoverage.JointSwings(geometry, legLimits, axes)
                     .Select(s => new JointRow(
                         $"Leg {s.Leg}",
                         s.BaseDeg.ToString("0.0", ci) + "°",
@@ -129,7 +129,7 @@ public partial class RigCoverageWindow : Window
     /// <summary>Recomputes and rebinds the limits table.</summary>
     private void Recompute()
     {
-        if (!_ready || _geometry == null || _limits == null) return;
+        if (!_ready || _geometry == null || _legLimits == null) return;
         var culture = CultureInfo.InvariantCulture;
         var hold = new double[6];
         for (int i = 0; i < 6; i++)
@@ -141,7 +141,7 @@ public partial class RigCoverageWindow : Window
         }
         try
         {
-            var axes = RigCoverage.Compute(_geometry, _limits, hold,
+            var axes = RigCoverage.Compute(_geometry, _legLimits, hold,
                 CollCheck.IsChecked == true, JointCheck.IsChecked == true);
             RowsList.ItemsSource = axes.Select(ToRow).ToList();
             EmptyText.IsVisible = false;
@@ -163,7 +163,7 @@ public partial class RigCoverageWindow : Window
     /// table is recomputed.</summary>
     private void OnHoldChanged(object? sender, Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs e)
     {
-        if (!_ready || _clamping || _geometry == null || _limits == null) return;
+        if (!_ready || _clamping || _geometry == null || _legLimits == null) return;
         if (sender is not Slider mover) return;
         int mi = Array.IndexOf(_holds, mover);
         if (mi < 0) return;
@@ -173,7 +173,7 @@ public partial class RigCoverageWindow : Window
         var candidate = (double[])_lastGoodHold.Clone();
         candidate[mi] = mover.Value;
 
-        if (RigCoverage.IsPoseFeasible(_geometry, _limits, candidate))
+        if (RigCoverage.IsPoseFeasible(_geometry, _legLimits, candidate))
         {
             _lastGoodHold = candidate;
         }
@@ -189,7 +189,7 @@ public partial class RigCoverageWindow : Window
             {
                 double mid = 0.5 * (good + bad);
                 candidate[mi] = mid;
-                if (RigCoverage.IsPoseFeasible(_geometry, _limits, candidate)) good = mid;
+                if (RigCoverage.IsPoseFeasible(_geometry, _legLimits, candidate)) good = mid;
                 else bad = mid;
             }
             // good always holds a feasible value, since it starts at the last accepted one and

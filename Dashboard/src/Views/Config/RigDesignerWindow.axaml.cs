@@ -70,8 +70,7 @@ public partial class RigDesignerWindow : Window
     {
         if (DataContext is not RigDesignerViewModel vm)
             return;
-        IStorageProvider storage = StorageProvider;
-        System.Collections.Generic.IReadOnlyList<IStorageFile> files = await storage.OpenFilePickerAsync(new FilePickerOpenOptions
+        System.Collections.Generic.IReadOnlyList<IStorageFile> files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Load rig design",
             AllowMultiple = false,
@@ -103,8 +102,7 @@ public partial class RigDesignerWindow : Window
     {
         if (DataContext is not RigDesignerViewModel vm)
             return;
-        IStorageProvider storage = StorageProvider;
-        IStorageFile? file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
+        IStorageFile? file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Export FreeCAD macro",
             SuggestedFileName = "rig-skeleton.FCMacro",
@@ -136,8 +134,7 @@ public partial class RigDesignerWindow : Window
     {
         if (DataContext is not RigDesignerViewModel vm)
             return;
-        IStorageProvider storage = StorageProvider;
-        IStorageFile? file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
+        IStorageFile? file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Save rig design",
             SuggestedFileName = "rig-design.m4sdesign",

@@ -6,7 +6,7 @@ namespace Dashboard.Views.Skins;
 public partial class ClassicSkin : UserControl
 {
     /// <summary>
-    /// Code-behind only loads the XAML; bindings target MainWindowViewModel.
+    /// Code-behind only loads the XAML; bindings target DashboardViewModel.
     /// </summary>
     public ClassicSkin()
     {
