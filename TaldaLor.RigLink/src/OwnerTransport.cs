@@ -104,9 +104,9 @@ public sealed class OwnerTransport : IRigTransport
     private int ReadLinkType()
     {
         // After the export is found missing once, it is never probed again.
-        if (!_linkTypeExportOk) return 1;
+        if (!_linkTypeExportOk) return RigLinkStatus.LinkSerial;
         try { return JALNERABridge.GetLinkType(); }
-        catch (EntryPointNotFoundException) { _linkTypeExportOk = false; return 1; }
+        catch (EntryPointNotFoundException) { _linkTypeExportOk = false; return RigLinkStatus.LinkSerial; }
     }
 
     /// <summary>ms-Takt des nativen Frame-Pumps.</summary>

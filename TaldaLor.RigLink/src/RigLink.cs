@@ -47,7 +47,7 @@ public sealed class RigLink : IRigLink, IDisposable
     /// Single receive buffer reused for every frame; only the read thread touches it, and raw
     /// events get copies.
     /// </summary>
-    private readonly byte[] _rx = new byte[8192];
+    private readonly byte[] _rx = new byte[JALNERAProtocol.BufferSize];
     /// <summary>
     /// Volatile because the read thread replaces the record while other threads read State;
     /// replacement is always a whole immutable record.

@@ -93,10 +93,10 @@ public sealed class MotionCoreClient
 
     public TransitionStatus GetTransitionStatus()
     {
-        var ok = JALNERANative.JALNERA_Motion_GetTransitionStatus(out double elapsed, out int phase) != 0;
+        var ok = JALNERANative.JALNERA_Motion_GetTransitionStatus(out double progress, out int phase) != 0;
         // The phase int is cast to GuardPhase without a range check, so unknown values pass
-        // through. When ok is false, elapsed and phase hold whatever the core wrote.
-        return new TransitionStatus(ok, (GuardPhase)phase, elapsed);
+        // through. When ok is false, progress and phase hold whatever the core wrote.
+        return new TransitionStatus(ok, (GuardPhase)phase, progress);
     }
 
     public RigLinkStatus GetRigLinkStatus()
@@ -109,8 +109,8 @@ public sealed class MotionCoreClient
 
     public RigStateInfo GetRigState()
     {
-        var ok = JALNERANative.JALNERA_Motion_GetRigState(out int s, out int f) != 0;
-        return new RigStateInfo(ok, s, f != 0);
+        var ok = JALNERANative.JALNERA_Motion_GetRigState(out int state, out int alive) != 0;
+        return new RigStateInfo(ok, state, alive != 0);
     }
 
     public RigFwVersion GetRigFwVersion()
@@ -226,10 +226,10 @@ public sealed class MotionCoreClient
     public SourceStatus GetSourceStatus()
     {
         var ok = JALNERANative.JALNERA_Motion_GetSourceStatus(
-            out int gameId, out int schemaValid, out int centeringUsable,
-            out int sourcePresent, out int isArmed) != 0;
-        return new SourceStatus(ok, gameId, schemaValid != 0, centeringUsable != 0,
-            sourcePresent != 0, isArmed != 0);
+            out int gameId, out int online, out int onGround,
+            out int stale, out int lost) != 0;
+        return new SourceStatus(ok, gameId, online != 0, onGround != 0,
+            stale != 0, lost != 0);
     }
 
     public int GetRawForces(double[] buffer) => JALNERANative.JALNERA_Motion_GetRawForces(buffer, buffer.Length);

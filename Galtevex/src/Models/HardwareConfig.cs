@@ -33,7 +33,7 @@ public sealed class HardwareConfig
     public List<CustomCommand> CustomCommands { get; set; } = new();
     /// <summary>Rig type code (see <see cref="RigTypeNames"/>; 99 = Custom) — -1
     /// = untyped.</summary>
-    public int RigTypeCode { get; set; } = -1;
+    public int RigTypeCode { get; set; } = RigTypeNames.Unknown;
     /// <summary>Rig name of <see cref="RigTypeCode"/>.</summary>
     public string RigTypeName { get; set; } = "";
 }

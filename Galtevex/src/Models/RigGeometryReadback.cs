@@ -15,9 +15,9 @@ public sealed class RigGeometryReadback
     /// or null while no reading is available.</summary>
     public RigGeometry? Geometry { get; private set; }
     /// <summary>
-    /// -1 stands for no reading, the same value as RigTypeNames.Unknown.
+    /// No reading gives RigTypeNames.Unknown.
     /// </summary>
-    public int RigTypeCode => Input?.RigTypeCode ?? -1;
+    public int RigTypeCode => Input?.RigTypeCode ?? RigTypeNames.Unknown;
     /// <summary>Serial off the last good reply (null until one arrived).</summary>
     public string? SerialB64 { get; private set; }
 

@@ -21,7 +21,7 @@ public sealed class RigCollision
 {
     /// <summary>Per-leg virtual-leg travel collision - available for every rig type (GPU
     /// licence gate, spec 6.4). Default off: a GPU port must not silently change another
-    /// product's motion behaviour (lesson 31T6).</summary>
+    /// product's motion behaviour.</summary>
     public bool Enable { get; init; }
 
     /// <summary>Per-leg collision settings; rides along in the per-pose sample (spec 14.2).</summary>

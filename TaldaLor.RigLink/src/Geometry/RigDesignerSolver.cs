@@ -329,10 +329,9 @@ public static class RigDesignerSolver
     private static (double Sw1, double Sw2) SwingAngles(Vec3 v, Vec3 n, Vec3 sw1, Vec3 sw2)
     {
         double dn = Dot(v, n), d1 = Dot(v, sw1), d2 = Dot(v, sw2);
-        const double R2D = RadToDeg;
         // The first value uses the Swing2 component and the second uses the Swing1 component: a
         // swing about an axis tilts the strut along the other perpendicular axis.
-        return (Math.Atan2(d2, dn) * R2D, Math.Atan2(d1, dn) * R2D);
+        return (Math.Atan2(d2, dn) * RadToDeg, Math.Atan2(d1, dn) * RadToDeg);
     }
 
     /// <summary>The three swing-axis presets. Returns per leg the swing-1 azimuths (base, top) in degrees.</summary>
@@ -581,9 +580,9 @@ public static class RigDesignerSolver
                 // Here the rest length sits mid-stroke: body = L − stroke/2, so the leg spans [L −
                 // stroke/2, L + stroke/2]; for example, L = 600 with stroke 100 gives the range
                 // 550–650.
-                double? L = RestLengthAt(leg, design.PlatformHeight);
-                restLengths[i] = L.Value;
-                body[i] = L.Value - leg.Stroke / 2;
+                double L = RestLengthAt(leg, design.PlatformHeight);
+                restLengths[i] = L;
+                body[i] = L - leg.Stroke / 2;
                 heightPerLeg[i] = design.PlatformHeight;
                 legMin[i] = body[i];
                 legMax[i] = body[i] + leg.Stroke;
@@ -619,8 +618,8 @@ public static class RigDesignerSolver
         double commonHeight = heightPerLeg.Where(v => !double.IsNaN(v)).DefaultIfEmpty(design.PlatformHeight).Average(); // design height (Height mode: uniform by construction)
         double[] reachHeights = heightPerLeg.Where(v => !double.IsNaN(v)).ToArray();
         double heightSpread = reachHeights.Length > 1 ? reachHeights.Max() - reachHeights.Min() : 0;
-        double? retracted = design.Legs.Select(l => HeightFor(l, l.MinLength)).Where(v => !double.IsNaN(v)).DefaultIfEmpty(double.NaN).Average();
-        double? extended = design.Legs.Select(l => HeightFor(l, l.MaxLength)).Where(v => !double.IsNaN(v)).DefaultIfEmpty(double.NaN).Average();
+        double retracted = design.Legs.Select(l => HeightFor(l, l.MinLength)).Where(v => !double.IsNaN(v)).DefaultIfEmpty(double.NaN).Average();
+        double extended = design.Legs.Select(l => HeightFor(l, l.MaxLength)).Where(v => !double.IsNaN(v)).DefaultIfEmpty(double.NaN).Average();
         if (heightSpread > HeightTolerance)
             issues.Add(new DesignIssue(IssueLevel.Error, "height-spread",
                 $"Bein-Höhen weichen um {heightSpread:0.0} mm ab (Firmware-Toleranz {HeightTolerance:0.0} mm) — der Controller meldet „leg heights differ“."));
@@ -690,7 +689,7 @@ public static class RigDesignerSolver
         return new DesignResult
         {
             RestLengths = restLengths, BodyLengths = body, HeightPerLeg = heightPerLeg, Height = commonHeight,
-            HeightSpread = heightSpread, RetractedHeight = retracted ?? double.NaN, ExtendedHeight = extended ?? double.NaN,
+            HeightSpread = heightSpread, RetractedHeight = retracted, ExtendedHeight = extended,
             LegMin = legMin, LegMax = legMax,
             Travel = travel, JointCones = coned?.Cones, JointVisuals = coned?.Vis,
             Measures = Measure(design), MinLegClearance = minClear, Statics = statics, Issues = issues

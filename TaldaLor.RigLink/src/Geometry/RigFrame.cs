@@ -23,7 +23,7 @@ public sealed record RigFrame
     /// <summary>The platform point the orientation datum pressed, before any rotation.</summary>
     public Vec3 CorRest     { get; init; }
 
-    /// <summary>Spec 14.5 (M4): the WORLD direction of the posed platform's client x and y
+    /// <summary>Spec 14.5: the WORLD direction of the posed platform's client x and y
     /// axes - the ENU east/north vectors of the roll/yaw axis models. The cabin pedestal
     /// is turned about these.</summary>
     public Vec3 CorRollWorld { get; init; }
@@ -34,7 +34,7 @@ public sealed record RigFrame
     public Vec3 CorYawWorld  { get; init; }
 
     /// <summary>The client server's own roll/yaw CoR axis transforms for this pose, these
-    /// rods (its cabin pedestal turns the model about them - M4, bit-exactly).</summary>
+    /// rods (its cabin pedestal turns the model about them, bit-exactly).</summary>
     public CorSet CorAxes   { get; init; }
 
     /// <summary>The platform's actual orientation, ZYX Euler radians. Yaw is meant to
@@ -43,7 +43,7 @@ public sealed record RigFrame
     /// is an exact identity function (no tilt to solve, no hallucination to band-aid),
     /// which explains why invalid slider positions go unreported while an invalid
     /// 6-DOF/TriHex/Dynafly position reports a spurious Leg Violation (Manual section
-    /// 4.C.2, schedule item 15).</summary>
+    /// 4.C.2).</summary>
     public IReadOnlyList<double> Rot      { get; init; }
 
     /// <summary>The rig's self-collision settings, carried along with this pose.</summary>
@@ -63,14 +63,14 @@ public sealed record RigFrame
     /// </summary>
     public IReadOnlyList<CoverageAxis> Coverage { get; init; }
     public double RestHeight { get; init; }
-    public bool Wireframe   { get; init; }   // M5b: own draw-control toggle (Phase 13b-i in the CLIENT server)
+    public bool Wireframe   { get; init; }   // own draw-control toggle in the CLIENT server
 
     public IReadOnlyList<JointVis> JointAxes { get; init; }
     /// <summary>
     /// This value is sent even when the Joints toggle is off, so receivers can rely on it being
     /// present.
     /// </summary>
-    public int RigTypeCode { get; init; }     // Phase 13b-i: the client server's RigType enum (0..8), sent even with the Joints toggle off
+    public int RigTypeCode { get; init; }     // the client server's RigType enum (0..8), sent even with the Joints toggle off
     public IReadOnlyList<ActuatorKind> Kinds { get; init; }
     public IReadOnlyList<double> BodyLens { get; init; }
     /// <summary>
@@ -85,7 +85,7 @@ public sealed record RigFrame
     public IReadOnlyList<Vec3> Up            { get; init; }
     public IReadOnlyList<double> DemoAmp     { get; init; }
 
-    // --- Stage fixed base frame (PORT_PLAN_4c(2)) - all zero / empty on the OTHER rigs ---
+    // --- Stage fixed base frame - all zero / empty on the OTHER rigs ---
     public double StageHeight { get; init; }
     /// <summary>
     /// As on RigGeometry, the stage fields are all zero or empty on every rig except Stage.

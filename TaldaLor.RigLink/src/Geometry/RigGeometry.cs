@@ -61,8 +61,8 @@ public sealed class RigGeometry
     /// <summary>Per-leg reach amplitudes for the cable-rig demo (spec 11.9.8).</summary>
     public IReadOnlyList<double> DemoAmp { get; init; }
 
-    // --- Stage fixed base frame (PORT_PLAN_4c(2)) - all zero / empty on the OTHER rigs ---
-    public double StageHeight  { get; init; }       // the co-origin sits on the stage top face (complete-state snapshot, Phase 2b-i)
+    // --- Stage fixed base frame - all zero / empty on the OTHER rigs ---
+    public double StageHeight  { get; init; }       // the co-origin sits on the stage top face (complete-state snapshot)
     /// <summary>
     /// This point is stated in the stage-top frame, not the rest-pose frame, so StageHeight must
     /// not be added to it again.
