@@ -89,7 +89,7 @@ public class App : Application
         {
             // The link and transport are only started here. Port, autoconnect, board preparation
             // and UDP are applied afterwards, in that order.
-            var transport = new OwnerTransport((string?)null);
+            var transport = new OwnerTransport();
             _link = new RigLink(transport);
             _link.Log += s => DebugLog.Instance.Write("[link] " + s);
             // The device id is filled in from the rig's config readout. Until one arrives, the

@@ -35,8 +35,7 @@ sealed class Program
             try
             {
                 var ex = e.ExceptionObject as System.Exception;
-                var log = Services.DebugLog.Instance;
-                log.Write($"[FATAL] unhandled ({(e.IsTerminating ? "terminating" : "non-fatal")}): {ex}");
+                Services.DebugLog.Instance.Write($"[FATAL] unhandled ({(e.IsTerminating ? "terminating" : "non-fatal")}): {ex}");
             }
             catch { }
         };

@@ -62,28 +62,28 @@ public static class LegacyRigKinematics
 
         // Law of cosines with cos 120° = -0.5, so "- -1 * a3 * a4" adds a3·a4. Example: a3 = a4 =
         // 100 gives 30000, side ≈ 173.2.
-        var p1a2t = a3 * a3 + a4 * a4 - -1 * a3 * a4;           // base sides
-        var p1a1t = a1 * a1 + a2 * a2 - -1 * a1 * a2;           // platform sides
+        var baseSideSq = a3 * a3 + a4 * a4 - -1 * a3 * a4;           // base sides
+        var platformSideSq = a1 * a1 + a2 * a2 - -1 * a1 * a2;           // platform sides
         // A non-positive sum (zero or negative lengths) yields side 0 instead of Sqrt of a
         // negative (NaN).
-        double p1a2 = p1a2t > 0 ? Math.Sqrt(p1a2t) : 0;
-        double p1a1 = p1a1t > 0 ? Math.Sqrt(p1a1t) : 0;
+        double baseSide = baseSideSq > 0 ? Math.Sqrt(baseSideSq) : 0;
+        double platformSide = platformSideSq > 0 ? Math.Sqrt(platformSideSq) : 0;
 
         // Circumradius of an equilateral triangle is side/√3; for side 173.2 that gives a radius
         // of 100.
-        double circleMiddle = Sqrt3Inv * p1a2;   // base radius
-        double circleBase = Sqrt3Inv * p1a1;   // platform radius
-        // Central angle subtended by chord a1 on a circle of radius circleBase: 2·asin(a1 / (2r)).
-        double angleMIdle = Asin2(a1, 2 * circleBase);
-        double angleMIdlePl = Asin2(a2, 2 * circleBase);
-        double angleCMIdle = Asin2(a3, 2 * circleMiddle);
-        double angleCMIdlePl = Asin2(a4, 2 * circleMiddle);
+        double baseRadius = Sqrt3Inv * baseSide;   // base radius
+        double platformRadius = Sqrt3Inv * platformSide;   // platform radius
+        // Central angle subtended by chord a1 on a circle of radius platformRadius: 2·asin(a1 / (2r)).
+        double platformAngleL1 = Asin2(a1, 2 * platformRadius);
+        double platformAngleL2 = Asin2(a2, 2 * platformRadius);
+        double baseAngleL3 = Asin2(a3, 2 * baseRadius);
+        double baseAngleL4 = Asin2(a4, 2 * baseRadius);
 
         double orient = (double)rig.XyOrientation * DegToRad;
         // Starting at half of one chord angle centres the first leg pair on the orientation axis;
         // the two chord angles then alternate around the circle.
-        var accBase = AccumAngles(orient + angleCMIdle / 2, angleCMIdlePl, angleCMIdle);
-        var accPlat = AccumAngles(orient + angleMIdle / 2, angleMIdlePl, angleMIdle);
+        var accBase = AccumAngles(orient + baseAngleL3 / 2, baseAngleL4, baseAngleL3);
+        var accPlat = AccumAngles(orient + platformAngleL1 / 2, platformAngleL2, platformAngleL1);
 
         var all = actuators.Actuators;
         for (int i = 0; i < all.Count; i++)
@@ -100,11 +100,11 @@ public static class LegacyRigKinematics
             act.ActType = EnumOptions.Find(ActuatorVm.ActTypeOptions, rotating ? ActuatorType.Rotating : ActuatorType.Linear);
             // Sin feeds X and Cos feeds Y, so angle 0 points along +Y and the angles run clockwise
             // seen from above.
-            act.BaseX = Round(Math.Sin(accBase[i]) * circleMiddle);
-            act.BaseY = Round(Math.Cos(accBase[i]) * circleMiddle);
+            act.BaseX = Round(Math.Sin(accBase[i]) * baseRadius);
+            act.BaseY = Round(Math.Cos(accBase[i]) * baseRadius);
             act.BaseZ = 0;
-            act.TopX = Round(Math.Sin(accPlat[i]) * circleBase);
-            act.TopY = Round(Math.Cos(accPlat[i]) * circleBase);
+            act.TopX = Round(Math.Sin(accPlat[i]) * platformRadius);
+            act.TopY = Round(Math.Cos(accPlat[i]) * platformRadius);
             act.TopZ = 0;
         }
     }

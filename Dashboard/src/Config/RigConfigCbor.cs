@@ -50,10 +50,10 @@ public static class RigConfigCbor
         if (obj.ContainsKey(K_DOFsystem))
         {
             // An unknown enum value leaves the current rig type unchanged instead of failing.
-            var ct = RigTypes.All.FirstOrDefault(o => (int)o.Value == obj[K_DOFsystem].AsInt32());
-            if (ct != null)
+            var option = RigTypes.All.FirstOrDefault(o => (int)o.Value == obj[K_DOFsystem].AsInt32());
+            if (option != null)
             {
-                rig.SelectedRigType = ct;
+                rig.SelectedRigType = option;
             }
         }
         // Any missing key keeps the view model's current value as the default.

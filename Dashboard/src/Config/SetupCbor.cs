@@ -51,7 +51,7 @@ public static class SetupCbor
         s.AdaptPulsing = ConfigCbor.GetInt(obj, K_srs, s.AdaptPulsing ? 1 : 0) != 0;
         s.UseEtherCat = ConfigCbor.GetInt(obj, K_useEc, s.UseEtherCat ? 1 : 0) != 0;
         s.BrakeDelay = ConfigCbor.GetDec(obj, K_brake, s.BrakeDelay);
-        s.WorkHours = ConfigCbor.GetLong(obj, K_hours, s.WorkHours);
+        s.WorkSeconds = ConfigCbor.GetLong(obj, K_hours, s.WorkSeconds);
         if (obj.ContainsKey(K_motorTo))
         {
             decimal to = ConfigCbor.GetDec(obj, K_motorTo, 0);

@@ -220,16 +220,16 @@ namespace Dashboard.Config
             // Pro-Achse-Korrektur (Pitch/Roll/Yaw x Sway/Heave/Surge) mit
             // Fallback: ohne Pro-Achse-Werte werden die bisherigen 3
             // Achswerte geschrieben.
-            bool __perAxis = rig.HasPerAxisCor;
-            int __swayFallback  = rig.CorXSway  ?? 0;
-            int __surgeFallback = rig.CorYSurge ?? 0;
-            int __heaveFallback = rig.CorZHeave ?? 0;
-            map.Set(K_corPitchY, __perAxis ? (rig.CorPitchFwd ?? 0) : __surgeFallback);
-            map.Set(K_corPitchZ, __perAxis ? (rig.CorPitchUp   ?? 0) : __heaveFallback);
-            map.Set(K_corRollX,  __perAxis ? (rig.CorRollSide  ?? 0) : __swayFallback);
-            map.Set(K_corRollZ,  __perAxis ? (rig.CorRollUp   ?? 0) : __heaveFallback);
-            map.Set(K_corYawX,   __perAxis ? (rig.CorYawSide ?? 0) : __swayFallback);
-            map.Set(K_corYawY,   __perAxis ? (rig.CorYawFwd  ?? 0) : __surgeFallback);
+            bool perAxis = rig.HasPerAxisCor;
+            int swayFallback  = rig.CorXSway  ?? 0;
+            int surgeFallback = rig.CorYSurge ?? 0;
+            int heaveFallback = rig.CorZHeave ?? 0;
+            map.Set(K_corPitchY, perAxis ? (rig.CorPitchFwd ?? 0) : surgeFallback);
+            map.Set(K_corPitchZ, perAxis ? (rig.CorPitchUp   ?? 0) : heaveFallback);
+            map.Set(K_corRollX,  perAxis ? (rig.CorRollSide  ?? 0) : swayFallback);
+            map.Set(K_corRollZ,  perAxis ? (rig.CorRollUp   ?? 0) : heaveFallback);
+            map.Set(K_corYawX,   perAxis ? (rig.CorYawSide ?? 0) : swayFallback);
+            map.Set(K_corYawY,   perAxis ? (rig.CorYawFwd  ?? 0) : surgeFallback);
 
             map.Set(K_cal, speed.CalSpeed); map.Set(K_low, speed.LowSpeed); map.Set(K_high, speed.HighSpeed);
             map.Set(K_fType, speed.FilterType); map.Set(K_fSize, speed.FilterSize);
@@ -290,22 +290,22 @@ namespace Dashboard.Config
                 map.Set(K_autohomeBelt + i, a.BeltAutohome);
 
                 // EC-Motor-Direktparameter — immer schreiben.
-                var e15 = a.EcParams;
-                map.Set(K_pMaxTorque + i, e15.MaxTorque);
-                map.Set(K_pPosTorq + i, e15.PosTorqueLimit);
-                map.Set(K_pNegTorq + i, e15.NegTorqueLimit);
-                // The cast to int drops any fractional part.
-                map.Set(K_pExcDev + i, (int)e15.ExcessivePosDev);
-                map.Set(K_pFollTo + i, e15.FollErrTimeout);
-                map.Set(K_pMinPos + i, e15.MinPosLimit);
-                map.Set(K_pMaxPos + i, e15.MaxPosLimit);
-                // The cast to int drops any fractional part.
-                map.Set(K_pMaxSpeed + i, (int)e15.MaxSpeed);
-                map.Set(K_pAutotune + i, e15.AutoTuneMode);
-                map.Set(K_pStiff + i, e15.StiffnessLevel);
-                map.Set(K_pInertia + i, e15.InertiaLoad);
-                map.Set(K_pDir + i, e15.Direction);
-                map.Set(K_pHomeTorque + i, e15.HomeTorque);
+                var ecParams = a.EcParams;
+                map.Set(K_pMaxTorque + i, ecParams.MaxTorque);
+                map.Set(K_pPosTorq + i, ecParams.PosTorqueLimit);
+                map.Set(K_pNegTorq + i, ecParams.NegTorqueLimit);
+                // The cast to int keeps only the low 32 bits.
+                map.Set(K_pExcDev + i, (int)ecParams.ExcessivePosDev);
+                map.Set(K_pFollTo + i, ecParams.FollErrTimeout);
+                map.Set(K_pMinPos + i, ecParams.MinPosLimit);
+                map.Set(K_pMaxPos + i, ecParams.MaxPosLimit);
+                // The cast to int keeps only the low 32 bits.
+                map.Set(K_pMaxSpeed + i, (int)ecParams.MaxSpeed);
+                map.Set(K_pAutotune + i, ecParams.AutoTuneMode);
+                map.Set(K_pStiff + i, ecParams.StiffnessLevel);
+                map.Set(K_pInertia + i, ecParams.InertiaLoad);
+                map.Set(K_pDir + i, ecParams.Direction);
+                map.Set(K_pHomeTorque + i, ecParams.HomeTorque);
 
                 if (a.ServoActiveHigh != null) map.Set(K_servoActiveHigh + i, a.ServoActiveHigh.Value);
                 if (a.ActuatorCheck != null) map.Set(K_actuatorCheck + i, a.ActuatorCheck.Value);
@@ -366,7 +366,7 @@ namespace Dashboard.Config
             {
                 map.Set(K_collEnable, coll.Enable);
                 // Only two boxes have key slots, at +0 and +1. Any further boxes are dropped.
-                for (int b = 0; b < coll.Boxes.Length && b < 2; b++)
+                for (int b = 0; b < coll.Boxes.Length && b < CollisionTabViewModel.MaxBoxes; b++)
                 {
                     var bx = coll.Boxes[b];
                     map.Set(K_collBoxEnable + b, bx.Enable);
@@ -390,9 +390,9 @@ namespace Dashboard.Config
                 map.Set(K_ledIp, WledTabViewModel.ParseIp(led.WledIp));
                 map.Set(K_ledBrightness, led.Brightness);
                 // The name is stored in 32 bytes, matching the length read back in FromCbor.
-                map.Set(K_ledName, WledDiscovery.NameToBytes(led.WledName, 32));
+                map.Set(K_ledName, WledDiscovery.NameToBytes(led.WledName, WledTabViewModel.NameMaxBytes));
                 // At most eight ranges are stored, one per key offset 0..7.
-                for (int r = 0; r < led.Ranges.Length && r < 8; r++)
+                for (int r = 0; r < led.Ranges.Length && r < WledTabViewModel.MaxRanges; r++)
                 {
                     var rg = led.Ranges[r];
                     map.Set(K_ledRngAct + r, rg.Actuator);
@@ -410,13 +410,13 @@ namespace Dashboard.Config
         public static WebConfigFile FromCbor(CBORObject o)
         {
             // A missing actuator count means 6. Actuator records are read for at most 8 of them.
-            int b = G(o, K_actnumber, 6);
+            int actuatorCount = G(o, K_actnumber, 6);
             var w = new WebConfigFile();
             w.Rig = new WebRig
             {
                 CborSchemaVersion = G(o, K_schema, 0),
                 DOFSystem = G(o, K_DOFsystem, 0),
-                ActuatorCount = b,
+                ActuatorCount = actuatorCount,
                 Platt_L1 = G(o, K_l1, 0), Platt_L2 = G(o, K_l2, 0),
                 Base_L3 = G(o, K_l3, 0), Base_L4 = G(o, K_l4, 0),
                 Crank = G(o, K_crankR, 0), CJoint = G(o, K_cJoint, 0), CrankStandbye = G(o, K_standbyR, 0),
@@ -430,12 +430,12 @@ namespace Dashboard.Config
                 XyOrientation = G(o, K_xy, 0),
                 // Pro-Achse-Korrektur. Alte CBORs ohne K_corPitchY..K_corYawY:
                 // Fallback auf die bisherigen 3 Achswerte.
-                CorPitchFwd = o.ContainsKey(K_corPitchY) ? (double?)GD(o, K_corPitchY, 0) : G(o, K_corY, 0),
-                CorPitchUp   = o.ContainsKey(K_corPitchZ) ? (double?)GD(o, K_corPitchZ, 0) : G(o, K_corZ, 0),
-                CorRollSide  = o.ContainsKey(K_corRollX)  ? (double?)GD(o, K_corRollX, 0) : G(o, K_corX, 0),
-                CorRollUp    = o.ContainsKey(K_corRollZ)  ? (double?)GD(o, K_corRollZ, 0) : G(o, K_corZ, 0),
-                CorYawSide = o.ContainsKey(K_corYawX)  ? (double?)GD(o, K_corYawX, 0) : G(o, K_corX, 0),
-                CorYawFwd  = o.ContainsKey(K_corYawY)  ? (double?)GD(o, K_corYawY, 0) : G(o, K_corY, 0)
+                CorPitchFwd = o.ContainsKey(K_corPitchY) ? GD(o, K_corPitchY, 0) : G(o, K_corY, 0),
+                CorPitchUp   = o.ContainsKey(K_corPitchZ) ? GD(o, K_corPitchZ, 0) : G(o, K_corZ, 0),
+                CorRollSide  = o.ContainsKey(K_corRollX)  ? GD(o, K_corRollX, 0) : G(o, K_corX, 0),
+                CorRollUp    = o.ContainsKey(K_corRollZ)  ? GD(o, K_corRollZ, 0) : G(o, K_corZ, 0),
+                CorYawSide = o.ContainsKey(K_corYawX)  ? GD(o, K_corYawX, 0) : G(o, K_corX, 0),
+                CorYawFwd  = o.ContainsKey(K_corYawY)  ? GD(o, K_corYawY, 0) : G(o, K_corY, 0)
             };
             // Exactly six entries are filled whatever the actuator count. This needs CrankAngle
             // and Reversed on a new WebRig to hold at least six elements.
@@ -471,9 +471,9 @@ namespace Dashboard.Config
             };
 
             var acts = new List<WebActuator>();
-            for (int i = 0; i < b && i < 8; i++)
+            for (int i = 0; i < actuatorCount && i < 8; i++)
             {
-                var e15 = new WebEcMotorParams
+                var ecParams = new WebEcMotorParams
                 {
                     MaxTorque = G(o, K_pMaxTorque + i, 0),
                     PosTorqueLimit = G(o, K_pPosTorq + i, 0),
@@ -493,7 +493,7 @@ namespace Dashboard.Config
                 acts.Add(new WebActuator
                 {
                     ActuatorMax = 8, ActIndex = i,
-                    ActActuators = b,
+                    ActActuators = actuatorCount,
                     RigType = w.Rig.DOFSystem,
                     EncoderCpr = G(o, K_ppr + i, 0), GearPn98 = G(o, K_eltGear + i, 0),
                     GearboxRatio = G(o, K_mechGear + i, 0), RotRange = G(o, K_rangefaktor + i, 0),
@@ -520,7 +520,7 @@ namespace Dashboard.Config
                     Socket = G(o, K_socket + i, i),
                     ActuatorCheck = G(o, K_actuatorCheck + i, 0),
                     PwmChannel = G(o, K_pwmChannel + i, 0),
-                    EcParams = e15,
+                    EcParams = ecParams,
                     EcGains = ec,
                     CollActEnable = G(o, K_collActEnable + i, 0),
                     CollRadius = G(o, K_collRadius + i, 0),
@@ -536,9 +536,9 @@ namespace Dashboard.Config
             // Collision-Block — immer gelesen.
             var coll = new WebCollision { Enable = G(o, K_collEnable, 0) };
             // Always exactly two boxes, matching the two key slots in ToCbor.
-            var colLBoxes = new WebCollisionBox[2];
-            for (int box = 0; box < 2; box++)
-                colLBoxes[box] = new WebCollisionBox
+            var collBoxes = new WebCollisionBox[CollisionTabViewModel.MaxBoxes];
+            for (int box = 0; box < CollisionTabViewModel.MaxBoxes; box++)
+                collBoxes[box] = new WebCollisionBox
                 {
                     Enable = G(o, K_collBoxEnable + box, 0),
                     Cx = G(o, K_collBoxCx + box, 0),
@@ -549,7 +549,7 @@ namespace Dashboard.Config
                     Hz = G(o, K_collBoxHz + box, 0),
                     Yaw = G(o, K_collBoxYaw + box, 0)
                 };
-            coll.Boxes = colLBoxes;
+            coll.Boxes = collBoxes;
             w.Collision = coll;
 
             // LED-Streifen / WLED-Block — nur gelesen, wenn der Block im
@@ -558,7 +558,7 @@ namespace Dashboard.Config
             {
                 // All eight ranges are always created. A range with no stored actuator gets -1,
                 // which sets it apart from actuator 0.
-                var rg = new WebLedRange[8];
+                var rg = new WebLedRange[WledTabViewModel.MaxRanges];
                 for (int r = 0; r < rg.Length; r++)
                     rg[r] = new WebLedRange
                     {
@@ -572,7 +572,7 @@ namespace Dashboard.Config
                 // A name stored as any type other than a byte string is ignored, and the name
                 // stays empty.
                 if (o.ContainsKey(K_ledName) && o[K_ledName].Type == CBORType.ByteString)
-                    ledName = WledDiscovery.NameFromBytes(o[K_ledName].GetByteString(), 0, 32);
+                    ledName = WledDiscovery.NameFromBytes(o[K_ledName].GetByteString(), 0, WledTabViewModel.NameMaxBytes);
                 w.LedStrip = new WebLedStrip
                 {
                     Enable = G(o, LED, 0),

@@ -44,12 +44,12 @@ public static class WledCbor
         w.WledIp = WledTabViewModel.FormatIp(ConfigCbor.GetUInt(obj, K_ip, 0u));
         w.Brightness = ConfigCbor.GetInt(obj, K_brightness, w.Brightness);
         if (obj.ContainsKey(K_name) && obj[K_name].Type == CBORType.ByteString)
-            w.WledName = WledDiscovery.NameFromBytes(obj[K_name].GetByteString(), 0, 32);
+            w.WledName = WledDiscovery.NameFromBytes(obj[K_name].GetByteString(), 0, WledTabViewModel.NameMaxBytes);
 
         // At most 8 ranges, because the per-range keys step by 0x10, so a ninth index would reach
         // the next key block (0xC100 + 8 is still below 0xC110, but range i uses 0xC100+i through
         // 0xC140+i).
-        for (int i = 0; i < w.Ranges.Count && i < 8; i++)
+        for (int i = 0; i < w.Ranges.Count && i < WledTabViewModel.MaxRanges; i++)
         {
             var r = w.Ranges[i];
             r.Actuator = ConfigCbor.GetInt(obj, K_rngAct + i, r.Actuator);
@@ -71,9 +71,9 @@ public static class WledCbor
         obj.Set(K_ip, WledTabViewModel.ParseIp(w.WledIp));
         obj.Set(K_brightness, w.Brightness);
         // The name is stored as a fixed 32-byte byte string, matching the 32-byte read in Read.
-        obj.Set(K_name, WledDiscovery.NameToBytes(w.WledName, 32));
+        obj.Set(K_name, WledDiscovery.NameToBytes(w.WledName, WledTabViewModel.NameMaxBytes));
 
-        for (int i = 0; i < w.Ranges.Count && i < 8; i++)
+        for (int i = 0; i < w.Ranges.Count && i < WledTabViewModel.MaxRanges; i++)
         {
             var r = w.Ranges[i];
             obj.Set(K_rngAct + i, r.Actuator);

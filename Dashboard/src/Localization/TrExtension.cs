@@ -19,11 +19,10 @@ public sealed class TrExtension : MarkupExtension
     {
         // The path "[Key]" binds to the Localizer indexer. OneWay is used because the indexer is
         // read-only.
-        var b = new Binding($"[{Key}]")
+        return new Binding($"[{Key}]")
         {
             Source = Localizer.Instance,
             Mode = BindingMode.OneWay
         };
-        return b;
     }
 }

@@ -526,7 +526,7 @@ public sealed partial class ControllerBoards : ObservableObject
     private bool IsLinkAlive() => _link?.State.Connection == ConnectionState.Connected;
 
     /// <summary>Bağlantı LAN üzerinden mi (liste "Bağlı" diye etiketler).</summary>
-    private bool IsLanAlive() => IsLinkAlive() && _link!.LinkStatus.LinkType == 2;
+    private bool IsLanAlive() => IsLinkAlive() && _link!.LinkStatus.LinkType == RigLinkStatus.LinkUdp;
 
     private static KnownBoard Known(DashboardSettings s, string deviceId)
     {

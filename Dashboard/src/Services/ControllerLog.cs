@@ -442,8 +442,8 @@ public sealed class ControllerLog
         var st = _link.LinkStatus;
         return st.LinkType switch
         {
-            1 => $"USB{(st.ComPort > 0 ? $" COM{st.ComPort}" : "")}",
-            2 => "LAN (UDP)",
+            RigLinkStatus.LinkSerial => $"USB{(st.ComPort > 0 ? $" COM{st.ComPort}" : "")}",
+            RigLinkStatus.LinkUdp => "LAN (UDP)",
             _ => "none",
         };
     }

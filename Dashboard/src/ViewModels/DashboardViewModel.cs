@@ -327,7 +327,7 @@ namespace Dashboard.ViewModels
             _link?.Send(TaldaLor.RigLink.JALNERAProtocol.set_ShutDown);
         }
 
-        /// <summary>R007 — neue App-UI-Aktionen, die der Hub früher per WPF-Form gemacht hat.</summary>
+        /// <summary>Neue App-UI-Aktionen, die der Hub früher per WPF-Form gemacht hat.</summary>
         public event Action? OpenConfigRequested;
         public event Action? LaunchMotionRequested;
 

@@ -571,7 +571,7 @@ public sealed class FlashService
     private void SetFlashAddress()
     {
         // Any device without an entry here aborts the connect, even if the handshake succeeded.
-        int address = _detectedDevice switch
+        _flashAddress = _detectedDevice switch
         {
             FlashDeviceType.SAM_E70 => 0x0040C000,
 
@@ -580,7 +580,6 @@ public sealed class FlashService
 
             _ => throw new Exception("Unknown device type for flash address")
         };
-        _flashAddress = address;
         OnLog?.Invoke("Flash address set to 0x" + _flashAddress.ToString("X"));
     }
 }

@@ -1,6 +1,6 @@
 namespace Dashboard.Services.Update
 {
-    /// <summary>Result of an <see cref="UpdateService"/> check.</summary>
+    /// <summary>Result of an <see cref="AppUpdateService"/> check.</summary>
     public enum AppUpdateKind
     {
         /// <summary>

@@ -216,7 +216,7 @@ namespace Dashboard.ViewModels.Config
         // Pre-start phase the controller must be in to flash.
         public bool IsPreStart => _link is not null && _link.State.Phase == RigPhase.PreStart;
         // Link type 2 is a LAN connection.
-        public bool IsConnectedViaLan => IsAlive && _link?.LinkStatus.LinkType == 2;
+        public bool IsConnectedViaLan => IsAlive && _link?.LinkStatus.LinkType == RigLinkStatus.LinkUdp;
         // True for firmware versions below 5 ("major_minor" format).
         public bool IsFirmwareMajorLessThan5() {
             // Only an exact "major_minor" string counts. "4_7" gives true, while "4.7", "4_7_1",

@@ -265,13 +265,12 @@ public partial class RigDesignerViewModel : ObservableObject
                 leg.SwingBase2 = Rng(j.Base2);
                 leg.SwingTop1 = Rng(j.Top1);
                 leg.SwingTop2 = Rng(j.Top2);
-                var leg0 = Legs[i];
                 // A joint is flagged only when its cone budget is above zero and the peak swing
                 // exceeds it; a budget of zero turns the check off for that axis.
-                leg.JointFlagged = Over(j.Base1, (double)leg0.ConeBase1)
-                                   || Over(j.Base2, (double)leg0.ConeBase2)
-                                   || Over(j.Top1, (double)leg0.ConeTop1)
-                                   || Over(j.Top2, (double)leg0.ConeTop2);
+                leg.JointFlagged = Over(j.Base1, (double)leg.ConeBase1)
+                                   || Over(j.Base2, (double)leg.ConeBase2)
+                                   || Over(j.Top1, (double)leg.ConeTop1)
+                                   || Over(j.Top2, (double)leg.ConeTop2);
             }
             else
             {
@@ -281,9 +280,8 @@ public partial class RigDesignerViewModel : ObservableObject
 
             // The 0.5 mm slack keeps rounding of the displayed lengths from flagging a leg that
             // sits exactly at its minimum or maximum.
-            bool flagged = result.RestLengths[i] < result.LegMin[i] - 0.5
-                           || result.RestLengths[i] > result.LegMax[i] + 0.5;
-            leg.Flagged = flagged;
+            leg.Flagged = result.RestLengths[i] < result.LegMin[i] - 0.5
+                          || result.RestLengths[i] > result.LegMax[i] + 0.5;
         }
 
         Issues.Clear();
@@ -301,33 +299,33 @@ public partial class RigDesignerViewModel : ObservableObject
         // height and the edge distances.
         Measures.Clear();
         double retracted = result.RetractedHeight;
-        var mm = result.Measures;
-        if (mm != null)
-            for (int i = 0; i < mm.Count && i < Legs.Count; i++)
+        var measures = result.Measures;
+        if (measures != null)
+            for (int i = 0; i < measures.Count && i < Legs.Count; i++)
             {
-                var m = mm[i];
-                var dv = Legs[i];
+                var m = measures[i];
+                var leg = Legs[i];
                 double angleRetr = double.NaN;
                 if (!double.IsNaN(retracted))
                 {
-                    double dx = (double)(dv.TopX - dv.BaseX), dy = (double)(dv.TopY - dv.BaseY);
+                    double dx = (double)(leg.TopX - leg.BaseX), dy = (double)(leg.TopY - leg.BaseY);
                     // The top Z is relative to the platform, so the retracted height is added to
                     // get the absolute top anchor. Example: top 0, base 0, retracted 600 and a
                     // horizontal run of 600 give 45.0°.
-                    double upTop = (double)dv.TopZ + retracted;
-                    double dzv = upTop - (double)dv.BaseZ;
+                    double upTop = (double)leg.TopZ + retracted;
+                    double dzv = upTop - (double)leg.BaseZ;
                     double ax = Math.Sqrt(dx * dx + dy * dy);
                     angleRetr = Math.Atan2(dzv, ax) * 180.0 / Math.PI;
                 }
                 Measures.Add(new DesignerMeasureVm
                 {
                     Joint = $"{m.Leg + 1}",
-                    BaseXy = $"{dv.BaseX:0}, {dv.BaseY:0}",
-                    BaseZ = $"{dv.BaseZ:0}",
+                    BaseXy = $"{leg.BaseX:0}, {leg.BaseY:0}",
+                    BaseZ = $"{leg.BaseZ:0}",
                     BaseEdge = m.BaseEdge.ToString("0", CultureInfo.InvariantCulture),
                     BaseAngleRetr = double.IsNaN(angleRetr) ? "—" : angleRetr.ToString("0.0", CultureInfo.InvariantCulture) + "°",
-                    TopXy = $"{dv.TopX:0}, {dv.TopY:0}",
-                    TopZ = $"{dv.TopZ:0}",
+                    TopXy = $"{leg.TopX:0}, {leg.TopY:0}",
+                    TopZ = $"{leg.TopZ:0}",
                     TopEdge = m.TopEdge.ToString("0", CultureInfo.InvariantCulture),
                 });
             }

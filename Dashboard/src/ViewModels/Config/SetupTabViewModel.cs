@@ -28,7 +28,7 @@ public partial class SetupTabViewModel : ObservableObject
     [ObservableProperty] private bool _adaptPulsing;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowWorkhours))]
     private bool _workhourEnabled;
-    [ObservableProperty] private long _workHours;
+    [ObservableProperty] private long _workSeconds;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowTimeout))]
     private bool _timeoutEnabled;
     [ObservableProperty] private decimal _motorTimeout;
@@ -77,7 +77,7 @@ public partial class SetupTabViewModel : ObservableObject
     {
         // Seconds split into hours, minutes and seconds, e.g. 3725 gives "01:02:05 [hh:mm:ss]";
         // hours grow past two digits instead of wrapping.
-        get { var s = WorkHours; return $"{s / 3600:00}:{s % 3600 / 60:00}:{s % 60:00} [hh:mm:ss]"; }
+        get { var s = WorkSeconds; return $"{s / 3600:00}:{s % 3600 / 60:00}:{s % 60:00} [hh:mm:ss]"; }
     }
 
     /// <summary>COM-Liste neu einlesen.</summary>
@@ -160,9 +160,9 @@ public partial class SetupTabViewModel : ObservableObject
         DebugLog.Instance.Write($"[config] setup action '{name}' -> {(ok ? "ok" : "kein Link")}");
     }
 
-    partial void OnWorkHoursChanged(long value)
+    partial void OnWorkSecondsChanged(long value)
     {
-        // WorkHoursText is computed, so it needs its own change notification whenever WorkHours
+        // WorkHoursText is computed, so it needs its own change notification whenever WorkSeconds
         // changes.
         OnPropertyChanged(nameof(WorkHoursText));
     }

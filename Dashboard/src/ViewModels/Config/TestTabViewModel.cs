@@ -33,7 +33,7 @@ public partial class TestTabViewModel : ObservableObject
     public TestTabViewModel() : this(null) { }
 
     public TestChannelVm[] Channels { get; } =
-        Enumerable.Range(0, 8).Select(i => new TestChannelVm(i)).ToArray();
+        Enumerable.Range(0, TestFrames.Channels).Select(i => new TestChannelVm(i)).ToArray();
 
     [ObservableProperty] private bool _isRunning;
     /// <summary>
@@ -82,7 +82,7 @@ public partial class TestTabViewModel : ObservableObject
     private void UpdateNames()
     {
         var names = PositionMode ? PositionNames() : DirectNames;
-        for (var i = 0; i < 8; i++)
+        for (var i = 0; i < TestFrames.Channels; i++)
             Channels[i].Name = names[i];
     }
 
@@ -120,7 +120,7 @@ public partial class TestTabViewModel : ObservableObject
             return; // no misleading "running" readout
         }
         // Status is updated only after a successful send.
-        for (var i = 0; i < 8; i++)
+        for (var i = 0; i < TestFrames.Channels; i++)
             Channels[i].Status = values[i].ToString();
     }
 

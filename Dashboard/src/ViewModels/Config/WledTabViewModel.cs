@@ -134,7 +134,7 @@ public partial class WledTabViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            SearchStatus = string.Format(Localizer.Instance["Wled_SearchError"], 65506, ex.Message);
+            SearchStatus = string.Format(Localizer.Instance["Wled_SearchError"], WledDiscovery.Port, ex.Message);
             DebugLog.Instance.Write("[wled] search error: " + ex.Message);
         }
         finally
