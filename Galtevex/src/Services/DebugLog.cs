@@ -59,8 +59,7 @@ namespace Galtevex.Services
                 // IO failure is swallowed so logging never throws.
                 lock (_fileLock)
                 {
-                    var dir = Path.GetDirectoryName(FilePath)!;
-                    Directory.CreateDirectory(dir);
+                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
                     File.AppendAllText(FilePath, line + Environment.NewLine);
                 }
             }

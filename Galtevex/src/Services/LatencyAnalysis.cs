@@ -146,7 +146,7 @@ public static class LatencyAnalysis
         if (peakS < 1e-9 || peakG < 1e-9) return (double.NaN, 0);
         double noiseFloor;
         { var ig = (double[])g.Clone(); Array.Sort(ig); noiseFloor = ig[n / 2]; }
-        double susHigh = 0.30 * peakS;       // Schwelle für den Impulsbeginn im Soll
+        double pulseThr = 0.30 * peakS;       // Schwelle für den Impulsbeginn im Soll
         // Example: with a noise floor of 0.01 and a peak of 0.5, the threshold is max(0.04, 0.075)
         // = 0.075.
         double movedThr = Math.Max(4.0 * noiseFloor, 0.15 * peakG);  // Ist hat sich deutlich über das Grundrauschen bewegt
@@ -156,7 +156,7 @@ public static class LatencyAnalysis
         {
             // A pulse starts only where the command envelope crosses 30 % upward between two
             // neighbouring samples.
-            if (!(s[i0] < susHigh && s[i0 + 1] >= susHigh)) { i0++; continue; }
+            if (!(s[i0] < pulseThr && s[i0 + 1] >= pulseThr)) { i0++; continue; }
             int start = i0 + 1;
             int end = -1;
             int searchLimit = Math.Min(n, start + maxLagSamples);
@@ -172,7 +172,7 @@ public static class LatencyAnalysis
             // The scan resumes past the search window, skips ahead while either envelope is still
             // high, and then waits another 25 samples. This way one pulse is never counted twice.
             int step = searchLimit;
-            while (step < n && (s[step] >= susHigh || g[step] >= movedThr)) step++;
+            while (step < n && (s[step] >= pulseThr || g[step] >= movedThr)) step++;
             i0 = step + 25;
         }
         return count == 0 ? (double.NaN, 0) : (totalDelay / count, count);
@@ -300,14 +300,14 @@ public static class LatencyAnalysis
                 $"{name[a]} zu ruhig ({exc[a]:0.000} m/s²) — schneller fahren");
 
         // Verzögerung über die Beträge der Beschleunigungsvektoren von Soll und Ist bestimmen
-        var soll = new double[n]; var nick = new double[n];
+        var soll = new double[n]; var ist = new double[n];
         for (int i = 0; i < n; i++)
         {
             // The lag uses vector magnitudes, which do not depend on the still unknown rotation.
             soll[i] = Math.Sqrt(s[0][i]*s[0][i] + s[1][i]*s[1][i] + s[2][i]*s[2][i]);
-            nick[i] = Math.Sqrt(gr[0][i]*gr[0][i] + gr[1][i]*gr[1][i] + gr[2][i]*gr[2][i]);
+            ist[i] = Math.Sqrt(gr[0][i]*gr[0][i] + gr[1][i]*gr[1][i] + gr[2][i]*gr[2][i]);
         }
-        var (lagMs, totalCorr) = CrossCorrelate(Center(soll, n), Center(nick, n), dtMs, maxLagSamples);
+        var (lagMs, totalCorr) = CrossCorrelate(Center(soll, n), Center(ist, n), dtMs, maxLagSamples);
         if (double.IsNaN(lagMs) || totalCorr < 0.3)
             return new MountResult(false, fail, 0, 0, exc, 0, "Soll und Ist lassen sich zeitlich nicht zuordnen — lebhafter und länger bewegen");
 

@@ -33,7 +33,7 @@ namespace Galtevex.Services.Community
 
         public static JsonObject ToPayload(MotionProfile p)
         {
-            var input = new JsonObject
+            var tuning = new JsonObject
             {
                 ["inputLimits"] = new JsonObject
                 {
@@ -56,7 +56,7 @@ namespace Galtevex.Services.Community
                 ["name"] = p.Name,
                 ["notes"] = p.Notes,
                 ["openXrEnabled"] = p.OpenXrEnabled,
-                ["tuning"] = input,
+                ["tuning"] = tuning,
                 ["motionConfig"] = p.MotionConfig.DeepClone(),
             };
             // The hardware key is left out when there is none, and FromPayload then leaves

@@ -54,7 +54,7 @@ public sealed class FlyptMoverImporter
         var combined = new JsonArray();
         var axes = new JsonArray();
         var outputs = new JsonArray();
-        var hasverunden = new bool[Channels.Length];
+        var driven = new bool[Channels.Length];
         int axisId = 0;
 
         // Grouping by Key keeps axes of one DOF together. When a group yields several axes, names
@@ -76,7 +76,7 @@ public sealed class FlyptMoverImporter
                 outputs.Add(Rt(axisId - 1, d.Channel));
                 // Only enabled axes mark a channel as driven. This later decides whether the
                 // output channel is active and whether its limits are enforced.
-                if (d.Enabled) hasverunden[d.Channel] = true;
+                if (d.Enabled) driven[d.Channel] = true;
             }
         }
 
@@ -90,7 +90,7 @@ public sealed class FlyptMoverImporter
             combined.Add(Cf(cfId, "BeltMixed", new JsonArray { Inp(force, "VALUE") }, air));
             axes.Add(Ax(axisId - 1, "Belt", true, cfId, "VALUE", "VALUE"));
             outputs.Add(Rt(axisId - 1, 6));
-            hasverunden[6] = true;
+            driven[6] = true;
             // This counts checked value boxes 0..255 for the warning only. The belt is still built
             // from the single ddlValue selector.
             int act = Enumerable.Range(0, 256).Count(i => direct.B($"pnlValues.chkValue{i}", false));
@@ -109,8 +109,8 @@ public sealed class FlyptMoverImporter
             outCh.Add(new JsonObject
             {
                 ["id"] = c.Id, ["name"] = c.Name, ["sink"] = 0, ["slot"] = c.Slot,
-                ["limits"] = Lim(active ? -lim : 0, active ? lim : 0, hasverunden[c.Id] && active),
-                ["outputFilter"] = "VALUE", ["active"] = hasverunden[c.Id],
+                ["limits"] = Lim(active ? -lim : 0, active ? lim : 0, driven[c.Id] && active),
+                ["outputFilter"] = "VALUE", ["active"] = driven[c.Id],
             });
         }
 
@@ -118,7 +118,7 @@ public sealed class FlyptMoverImporter
         if (openXr) warn.Add("OVRMC-Output erkannt → OpenXrEnabled gesetzt (Sink-Filter im Pilot nicht übernommen).");
 
         double gain = rig?.D("NUDGain", 1) ?? 1.0;
-        var options = new JsonObject
+        var motionConfig = new JsonObject
         {
             ["schemaVersion"] = 1,
             ["combinedForces"] = combined,
@@ -139,7 +139,7 @@ public sealed class FlyptMoverImporter
             IsReadOnly = asPreset,
             OpenXrEnabled = openXr,
             Gui = BuildGui(),
-            MotionConfig = options,
+            MotionConfig = motionConfig,
             // Nur die Verstärkung stammt aus FlyPT; Achsen/Limits/Extension bleiben unkonfiguriert.
             Hardware = new HardwareConfig { MasterGain = Math.Clamp((int)Math.Round(gain), 1, 10) },
         };
@@ -248,14 +248,14 @@ public sealed class FlyptMoverImporter
             (air.Count == 0 || gnd.Count == 0 || air[0].RawForce == gnd[0].RawForce))
         {
             var a = air.FirstOrDefault();
-            var eg = gnd.FirstOrDefault();
+            var ground = gnd.FirstOrDefault();
             return new()
             {
                 new AxisDesc(name, ch,
-                    a?.RawForce ?? eg!.RawForce,
-                    a?.Enabled == true || (eg?.Enabled ?? false),
+                    a?.RawForce ?? ground!.RawForce,
+                    a?.Enabled == true || (ground?.Enabled ?? false),
                     a?.Filter ?? "GAIN(VALUE;0)",
-                    eg?.Filter ?? "GAIN(VALUE;0)"),
+                    ground?.Filter ?? "GAIN(VALUE;0)"),
             };
         }
         // Mischfall: Always läuft in beiden Bändern, zusätzliche Quellen je Band.

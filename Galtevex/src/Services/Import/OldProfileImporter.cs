@@ -77,7 +77,7 @@ public sealed class OldProfileImporter
         var ser = new XmlSerializer(typeof(OldList));
         using var fs = File.OpenRead(xmlPath);
         var list = (OldList?)ser.Deserialize(fs);
-        return list?.Msys ?? new List<OldProfile>();
+        return list?.Profiles ?? new List<OldProfile>();
     }
 
     public MotionProfile Convert(OldProfile old, int gameId, bool asPreset)
@@ -276,5 +276,5 @@ public sealed class OldList
 {
     [XmlArray("Galtevex")]
     [XmlArrayItem("System")]
-    public List<OldProfile> Msys { get; set; } = new();
+    public List<OldProfile> Profiles { get; set; } = new();
 }
