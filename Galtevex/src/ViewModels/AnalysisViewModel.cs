@@ -172,7 +172,7 @@ public partial class AnalysisViewModel : ViewModelBase
 
             // A different game → start fresh.
             int gameId = -1;
-            try { var st = _core.GetSourceStatus(); gameId = st.GameId; } catch { }
+            try { gameId = _core.GetSourceStatus().GameId; } catch { }
             // A gameId of -1 means the status could not be read, and that never clears the
             // buffers. The first valid id always clears them, because _lastGameId starts at
             // int.MinValue.
@@ -180,11 +180,10 @@ public partial class AnalysisViewModel : ViewModelBase
 
             if (n <= 0) return;
             // Channels are blanked while output is off.
-            var app = _app;
             // When TrueMotionOutput is off, channels are always shown. Otherwise they are shown
             // only while the core reports output active, and zeros are stored in their place when
             // it isn't, so the time axis stays aligned.
-            bool outputAllowed = app != null && !app.TrueMotionOutput;
+            bool outputAllowed = _app != null && !_app.TrueMotionOutput;
             if (!outputAllowed) { try { outputAllowed = _core.IsOutputActive(); } catch { } }
             for (int i = 0; i < n; i++)
             {
@@ -411,19 +410,16 @@ public partial class AnalysisViewModel : ViewModelBase
             foreach (var input in inputs)
             {
                 if (input.RawForce != series.Column) continue;
-                // Each change is committed later by CommitPlan, so the closure must hold this
-                // input and not the loop variable.
-                var captured = input;
 
                 var cur = FilterValues.Crop(input.InputFilter);
                 if (cur != null && (!Near(cur.Value.Min, -cap) || !Near(cur.Value.Max, cap)))
                     plan.Add(new PlannedChange(series.Name, "CROP",
                         Fmt(cur.Value.Min) + " … " + Fmt(cur.Value.Max), "-" + Fmt(cap) + " … " + Fmt(cap),
-                        () => captured.InputFilter = FilterValues.SetCrop(captured.InputFilter, -cap, cap)));
+                        () => input.InputFilter = FilterValues.SetCrop(input.InputFilter, -cap, cap)));
 
                 // Soft/brake stages are sized from the raw measured min/max without the 10%
                 // margin, unlike CROP above.
-                plan.AddRange(SoftBrakeChanges(series.Name, () => captured.InputFilter, v => captured.InputFilter = v, min, max));
+                plan.AddRange(SoftBrakeChanges(series.Name, () => input.InputFilter, v => input.InputFilter = v, min, max));
             }
         }
         return plan;
@@ -456,9 +452,8 @@ public partial class AnalysisViewModel : ViewModelBase
         // gives ceil(13.53) = 14.
         double val = Math.Ceiling(peak * 1.10);
         if (Near(cur, val)) return;
-        var captured = ch;
         plan.Add(new PlannedChange(ch.Name.Length > 0 ? ch.Name : $"Slot {ch.Slot}", stage,
-            Fmt(cur), Fmt(val), () => captured.OutputFilter = FilterValues.SetParam(captured.OutputFilter, stage, 0, val)));
+            Fmt(cur), Fmt(val), () => ch.OutputFilter = FilterValues.SetParam(ch.OutputFilter, stage, 0, val)));
     }
 
     /// <summary>Plan the channel output crops a min/max analysis justifies.</summary>
@@ -474,7 +469,6 @@ public partial class AnalysisViewModel : ViewModelBase
             if (max - min <= 1e-9) continue;
 
             var channel = _editor.Channels[ch.Column];
-            var captured = channel;
             string target = channel.Name.Length > 0 ? channel.Name : $"Slot {channel.Slot}";
 
             const double Margin = 1.10;
@@ -485,9 +479,9 @@ public partial class AnalysisViewModel : ViewModelBase
             if (cur != null && (!Near(cur.Value.Min, -cap) || !Near(cur.Value.Max, cap)))
                 plan.Add(new PlannedChange(target, "CROP",
                     Fmt(cur.Value.Min) + " … " + Fmt(cur.Value.Max), "-" + Fmt(cap) + " … " + Fmt(cap),
-                    () => captured.OutputFilter = FilterValues.SetCrop(captured.OutputFilter, -cap, cap)));
+                    () => channel.OutputFilter = FilterValues.SetCrop(channel.OutputFilter, -cap, cap)));
 
-            plan.AddRange(SoftBrakeChanges(target, () => captured.OutputFilter, v => captured.OutputFilter = v, min, max));
+            plan.AddRange(SoftBrakeChanges(target, () => channel.OutputFilter, v => channel.OutputFilter = v, min, max));
         }
         return plan;
     }

@@ -144,7 +144,7 @@ public sealed partial class CommunityViewModel : ObservableObject
                 GroupName = ScopeIndex == 1 ? GroupName : null,
                 GroupPassword = ScopeIndex == 1 ? GroupPassword : null,
                 GameId = OnlyCurrentGame ? _currentGameId() : null,
-                RigTypeCode = OnlyMyRig && rigType != -1 ? rigType : null,
+                RigTypeCode = OnlyMyRig && rigType != RigTypeNames.Unknown ? rigType : null,
                 Search = string.IsNullOrWhiteSpace(Search) ? null : Search.Trim(),
                 Sort = SortIndex switch { 1 => "new", 2 => "rating", _ => "top" },
             };

@@ -268,7 +268,7 @@ public partial class FlowChannelNode : ObservableObject
         // carry no bar marks here.
         LimitHit = FlowLimits.Hit(value, OutRange);
         // A BITSCALE output is scaled against the full unsigned 32-bit range instead of 200.
-        BarWidth = FlowLimits.Bar(value, IsBitscale ? 4294967295.0 : 200);
+        BarWidth = FlowLimits.Bar(value, IsBitscale ? uint.MaxValue : 200);
         // LiveText is computed, so it has to be raised by hand whenever Live changes.
         OnPropertyChanged(nameof(LiveText));
     }

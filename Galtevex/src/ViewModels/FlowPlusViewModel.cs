@@ -323,21 +323,21 @@ public partial class FlowPlusViewModel : FlowViewModel
         // Filters with neither crop nor soft crop are left as they are, because there is no limit
         // to set.
         if (!hasCrop && !hasSoft) return;
-        string nu = filter;
+        string newFilter = filter;
         if (hasSoft)
         {
             // The soft ceiling sits 20 % above the release point and is rounded up; e.g. 37 gives
             // ceil(44.4) = 45.
             double ceil = Math.Ceiling(value * SoftCeilFactor);
-            nu = Galtevex.Services.FilterValues.SetParam(nu, "SOFTCROP", 0, value);
-            nu = Galtevex.Services.FilterValues.SetParam(nu, "SOFTCROP", 1, ceil);
+            newFilter = Galtevex.Services.FilterValues.SetParam(newFilter, "SOFTCROP", 0, value);
+            newFilter = Galtevex.Services.FilterValues.SetParam(newFilter, "SOFTCROP", 1, ceil);
             // With a soft crop present the hard crop is moved to the ceiling, so it does not cut
             // before the soft curve ends.
-            if (hasCrop) nu = Galtevex.Services.FilterValues.SetCrop(nu, -ceil, ceil);
+            if (hasCrop) newFilter = Galtevex.Services.FilterValues.SetCrop(newFilter, -ceil, ceil);
         }
         else
-            nu = Galtevex.Services.FilterValues.SetCrop(nu, -value, value);
-        s.Input.InputFilter = nu;
+            newFilter = Galtevex.Services.FilterValues.SetCrop(newFilter, -value, value);
+        s.Input.InputFilter = newFilter;
     }
 
     /// <summary>Kanalseite: Limit auf Messspitze bzw. Überschreitung aufrunden.</summary>
@@ -376,15 +376,15 @@ public partial class FlowPlusViewModel : FlowViewModel
         if (SelectedNode is FlowChannelNode rn && _chanMeasure.TryGetValue(rn.Index, out var c))
         {
             string req = Localizer.Instance["FlowP_Req"];
-            // For bitscale channels raw units are shown as percent; this factor equals 100 / 2^32.
-            double ues = rn.IsBitscale ? 2.3283064370807974e-08 : 1.0;
+            // For bitscale channels raw units are shown as percent; this factor equals 100 / uint.MaxValue.
+            double unitScale = rn.IsBitscale ? 100.0 / uint.MaxValue : 1.0;
             string rateUnit = rn.IsBitscale ? " %/s" : "";
             string accelUnit = rn.IsBitscale ? " %/s²" : "";
             // „Req" nur wenn größer als der Messwert.
-            ChanRateText = c.RatePeak > 1e-9 ? $"{F(c.RatePeak * ues)}{rateUnit}"
-                + (c.SpeedReq > c.RatePeak ? $" · {req} {F(c.SpeedReq * ues)}" : "") : "—";
-            ChanAccelText = c.AccelPeak > 1e-9 ? $"{F(c.AccelPeak * ues)}{accelUnit}"
-                + (c.AccelReq > c.AccelPeak ? $" · {req} {F(c.AccelReq * ues)}" : "") : "—";
+            ChanRateText = c.RatePeak > 1e-9 ? $"{F(c.RatePeak * unitScale)}{rateUnit}"
+                + (c.SpeedReq > c.RatePeak ? $" · {req} {F(c.SpeedReq * unitScale)}" : "") : "—";
+            ChanAccelText = c.AccelPeak > 1e-9 ? $"{F(c.AccelPeak * unitScale)}{accelUnit}"
+                + (c.AccelReq > c.AccelPeak ? $" · {req} {F(c.AccelReq * unitScale)}" : "") : "—";
         }
         else { ChanRateText = "—"; ChanAccelText = "—"; }
     }

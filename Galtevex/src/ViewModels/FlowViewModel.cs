@@ -52,7 +52,7 @@ public partial class FlowViewModel : ObservableObject
                 // null when no DOF is selected.
                 var pose = Pose is { } m && m.AxisId == id
                     ? Pose
-                    : CoFeeds.FirstOrDefault(c => c.AxisId == id) ?? (FlowPoseNode?)Pose;
+                    : CoFeeds.FirstOrDefault(c => c.AxisId == id) ?? Pose;
                 Select(pose!);
             }
         }

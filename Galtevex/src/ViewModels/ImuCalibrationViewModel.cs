@@ -416,15 +416,12 @@ public partial class ImuCalibrationViewModel : ViewModelBase
         }
 
         var rigDer = new double[3][];
-        var imuArrs = new double[3][];
         for (int a = 0; a < 3; a++)
         {
             // Acceleration comes from differentiating the rig position twice, both times with the
             // same step and smoothing width. Its spread is the excitation shown per axis.
-            var smooth = Services.LatencyAnalysis.Derive(
+            rigDer[a] = Services.LatencyAnalysis.Derive(
                 Services.LatencyAnalysis.Derive(_mRig[a].ToArray(), DtSec, 10), DtSec, 10);
-            rigDer[a] = smooth;
-            imuArrs[a] = _mImu[a].ToArray();
         }
 
         // Tilt of the rotation channels and the gravity share it leaks into the sensor.

@@ -176,7 +176,7 @@ public partial class LatencyViewModel : ViewModelBase
         // Game input mode is set first so the stop button works while the generator drives the
         // rig.
         _core.SetInputMode(InputMode.Game);                   // stop button must work
-        _core.SelectSource(-300);
+        _core.SelectSource(MotionCoreClient.GeneratorSourceId);
         _core.SetGeneratorConfig(json);
         _core.SetReady(true);
         _core.SetStageBypass(BypassLimits ? StageBypass.All : StageBypass.None);
@@ -210,7 +210,7 @@ public partial class LatencyViewModel : ViewModelBase
         // leaves limits active.
         _core.SetStageBypass(StageBypass.None);
         _core.SetReady(false);
-        _core.SelectSource(-1);
+        _core.SelectSource(MotionCoreClient.AutoSourceId);
         Running = false;
     }
 

@@ -76,14 +76,14 @@ namespace Galtevex.ViewModels
 
         public IBrush PauseButtonBrush => HoldActive ? OnlineReconnectBrush : Brushes.Transparent;
 
-        // ---- Indikator-Dock (Phase E: lokal, aus nativer Statuslage gespeist) ----
+        // ---- Indikator-Dock (lokal, aus nativer Statuslage gespeist) ----
         [ObservableProperty] private string _statusText = "";
         [ObservableProperty] private string _activeSourceName = "—";
         [ObservableProperty] private IBrush _sourceDot = DotGray;
         public RigReadback Readback { get; } = new RigReadback();
 
         public RigGeometryReadback Rig { get; } = new RigGeometryReadback();
-        private readonly byte[] _rigInBuf = new byte[8192];
+        private readonly byte[] _rigInBuf = new byte[TaldaLor.RigLink.JALNERAProtocol.BufferSize];
         private int _lastRigStateLogged = int.MinValue;
         [ObservableProperty] private string _controllerText = "—";
         [ObservableProperty] private IBrush _controllerDot = DotGray;
@@ -109,12 +109,12 @@ namespace Galtevex.ViewModels
         private int? _armedGameId;             // game whose profile motion is armed for (null = disarmed)
         private bool _reconnectPending;
 
-        // ---- Rig-View Phase F: per-IP firmware version (legacy detection) ----
+        // ---- Rig-View: per-IP firmware version (legacy detection) ----
         private long _lastFwReqTicks;
 
         // Readback display lives in RigReadback (pure, tested).
 
-        // ---- Phases D + E + F: motion / profile-editor sub-ViewModels (master = editor) ----
+        // ---- motion / profile-editor sub-ViewModels (master = editor) ----
         [ObservableProperty] private ManualViewModel? _manual;
         [ObservableProperty] private GeneratorViewModel? _generator;
         [ObservableProperty] private PlaybackViewModel? _playback;
@@ -231,7 +231,7 @@ namespace Galtevex.ViewModels
                     .Where(c => !string.IsNullOrWhiteSpace(c)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 int tagged = _library.BackfillCategoryTags(); // group library by category
                 if (tagged > 0) DebugLog.Instance.Info($"Category backfill: tagged {tagged} existing profile(s).");
-                _core.EnableGameSources(); // 1.23: activate from the library — no STEAMVR/... in the environment
+                _core.EnableGameSources(); // activate from the library — no STEAMVR/... in the environment
                 _license.Attach();
                 // Everything after GetMetadata runs only if it succeeds. On failure _connected
                 // stays false and the sub-ViewModels are built with empty metadata.
@@ -273,7 +273,7 @@ namespace Galtevex.ViewModels
                 // SpikeLab and the editor apply configs without going through ApplyActiveProfile,
                 // so the runtime markers and the shutdown profile are updated here.
                 _activeProfile = p; // source of truth for shutdown actions (SpikeLab writes too)
-                _runtimeProfileId = p.Id; // 4.5: SpikeLab writes activate without an online edge — markers must follow
+                _runtimeProfileId = p.Id; // SpikeLab writes activate without an online edge — markers must follow
                 RefreshLiveMarkers();
             };
             // Live apply from the editor only while motion is disarmed or the edited profile is the one in the runtime.
@@ -741,7 +741,7 @@ namespace Galtevex.ViewModels
         public bool ExpertMode => _library.ExpertMode;
         public bool CanUseLatency => CanUsePremium && ExpertMode;
 
-        /// <summary>F5: Latency only exists if the source test passes — tab hides otherwise.</summary>
+        /// <summary>Latency only exists if the source test passes — tab hides otherwise.</summary>
         public bool ShowLatencyTab => _library.Workspace.App.EnableImuLatency;
 
         /// <summary>Restore zoom factor at startup; 1.0 = default layout.</summary>
@@ -784,7 +784,7 @@ namespace Galtevex.ViewModels
         {
             // Profiles bound to a rig sort by rig code ascending. Unbound ones get int.MaxValue so
             // they sort last.
-            int bound = p.Hardware?.RigTypeCode ?? -1;
+            int bound = p.Hardware?.RigTypeCode ?? RigTypeNames.Unknown;
             if (bound >= 0) return bound;
             return int.MaxValue;
         }
@@ -804,8 +804,8 @@ namespace Galtevex.ViewModels
             {
                 int rig = Rig.RigTypeCode;
                 all = all.Where(p => p.Id == activeId
-                                     || (p.Hardware?.RigTypeCode ?? -1) == rig
-                                     || (p.Hardware?.RigTypeCode ?? -1) == -1).ToList();
+                                     || (p.Hardware?.RigTypeCode ?? RigTypeNames.Unknown) == rig
+                                     || (p.Hardware?.RigTypeCode ?? RigTypeNames.Unknown) == RigTypeNames.Unknown).ToList();
             }
 
             var presets = all.Where(p => p.IsPreset)
@@ -1167,7 +1167,7 @@ namespace Galtevex.ViewModels
             return string.IsNullOrWhiteSpace(own) ? (_gameCategories.TryGetValue(p.GameId, out var gc) ? gc ?? "" : "") : own;
         }
 
-        public int SelectedProfileRigCode => SelectedProfile?.Hardware?.RigTypeCode ?? -1;
+        public int SelectedProfileRigCode => SelectedProfile?.Hardware?.RigTypeCode ?? RigTypeNames.Unknown;
 
         /// <summary>All-profiles override for the rig category filter (persisted).</summary>
         public bool ShowAllProfiles => _library.Workspace.App.ShowAllProfiles;
@@ -1208,7 +1208,7 @@ namespace Galtevex.ViewModels
         {
             // Unbinding a profile that has no Hardware block does nothing, so no empty
             // HardwareConfig is created just to store -1.
-            if (code == -1 && p.Hardware is null) return;
+            if (code == RigTypeNames.Unknown && p.Hardware is null) return;
             var hw = p.Hardware ?? (p.Hardware = new HardwareConfig());
             hw.RigTypeCode = code;
             hw.RigTypeName = RigTypeNames.Name(code);
@@ -1550,7 +1550,7 @@ namespace Galtevex.ViewModels
                     // OpenXR head tracking: on/off plus gain and smoothing from the profile.
                     _core.SetOpenXr(prof.OpenXrEnabled, (prof.Hardware?.MasterGain ?? 1) * 10, prof.Hardware?.Emalp ?? 50);
                     SendProfileSettings(prof); // send to the controller ON PROFILE ACTIVATION
-                    // A4: go online ONLY when the profile gates it; a Pause toggle is NOT a gate.
+                    // go online ONLY when the profile gates it; a Pause toggle is NOT a gate.
                     if (prof.Hardware?.AutoGoOnline == true) TryAutoOnline();
                 }
                 else

@@ -69,25 +69,25 @@ public partial class ProfileEditorViewModel : ViewModelBase
     [ObservableProperty] private double _limRate = 30;
 
     // Safety-stage preset durations (ms) — edited in Settings, pushed to
-    // SafetyPresetValues at load / per edit (points ④/⑤ see them live).
-    [ObservableProperty] private double _softCropComfortMs = 500;
-    [ObservableProperty] private double _softCropBalancedMs = 200;
-    [ObservableProperty] private double _softCropSportMs = 80;
-    [ObservableProperty] private double _brakeComfortMs = 60;
-    [ObservableProperty] private double _brakeBalancedMs = 30;
-    [ObservableProperty] private double _brakeSportMs = 15;
-    [ObservableProperty] private double _accelComfort = 1000;
-    [ObservableProperty] private double _accelBalanced = 4000;
-    [ObservableProperty] private double _accelSport = 8000;
-    [ObservableProperty] private double _spikeOnJerkComfort = 1500;
-    [ObservableProperty] private double _spikeOnJerkBalanced = 3000;
-    [ObservableProperty] private double _spikeOnJerkSport = 6000;
-    [ObservableProperty] private double _spikeSmoothComfort = 2000;
-    [ObservableProperty] private double _spikeSmoothBalanced = 1500;
-    [ObservableProperty] private double _spikeSmoothSport = 500;
-    [ObservableProperty] private double _spikeDecayComfort = 1000;
-    [ObservableProperty] private double _spikeDecayBalanced = 500;
-    [ObservableProperty] private double _spikeDecaySport = 200;
+    // SafetyPresetValues at load / per edit.
+    [ObservableProperty] private double _softCropComfortMs = SafetyPresetValues.DefSoftCropComfortMs;
+    [ObservableProperty] private double _softCropBalancedMs = SafetyPresetValues.DefSoftCropBalancedMs;
+    [ObservableProperty] private double _softCropSportMs = SafetyPresetValues.DefSoftCropSportMs;
+    [ObservableProperty] private double _brakeComfortMs = SafetyPresetValues.DefBrakeComfortMs;
+    [ObservableProperty] private double _brakeBalancedMs = SafetyPresetValues.DefBrakeBalancedMs;
+    [ObservableProperty] private double _brakeSportMs = SafetyPresetValues.DefBrakeSportMs;
+    [ObservableProperty] private double _accelComfort = SafetyPresetValues.DefAccelComfort;
+    [ObservableProperty] private double _accelBalanced = SafetyPresetValues.DefAccelBalanced;
+    [ObservableProperty] private double _accelSport = SafetyPresetValues.DefAccelSport;
+    [ObservableProperty] private double _spikeOnJerkComfort = SafetyPresetValues.DefSpikeOnJerkComfort;
+    [ObservableProperty] private double _spikeOnJerkBalanced = SafetyPresetValues.DefSpikeOnJerkBalanced;
+    [ObservableProperty] private double _spikeOnJerkSport = SafetyPresetValues.DefSpikeOnJerkSport;
+    [ObservableProperty] private double _spikeSmoothComfort = SafetyPresetValues.DefSpikeSmoothComfort;
+    [ObservableProperty] private double _spikeSmoothBalanced = SafetyPresetValues.DefSpikeSmoothBalanced;
+    [ObservableProperty] private double _spikeSmoothSport = SafetyPresetValues.DefSpikeSmoothSport;
+    [ObservableProperty] private double _spikeDecayComfort = SafetyPresetValues.DefSpikeDecayComfort;
+    [ObservableProperty] private double _spikeDecayBalanced = SafetyPresetValues.DefSpikeDecayBalanced;
+    [ObservableProperty] private double _spikeDecaySport = SafetyPresetValues.DefSpikeDecaySport;
 
     // Hardware
     [ObservableProperty] private bool _hwAutoConnect = true;
@@ -120,7 +120,7 @@ public partial class ProfileEditorViewModel : ViewModelBase
 
     [ObservableProperty] private bool _hasProfile;
     [ObservableProperty] private string _status = "";
-    /// <summary>Auto-persist state (points ③④⑤ — mirrors the Wpf
+    /// <summary>Auto-persist state (mirrors the Wpf
     /// SettingsTab precedent: 250 ms change poll + signature diff +
     /// save + live apply, with a read-only E++ diagnostic line).</summary>
     private DispatcherTimer? _autoTimer;
@@ -263,24 +263,24 @@ public partial class ProfileEditorViewModel : ViewModelBase
         // Zero or negative edits fall back to the built-in default for the engine, while the raw
         // value still stays in the editor and is saved in the profile.
         double P(double v, double def) => v > 0 ? v : def; // reject 0/garbage
-        SafetyPresetValues.SoftCropComfortMs = P(SoftCropComfortMs, 500);
-        SafetyPresetValues.SoftCropBalancedMs = P(SoftCropBalancedMs, 200);
-        SafetyPresetValues.SoftCropSportMs = P(SoftCropSportMs, 80);
-        SafetyPresetValues.BrakeComfortMs = P(BrakeComfortMs, 60);
-        SafetyPresetValues.BrakeBalancedMs = P(BrakeBalancedMs, 30);
-        SafetyPresetValues.BrakeSportMs = P(BrakeSportMs, 15);
-        SafetyPresetValues.AccelComfort = P(AccelComfort, 1000);
-        SafetyPresetValues.AccelBalanced = P(AccelBalanced, 4000);
-        SafetyPresetValues.AccelSport = P(AccelSport, 8000);
-        SafetyPresetValues.SpikeOnJerkComfort = P(SpikeOnJerkComfort, 1500);
-        SafetyPresetValues.SpikeOnJerkBalanced = P(SpikeOnJerkBalanced, 3000);
-        SafetyPresetValues.SpikeOnJerkSport = P(SpikeOnJerkSport, 6000);
-        SafetyPresetValues.SpikeSmoothComfort = P(SpikeSmoothComfort, 2000);
-        SafetyPresetValues.SpikeSmoothBalanced = P(SpikeSmoothBalanced, 1500);
-        SafetyPresetValues.SpikeSmoothSport = P(SpikeSmoothSport, 500);
-        SafetyPresetValues.SpikeDecayComfort = P(SpikeDecayComfort, 1000);
-        SafetyPresetValues.SpikeDecayBalanced = P(SpikeDecayBalanced, 500);
-        SafetyPresetValues.SpikeDecaySport = P(SpikeDecaySport, 200);
+        SafetyPresetValues.SoftCropComfortMs = P(SoftCropComfortMs, SafetyPresetValues.DefSoftCropComfortMs);
+        SafetyPresetValues.SoftCropBalancedMs = P(SoftCropBalancedMs, SafetyPresetValues.DefSoftCropBalancedMs);
+        SafetyPresetValues.SoftCropSportMs = P(SoftCropSportMs, SafetyPresetValues.DefSoftCropSportMs);
+        SafetyPresetValues.BrakeComfortMs = P(BrakeComfortMs, SafetyPresetValues.DefBrakeComfortMs);
+        SafetyPresetValues.BrakeBalancedMs = P(BrakeBalancedMs, SafetyPresetValues.DefBrakeBalancedMs);
+        SafetyPresetValues.BrakeSportMs = P(BrakeSportMs, SafetyPresetValues.DefBrakeSportMs);
+        SafetyPresetValues.AccelComfort = P(AccelComfort, SafetyPresetValues.DefAccelComfort);
+        SafetyPresetValues.AccelBalanced = P(AccelBalanced, SafetyPresetValues.DefAccelBalanced);
+        SafetyPresetValues.AccelSport = P(AccelSport, SafetyPresetValues.DefAccelSport);
+        SafetyPresetValues.SpikeOnJerkComfort = P(SpikeOnJerkComfort, SafetyPresetValues.DefSpikeOnJerkComfort);
+        SafetyPresetValues.SpikeOnJerkBalanced = P(SpikeOnJerkBalanced, SafetyPresetValues.DefSpikeOnJerkBalanced);
+        SafetyPresetValues.SpikeOnJerkSport = P(SpikeOnJerkSport, SafetyPresetValues.DefSpikeOnJerkSport);
+        SafetyPresetValues.SpikeSmoothComfort = P(SpikeSmoothComfort, SafetyPresetValues.DefSpikeSmoothComfort);
+        SafetyPresetValues.SpikeSmoothBalanced = P(SpikeSmoothBalanced, SafetyPresetValues.DefSpikeSmoothBalanced);
+        SafetyPresetValues.SpikeSmoothSport = P(SpikeSmoothSport, SafetyPresetValues.DefSpikeSmoothSport);
+        SafetyPresetValues.SpikeDecayComfort = P(SpikeDecayComfort, SafetyPresetValues.DefSpikeDecayComfort);
+        SafetyPresetValues.SpikeDecayBalanced = P(SpikeDecayBalanced, SafetyPresetValues.DefSpikeDecayBalanced);
+        SafetyPresetValues.SpikeDecaySport = P(SpikeDecaySport, SafetyPresetValues.DefSpikeDecaySport);
     }
 
     partial void OnSoftCropComfortMsChanged(double value) => PushSafetyPresets();
@@ -487,7 +487,7 @@ public partial class ProfileEditorViewModel : ViewModelBase
         StartAutoPersist();
     }
 
-    /// <summary>250 ms change poll → save + re-set pipeline (points ③④⑤).</summary>
+    /// <summary>250 ms change poll → save + re-set pipeline.</summary>
     private void StartAutoPersist()
     {
         StartLivePoll(_profile is not null);
@@ -671,7 +671,7 @@ public partial class ProfileEditorViewModel : ViewModelBase
         ApplyIsolation();
     }
 
-    /// <summary>Advanced-Tuning ⑦ slot isolation: push the axes of ISOLATED
+    /// <summary>Advanced-Tuning slot isolation: push the axes of ISOLATED
     /// channels to the live pipeline (all revert when none are isolated).
     /// Not persisted with the profile.</summary>
     public void ApplyIsolation()
@@ -714,7 +714,7 @@ public partial class ProfileEditorViewModel : ViewModelBase
             hoisted, forces, ExpandInit(axisKey, false), v => _expand[axisKey] = v);
     }
 
-    // ---------------- Safety Spikes -Setup (advanced, ⑪) ---------------
+    // ---------------- Safety Spikes -Setup (advanced) ---------------
 
     /// <summary>±10% on every available Smooth/Gain value (Advanced Tuning
     /// command bar). Reuses the LIFETIME controls (Scale mutates their
@@ -818,8 +818,7 @@ public partial class ProfileEditorViewModel : ViewModelBase
         count = Math.Clamp(count, 8, JalneraSlotNames.Length);
         for (int slot = 0; slot < count; slot++)
         {
-            bool exists = Channels.Any(c => c.Sink == sinkId && c.Slot == slot);
-            if (exists) continue;
+            if (Channels.Any(c => c.Sink == sinkId && c.Slot == slot)) continue;
             string name = slot < JalneraSlotNames.Length ? JalneraSlotNames[slot] : $"Slot {slot}";
             // Ids come from max+1, so new ids never collide with existing channel ids; only the
             // first 8 slots start active.
@@ -959,7 +958,7 @@ public partial class ProfileEditorViewModel : ViewModelBase
     private bool IsLegacyFw()
     {
         // An unreadable firmware version is treated as modern.
-        try { var fv = _core.GetRigFwVersion(); return fv.Legacy; } catch { return false; }
+        try { return _core.GetRigFwVersion().Legacy; } catch { return false; }
     }
 
     // ---------------- hardware commands --------------------------------

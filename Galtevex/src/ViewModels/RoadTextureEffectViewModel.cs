@@ -49,9 +49,9 @@ public partial class RoadTextureEffectViewModel : EffectViewModelBase
     // Road heave, roll and pitch land at 2, 4 and 5, with separate seeds.
     private static readonly RoadDof[] Dofs =
     {
-        new(2, false, 0),
-        new(4, true, 1),
-        new(5, true, 2),
+        new(SlotHeave, false, 0),
+        new(SlotRoll, true, 1),
+        new(SlotPitch, true, 2),
     };
 
     public RoadTextureEffectViewModel(ProfileEditorViewModel ed) : base(ed) { }

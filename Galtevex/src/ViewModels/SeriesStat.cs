@@ -54,8 +54,8 @@ public sealed class SeriesStat
         if (n == 0) return new SeriesStat(s.Name, s.Brush, cols, r);
 
         double mean = v.Average();
-        double var = v.Sum(x => (x - mean) * (x - mean)) / n;
-        double std = Math.Sqrt(var);
+        double variance = v.Sum(x => (x - mean) * (x - mean)) / n;
+        double std = Math.Sqrt(variance);
         double rms = Math.Sqrt(v.Sum(x => x * x) / n);
         var sorted = v.OrderBy(x => x).ToArray();
         var abs = v.Select(Math.Abs).OrderBy(x => x).ToArray();
@@ -79,13 +79,13 @@ public sealed class SeriesStat
         int spikes = accRms > 0 ? acc.Count(x => Math.Abs(x) > 6 * accRms) : 0;
 
         r[0] = F(sorted[0]); r[1] = F(sorted[^1]); r[2] = F(mean); r[3] = F(rms); r[4] = F(std);
-        r[5] = F(var); r[6] = F(Pct(sorted, 50)); r[7] = F(Pct(sorted, 75) - Pct(sorted, 25));
+        r[5] = F(variance); r[6] = F(Pct(sorted, 50)); r[7] = F(Pct(sorted, 75) - Pct(sorted, 25));
         r[8] = F(Pct(abs, 95)); r[9] = F(Pct(abs, 99)); r[10] = F(peak);
         r[11] = rms > 0 ? F(peak / rms) : "–"; r[12] = F(skew); r[13] = F(kurt);
         r[14] = AbsMax(vel); r[15] = AbsPct(vel, 99); r[16] = AbsMax(acc); r[17] = AbsPct(acc, 99);
         r[18] = jerk.Count > 0 ? F(Math.Sqrt(jerk.Sum(x => x * x) / jerk.Count)) : "–"; r[19] = AbsMax(jerk);
-        r[20] = Bits(1).ToString(); r[21] = Bits(2).ToString(); r[22] = Bits(4).ToString();
-        r[23] = Bits(8).ToString(); r[24] = Bits(16).ToString(); r[25] = Bits(32).ToString();
+        r[20] = Bits(TelemetryViewModel.ClipCrop).ToString(); r[21] = Bits(TelemetryViewModel.ClipSpeed).ToString(); r[22] = Bits(TelemetryViewModel.ClipAccel).ToString();
+        r[23] = Bits(TelemetryViewModel.ClipSoftCrop).ToString(); r[24] = Bits(TelemetryViewModel.ClipBrakeCrop).ToString(); r[25] = Bits(TelemetryViewModel.ClipSpikeLp).ToString();
         r[26] = streak.ToString(); r[27] = active.ToString("0", CultureInfo.InvariantCulture) + "%";
         r[28] = zero.ToString(); r[29] = spikes.ToString();
         return new SeriesStat(s.Name, s.Brush, cols, r);

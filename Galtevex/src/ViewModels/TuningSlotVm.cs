@@ -131,9 +131,9 @@ public partial class TuningSlotVm : ObservableObject
         }
         if (slot is 6 or 7)
         {
-            // Scales v against 4294967295.0 and rounds to a whole percent, so 2147483647.5 shows
+            // Scales v against uint.MaxValue and rounds to a whole percent, so 2147483647.5 shows
             // as "50 %". Values outside 0 to that number are not clamped.
-            return (v / 4294967295.0 * 100.0).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " %";
+            return (v / uint.MaxValue * 100.0).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " %";
         }
         return v.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
     }

@@ -154,11 +154,11 @@ public partial class TurbulenceEffectViewModel : EffectViewModelBase
 
     private static readonly TurbDof[] Dofs =
     {
-        new(2, false, 0, false),
-        new(5, true,  0, true),
-        new(0, false, 1, false),
-        new(3, true,  1, true),
-        new(4, true,  2, false),
+        new(SlotHeave, false, 0, false),
+        new(SlotPitch, true,  0, true),
+        new(SlotSway, false, 1, false),
+        new(SlotYaw, true,  1, true),
+        new(SlotRoll, true,  2, false),
     };
 
     protected override void Generate()
