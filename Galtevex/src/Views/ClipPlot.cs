@@ -27,7 +27,6 @@ internal static class ClipPlot
     public static void AddSpikeLpBands(Plot plot, IEnumerable<TelemetrySeries> shown, double xMin)
     {
         var raw = new List<(double a, double b)>();
-        const uint spikeBit = 32; // SpikeLp flag bit
         foreach (var s in shown)
         {
             int n = System.Math.Min(s.T.Count, s.C.Count);
@@ -36,7 +35,7 @@ internal static class ClipPlot
             {
                 // Samples before xMin count as not flagged, so a span that begins earlier is
                 // clipped to start at the first sample at or after xMin.
-                bool bad = s.T[i] >= xMin && (s.C[i] & spikeBit) != 0;
+                bool bad = s.T[i] >= xMin && (s.C[i] & TelemetryViewModel.ClipSpikeLp) != 0;
                 if (bad) { if (start == null) start = s.T[i]; lastBad = s.T[i]; }
                 else if (start != null) { raw.Add((start.Value, s.T[i])); start = null; }
             }
@@ -89,11 +88,11 @@ internal static class ClipPlot
             double x = s.T[i], y = s.V[i];
             // Lists are made only for kinds that occur, so kinds with no flagged samples add no
             // scatter.
-            if ((bits & 0x01) != 0) { (cropX ??= new List<double>()).Add(x); (cropY ??= new List<double>()).Add(y); }
-            if ((bits & 0x02) != 0) { (speedX ??= new List<double>()).Add(x); (speedY ??= new List<double>()).Add(y); }
-            if ((bits & 0x04) != 0) { (accelX ??= new List<double>()).Add(x); (accelY ??= new List<double>()).Add(y); }
-            if ((bits & 0x08) != 0) { (softX  ??= new List<double>()).Add(x); (softY  ??= new List<double>()).Add(y); }
-            if ((bits & 0x10) != 0) { (brakeX ??= new List<double>()).Add(x); (brakeY ??= new List<double>()).Add(y); }
+            if ((bits & TelemetryViewModel.ClipCrop) != 0) { (cropX ??= new List<double>()).Add(x); (cropY ??= new List<double>()).Add(y); }
+            if ((bits & TelemetryViewModel.ClipSpeed) != 0) { (speedX ??= new List<double>()).Add(x); (speedY ??= new List<double>()).Add(y); }
+            if ((bits & TelemetryViewModel.ClipAccel) != 0) { (accelX ??= new List<double>()).Add(x); (accelY ??= new List<double>()).Add(y); }
+            if ((bits & TelemetryViewModel.ClipSoftCrop) != 0) { (softX  ??= new List<double>()).Add(x); (softY  ??= new List<double>()).Add(y); }
+            if ((bits & TelemetryViewModel.ClipBrakeCrop) != 0) { (brakeX ??= new List<double>()).Add(x); (brakeY ??= new List<double>()).Add(y); }
         }
         AddMarks(plot, cropX,  cropY,  CropHex,      yaxis);
         AddMarks(plot, speedX, speedY, SpeedHex,     yaxis);

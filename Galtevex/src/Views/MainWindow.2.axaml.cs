@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Payload = System.ValueTuple<string, bool, bool, string, int, bool>;
-using AvPoint = Avalonia.Point;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Galtevex.ViewModels;

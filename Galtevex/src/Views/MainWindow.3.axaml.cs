@@ -275,8 +275,8 @@ public partial class MainWindow : Window
                                   : (rigCombo.SelectedItem as RigTypeOption)?.Label ?? nameBox.Text ?? "";
             // When not in expert mode the checkboxes are hidden, so the preset and read-only flags
             // passed in are returned unchanged.
-            bool p1 = expert ? (presetChk.IsChecked ?? false) : isPreset;
-            bool r1 = expert ? (readonlyChk.IsChecked ?? false) : isReadOnly;
+            bool preset = expert ? (presetChk.IsChecked ?? false) : isPreset;
+            bool readOnly = expert ? (readonlyChk.IsChecked ?? false) : isReadOnly;
             // When not in expert mode there is no category combo, so the preferred category is
             // returned. It can still be null or blank, and the caller then falls back to the
             // catalog default.
@@ -284,7 +284,7 @@ public partial class MainWindow : Window
             // If nothing is picked, the preferred code is used, so the caller always receives a
             // rig code.
             int  code    = (rigCombo.SelectedItem as RigTypeOption)?.Code ?? preferredRigCode;
-            tcs.TrySetResult((name, p1, r1, category, code, showAllChk.IsChecked ?? false));
+            tcs.TrySetResult((name, preset, readOnly, category, code, showAllChk.IsChecked ?? false));
             dlg.Close();
         };
         ((Button)buttons.Children[1]).Click += (_, _) => { tcs.TrySetResult(null); dlg.Close(); };

@@ -9,20 +9,20 @@ namespace Galtevex.Views;
 
 public partial class ProfileFlowPlusView : UserControl
 {
-private partial class XamlClosure_14
+private partial class FlowEditorBuilder
 {
 /// <summary>
 /// Panel template for the item list; horizontal orientation fills rows left to right and wraps to a
 /// new row when width runs out.
 /// </summary>
-public static object Build_10(IServiceProvider serviceProvider)
+public static object BuildChipPanel(IServiceProvider serviceProvider)
 {
 var wrapPanel = new WrapPanel();
 wrapPanel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
 return wrapPanel;
 }
 
-public static object Build_11(IServiceProvider serviceProvider)
+public static object BuildSelectedChip(IServiceProvider serviceProvider)
 {
 var border = new Border();
 border.Classes.Add("nchip");
@@ -33,7 +33,7 @@ textBlock.Bind(TextBlock.TextProperty, new Binding());
 return border;
 }
 
-public static object Build_12(IServiceProvider serviceProvider)
+public static object BuildPickerItem(IServiceProvider serviceProvider)
 {
 var button = new Button();
 button.HorizontalAlignment = HorizontalAlignment.Stretch;

@@ -35,9 +35,9 @@ public partial class ProfileFlowPlusView : UserControl
         return text;
     });
 
-    private static readonly FuncDataTemplate<object> NodeTemplate = new((_, _) => BuildNode());
+    private static readonly FuncDataTemplate<object> NodeTemplate = new((_, _) => BuildSourceNode());
 
-    private static Control BuildNode()
+    private static Control BuildSourceNode()
     {
         var button = new Button();
         button.Classes.Add("nodeBtn");

@@ -8,7 +8,7 @@ namespace Galtevex.Views;
 
 public partial class ProfileFlowPlusView : UserControl
 {
-    private static Control BuildNodeButton()
+    private static Control BuildCombineNode()
     {
         var button = new Button();
         button.Classes.Add("nodeBtn");

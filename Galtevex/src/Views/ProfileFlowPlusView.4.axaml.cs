@@ -20,7 +20,7 @@ public partial class ProfileFlowPlusView : UserControl
     /// Builds one flow-node tile; every binding below without a path resolves against the tile's
     /// DataContext, which is the node item itself.
     /// </summary>
-    private static Control BuildFlowNodeButton()
+    private static Control BuildCoFeedNode()
     {
         var nodeButton = new Avalonia.Controls.Button();
         nodeButton.Classes.Add("nodeBtn");

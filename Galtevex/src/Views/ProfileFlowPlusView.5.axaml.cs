@@ -12,7 +12,7 @@ namespace Galtevex.Views
     // limit chips (range, speed, acceleration). Clicking a node selects it.
     public partial class ProfileFlowPlusView : UserControl
     {
-        private static Control BuildNodeTemplate()
+        private static Control BuildRigNode()
         {
             var button = new Button();
             button.Classes.Add("nodeBtn");

@@ -12,13 +12,13 @@ namespace Galtevex.Views;
 
 public partial class ProfileFlowPlusView
 {
-    private partial class XamlClosure_14
+    private partial class FlowEditorBuilder
     {
         /// <summary>
         /// Builds the lane editor tree in code. The services argument is passed down so that every
         /// localized text can resolve its provider.
         /// </summary>
-        public static object Build_6(IServiceProvider services)
+        public static object BuildSourceEditor(IServiceProvider services)
         {
             var root = new StackPanel { Spacing = 8 };
 

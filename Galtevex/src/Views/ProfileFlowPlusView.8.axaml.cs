@@ -12,14 +12,14 @@ namespace Galtevex.Views
 {
     public partial class ProfileFlowPlusView : UserControl
     {
-        private partial class XamlClosure_14
+        private partial class FlowEditorBuilder
         {
             /// <summary>
             /// Builds the panel as a five-column grid: poses in column 0, tuning in column 2, curve
             /// previews in column 4. Columns 1 and 3 are fixed 28 and 20 pixel gutters, so any new
             /// child needs its own column set or it lands in column 0.
             /// </summary>
-            public static object Build_8(IServiceProvider serviceProvider)
+            public static object BuildPoseEditor(IServiceProvider serviceProvider)
             {
                 var grid = new Grid
                 {

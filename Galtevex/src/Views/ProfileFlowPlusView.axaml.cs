@@ -294,16 +294,16 @@ public partial class ProfileFlowPlusView : UserControl
         lanes.Children.Add(sourceLane);
 
         var combineLane = Lane(1, "Flow_LaneCombine");
-        combineLane.Children.Add(LaneItems("Combines", new FuncDataTemplate<object>((_, _) => BuildNodeButton())));
+        combineLane.Children.Add(LaneItems("Combines", new FuncDataTemplate<object>((_, _) => BuildCombineNode())));
         lanes.Children.Add(combineLane);
 
         var poseLane = Lane(2, "Flow_LanePose");
         poseLane.Children.Add(PoseNodeButton());
-        poseLane.Children.Add(LaneItems("CoFeeds", new FuncDataTemplate<object>((_, _) => BuildFlowNodeButton())));
+        poseLane.Children.Add(LaneItems("CoFeeds", new FuncDataTemplate<object>((_, _) => BuildCoFeedNode())));
         lanes.Children.Add(poseLane);
 
         var rigLane = Lane(3, "Flow_LaneRig");
-        rigLane.Children.Add(LaneItems("Rigs", new FuncDataTemplate<object>((_, _) => BuildNodeTemplate())));
+        rigLane.Children.Add(LaneItems("Rigs", new FuncDataTemplate<object>((_, _) => BuildRigNode())));
         lanes.Children.Add(rigLane);
 
         var dockSplitter = new GridSplitter
@@ -352,9 +352,9 @@ public partial class ProfileFlowPlusView : UserControl
         Grid.SetColumn(nodeEditor, 0);
         nodeEditor.Bind(ContentControl.ContentProperty, new Binding("SelectedNode"));
         // One editor per node kind; the lane tiles above use their own item templates.
-        nodeEditor.DataTemplates.Add(new FuncDataTemplate<ViewModels.FlowSourceNode>((_, _) => (Control)XamlClosure_14.Build_6(null!)));
+        nodeEditor.DataTemplates.Add(new FuncDataTemplate<ViewModels.FlowSourceNode>((_, _) => (Control)FlowEditorBuilder.BuildSourceEditor(null!)));
         nodeEditor.DataTemplates.Add(new FuncDataTemplate<ViewModels.FlowForceNode>((_, _) => BuildCombineLaneEditor()));
-        nodeEditor.DataTemplates.Add(new FuncDataTemplate<ViewModels.FlowPoseNode>((_, _) => (Control)XamlClosure_14.Build_8(null!)));
+        nodeEditor.DataTemplates.Add(new FuncDataTemplate<ViewModels.FlowPoseNode>((_, _) => (Control)FlowEditorBuilder.BuildPoseEditor(null!)));
         nodeEditor.DataTemplates.Add(new FuncDataTemplate<ViewModels.FlowChannelNode>((_, _) => BuildChannelEditor(null!)));
         nodeEditor.Bind(IsEnabledProperty, new Binding("CanEdit"));
         editorGrid.Children.Add(nodeEditor);
@@ -410,8 +410,8 @@ public partial class ProfileFlowPlusView : UserControl
         var chips = new ItemsControl
         {
             Margin = new Thickness(0, 9, 0, 0),
-            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_14.Build_10(null!)),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_14.Build_11(null!)),
+            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)FlowEditorBuilder.BuildChipPanel(null!)),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)FlowEditorBuilder.BuildSelectedChip(null!)),
         };
         chips.Bind(ItemsControl.ItemsSourceProperty, new Binding("SelectedChips"));
         previewStack.Children.Add(chips);
@@ -452,7 +452,7 @@ public partial class ProfileFlowPlusView : UserControl
         pickerStack.Children.Add(pickerSearch);
 
         var pickerScroll = new ScrollViewer { MaxHeight = 170, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        var pickerItems = new ItemsControl { ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_14.Build_12(null!)) };
+        var pickerItems = new ItemsControl { ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)FlowEditorBuilder.BuildPickerItem(null!)) };
         pickerItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("PickerItems"));
         pickerScroll.Content = pickerItems;
         pickerStack.Children.Add(pickerScroll);

@@ -126,10 +126,10 @@ public partial class ProfileFlowPlusView : UserControl
         _lastSig = sig;
         ClearWires();
 
-        foreach (var (fromH, toH) in Vm.Connections)
+        foreach (var (fromNode, toNode) in Vm.Connections)
         {
             // Connections whose endpoints have no visible box are skipped.
-            if (!boxes.TryGetValue(fromH, out var a) || !boxes.TryGetValue(toH, out var b))
+            if (!boxes.TryGetValue(fromNode, out var a) || !boxes.TryGetValue(toNode, out var b))
                 continue;
             var p0 = new Point(a.Right, a.Y + a.Height / 2);
             var p3 = new Point(b.X, b.Y + b.Height / 2);
@@ -145,7 +145,7 @@ public partial class ProfileFlowPlusView : UserControl
             var geo = new PathGeometry { Figures = new PathFigures() };
             geo.Figures.Add(fig);
 
-            var col = ColorFor(toH);
+            var col = ColorFor(toNode);
             var path = new Path
             {
                 Data = geo,
@@ -162,7 +162,7 @@ public partial class ProfileFlowPlusView : UserControl
             };
             WireCanvas.Children.Add(path);
             WireCanvas.Children.Add(dot);
-            _wires.Add(new Wire { Path = path, Dot = dot, From = fromH, To = toH,
+            _wires.Add(new Wire { Path = path, Dot = dot, From = fromNode, To = toNode,
                                   P0 = p0, P1 = p1, P2 = p2, P3 = p3, Phase = 0 });
         }
         // Runs one pulse right away so the new wires take their thickness and opacity before the

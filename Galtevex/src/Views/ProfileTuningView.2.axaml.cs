@@ -52,7 +52,7 @@ public partial class ProfileTuningView : UserControl
             nameScope.Register("PART_TextBox", textBox);
             // Template priority lets local values and style triggers override these defaults.
             textBox.SetValue(TemplatedControl.BorderThicknessProperty, new Thickness(0.0, 0.0, 0.0, 0.0), BindingPriority.Template);
-            textBox.SetValue(TemplatedControl.BackgroundProperty, (IBrush)new ImmutableSolidColorBrush(Colors.Transparent), BindingPriority.Template);
+            textBox.SetValue(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent), BindingPriority.Template);
             textBox.SetValue(Layoutable.MinHeightProperty, 0.0, BindingPriority.Template);
             textBox.Bind(TemplatedControl.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
             textBox.Bind(TemplatedControl.FontSizeProperty, new TemplateBinding(TemplatedControl.FontSizeProperty));

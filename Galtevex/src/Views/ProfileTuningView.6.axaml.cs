@@ -253,7 +253,7 @@ public partial class ProfileTuningView : UserControl
 
     private static Button Use80Button(string command)
     {
-        var button = new Button { Content = "80%", Padding = new Thickness(6, 1, 6, 1) };
+        var button = new Button { Content = "80%", Padding = PresetPadding };
         button.Bind(Button.CommandProperty, new Binding(command));
         SetTr(button, ToolTip.TipProperty, "SoftCrop_Use80Tip");
         return button;

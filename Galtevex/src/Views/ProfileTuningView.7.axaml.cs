@@ -217,7 +217,7 @@ public partial class ProfileTuningView : UserControl
 
         private static Button CommandButton(string commandPath)
         {
-            var button = new Button { Padding = new Thickness(6, 1, 6, 1) };
+            var button = new Button { Padding = PresetPadding };
             button.Bind(Button.CommandProperty, new Binding(commandPath));
             return button;
         }
