@@ -160,6 +160,7 @@ public class MainWindowTests
         Ui(() => vm.LogMessages = true);                          // Settings: message logging
         try { Assert.True(Pump(() => vm.LogLines.Any(l => l.Contains("[link] TX")) && vm.LogLines.Any(l => l.Contains("[link] RX")))); }
         finally { Ui(() => vm.LogMessages = false); }
+        Assert.StartsWith("===== Dashboard-Session", File.ReadAllText(DebugLog.FilePath));   // the file too, from its header on
     });
 
     [Fact]

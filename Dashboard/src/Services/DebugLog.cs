@@ -13,16 +13,16 @@ namespace Dashboard.Services;
 /// </summary>
 public sealed class DebugLog
 {
-    /// <summary>
-    /// Created on first use; the constructor trims the file and writes the session header, so the
-    /// header lands before the first entry.
-    /// </summary>
-    public static DebugLog Instance { get; } = new();
-
     /// <summary>Pfad der Log-Datei im AppData-Ordner.</summary>
     public static string FilePath { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "TaldaLor", "Dashboard", "debug.log");
+
+    /// <summary>
+    /// Created on first use, after FilePath above, which the constructor reads; it trims the file
+    /// and writes the session header, so the header lands before the first entry.
+    /// </summary>
+    public static DebugLog Instance { get; } = new();
 
     /// <summary>
     /// Caps only the in-memory ring; the file is bounded separately by the size check in the
