@@ -281,9 +281,11 @@ public partial class MainWindow : Window
             // returned. It can still be null or blank, and the caller then falls back to the
             // catalog default.
             var category = (catCombo?.SelectedItem as string) ?? preferredCategory;
-            // If nothing is picked, the preferred code is used, so the caller always receives a
-            // rig code.
-            int  code    = (rigCombo.SelectedItem as RigTypeOption)?.Code ?? preferredRigCode;
+            // In expert mode the type combo is hidden and the typed name is a new type, so it takes
+            // the next free code; otherwise, if nothing is picked, the preferred code is used, so
+            // the caller always receives a rig code.
+            int  code    = expert ? allTypes.Select(o => o.Code).DefaultIfEmpty().Max() + 1
+                                  : (rigCombo.SelectedItem as RigTypeOption)?.Code ?? preferredRigCode;
             tcs.TrySetResult((name, preset, readOnly, category, code, showAllChk.IsChecked ?? false));
             dlg.Close();
         };
